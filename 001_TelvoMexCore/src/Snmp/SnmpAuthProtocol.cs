@@ -1,0 +1,15 @@
+namespace TelvoMex.Core.Snmp
+{
+    /// <summary>
+    /// SNMPv3 authentication digest; None pairs with NoAuthNoPriv.
+    /// </summary>
+    public enum SnmpAuthProtocol
+    {
+        None = 0,
+        MD5 = 1,
+        SHA1 = 2,
+        SHA256 = 3,
+        SHA384 = 4,
+        SHA512 = 5
+    }
+}

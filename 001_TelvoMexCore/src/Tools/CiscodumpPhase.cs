@@ -1,0 +1,16 @@
+namespace TelvoMex.Core.Tools
+{
+    /// <summary>
+    /// Capture steps in the order they run; Removing deletes the file on the device.
+    /// </summary>
+    public enum CiscodumpPhase
+    {
+        NotStarted = 0,
+        Connecting,
+        Capturing,
+        Stopping,
+        Retrieving,
+        Removing,
+        Finished
+    }
+}

@@ -1,0 +1,10 @@
+namespace TelvoMex.Platform.Abstractions;
+
+/// <summary>
+/// One VPN adapter's status; all four values are required, with no defaults.
+/// </summary>
+public record VpnAdapterInfo(
+    string Name,
+    string Type,
+    bool IsConnected,
+    string RemoteAddress);
