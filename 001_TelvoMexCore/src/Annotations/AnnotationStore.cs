@@ -294,6 +294,63 @@ public partial class AnnotationStore
         }
     }
 
+    /// <summary>
+    /// Writes a whole document beside <paramref name="filePath"/> first and then moves it into place,
+    /// so a reader never sees a half-written file. With <paramref name="replaceExisting"/> false an
+    /// existing file is refused by the move itself rather than overwritten.
+    /// </summary>
+    private static async Task WriteDocumentAsync(
+        string filePath, Dictionary<string, Dictionary<string, string>> document, bool replaceExisting)
+    {
+        var fullPath = Path.GetFullPath(filePath);
+        var directory = Path.GetDirectoryName(fullPath);
+        if (!string.IsNullOrEmpty(directory))
+        {
+            Directory.CreateDirectory(directory);
+        }
+
+        // Same directory as the target, so the move is a rename on one volume.
+        var tempPath = Path.Combine(directory ?? string.Empty,
+            "." + Path.GetFileName(fullPath) + "." + Guid.NewGuid().ToString("N") + ".tmp");
+        try
+        {
+            await using (var stream = new FileStream(tempPath, FileMode.CreateNew, FileAccess.Write, FileShare.None))
+            {
+                await JsonSerializer.SerializeAsync(stream, document, JsonOptions).ConfigureAwait(false);
+                await stream.FlushAsync().ConfigureAwait(false);
+            }
+
+            for (var attempt = 1; ; attempt++)
+            {
+                try
+                {
+                    File.Move(tempPath, fullPath, overwrite: replaceExisting);
+                    return;
+                }
+                // A sharing violation from a reader or scanner holding the target is retried; a
+                // target that appeared while replaceExisting is false is not.
+                catch (IOException) when (attempt < MoveAttempts && (replaceExisting || !File.Exists(fullPath)))
+                {
+                    await Task.Delay(MoveRetryDelay).ConfigureAwait(false);
+                }
+            }
+        }
+        finally
+        {
+            // Left only when the write or the move failed.
+            try
+            {
+                File.Delete(tempPath);
+            }
+            catch (IOException)
+            {
+            }
+            catch (UnauthorizedAccessException)
+            {
+            }
+        }
+    }
+
     /// <summary>Applies one <see cref="AnnotationDelta"/> to a document in place.</summary>
     private static void ApplyToDocument(
         Dictionary<string, Dictionary<string, string>> document, AnnotationDelta delta)

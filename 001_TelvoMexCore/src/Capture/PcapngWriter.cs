@@ -14,6 +14,9 @@ public enum PcapngPacketDirection
     /// </summary>
     Unspecified = 0,
 
+    /// <summary>Alias of <see cref="Unspecified"/>: the direction is unknown.</summary>
+    Unknown = Unspecified,
+
     /// <summary>Received inbound.</summary>
     Inbound = 1,
 

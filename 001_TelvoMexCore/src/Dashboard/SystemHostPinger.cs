@@ -21,7 +21,7 @@ namespace TelvoMex.Core.Dashboard
             if (ProbeTargetPolicy.IsNeverAProbeTarget(address))
                 return false;
 
-            using var ping = new Ping();
+            using var ping = new System.Net.NetworkInformation.Ping();
             try
             {
                 // Cancellation through ct is not caught below, so it propagates to the caller.

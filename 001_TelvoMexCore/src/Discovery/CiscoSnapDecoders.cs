@@ -17,6 +17,9 @@ internal static class CiscoSnapDecoders
 
     #region DTP — SNAP 00-00-0C / PID 0x2004
 
+    /// <summary>DTP's protocol id under SNAP 00-00-0C.</summary>
+    internal const ushort DtpProtocolIdentifier = 0x2004;
+
     internal const ushort DtpDomainTlv = 0x0001;     // VTP domain name, printable
     internal const ushort DtpStatusTlv = 0x0002;     // operating trunk status
     internal const ushort DtpTypeTlv = 0x0003;       // operating encapsulation
@@ -34,6 +37,9 @@ internal static class CiscoSnapDecoders
     #endregion
 
     #region VTP — SNAP 00-00-0C / PID 0x2003
+
+    /// <summary>VTP's protocol id under SNAP 00-00-0C.</summary>
+    internal const ushort VtpProtocolIdentifier = 0x2003;
 
     internal const byte VtpSummaryAdvertisement = 1;
     internal const byte VtpSubsetAdvertisement = 2;
@@ -59,6 +65,9 @@ internal static class CiscoSnapDecoders
 
     #region UDLD — SNAP 00-00-0C / PID 0x0111
 
+    /// <summary>UDLD's protocol id under SNAP 00-00-0C.</summary>
+    internal const ushort UdldProtocolIdentifier = 0x0111;
+
     /// <summary>
     /// The version and opcode share the first byte of the UDLD header.
     /// </summary>
@@ -80,6 +89,9 @@ internal static class CiscoSnapDecoders
 
     #region PAgP — SNAP 00-00-0C / PID 0x0104
 
+    /// <summary>PAgP's protocol id under SNAP 00-00-0C.</summary>
+    internal const ushort PagpProtocolIdentifier = 0x0104;
+
     internal const byte PagpInfoPdu = 1;
     internal const byte PagpFlushPdu = 2;
 
@@ -100,6 +112,9 @@ internal static class CiscoSnapDecoders
     #endregion
 
     #region PVST+ — SNAP 00-00-0C / PID 0x010B
+
+    /// <summary>PVST+ (SSTP)'s protocol id under SNAP 00-00-0C.</summary>
+    internal const ushort PvstProtocolIdentifier = 0x010B;
 
     /// <summary>The PVST+ per-VLAN TLV sits after the standard 802.1D BPDU: 35 bytes of fours, twos and one eight,
     /// then one more byte.</summary>

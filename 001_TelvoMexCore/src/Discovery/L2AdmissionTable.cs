@@ -28,6 +28,13 @@ public static class L2AdmissionTable
     public static IReadOnlyList<L2ProtocolEntry> Rows => _rows;
 
     /// <summary>
+    /// The neighbour-discovery rows only — LLDP and CDP — for a listener that keeps a neighbour
+    /// table and admits nothing else. Taken from <see cref="Rows"/>, in table order.
+    /// </summary>
+    public static IReadOnlyList<L2ProtocolEntry> NeighborDiscoveryRows =>
+        _rows.Where(r => r.FrameType is L2FrameType.LLDP or L2FrameType.CDP).ToArray();
+
+    /// <summary>
     /// A capture filter admitting exactly the rows, joined with `or` — a frame no clause
     /// matches is never handed to the decoders at all rather than arriving and being
     /// discarded there. The libpcap/tshark filter text that admits it is the term's own

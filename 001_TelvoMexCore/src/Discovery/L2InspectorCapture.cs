@@ -1,6 +1,5 @@
 using System.Net;
 using System.Text;
-using TelvoMex.Core.Knowledge;
 using TelvoMex.Core.Network.Capture;
 using Microsoft.Extensions.Logging;
 using SharpPcap;
@@ -20,6 +19,30 @@ namespace TelvoMex.Core.Discovery;
 /// </remarks>
 public sealed class L2InspectorCapture : PcapCaptureSession
 {
+    /// <summary>IEEE 802.1AB LLDP.</summary>
+    public const ushort EtherTypeLldp = 0x88CC;
+
+    /// <summary>Address Resolution Protocol (RFC 826).</summary>
+    public const ushort EtherTypeArp = 0x0806;
+
+    /// <summary>Reverse ARP (RFC 903).</summary>
+    public const ushort EtherTypeRarp = 0x8035;
+
+    /// <summary>IEEE 802.3 Slow Protocols (LACP, Marker, OAM, OSSP).</summary>
+    public const ushort EtherTypeSlowProtocols = SlowProtocolsDecoder.EtherType;
+
+    /// <summary>IEEE 802.3 MAC Control (PAUSE, PFC).</summary>
+    public const ushort EtherTypeMacControl = MacControlDecoder.EtherType;
+
+    /// <summary>IEEE 802.1ag / ITU-T Y.1731 CFM.</summary>
+    public const ushort EtherTypeCfm = CfmDecoder.EtherType;
+
+    /// <summary>CDP's protocol id under Cisco's SNAP organisation code 00-00-0C.</summary>
+    public const ushort CdpProtocolIdentifier = 0x2000;
+
+    /// <summary>IEEE 802.1D bridge spanning-tree LLC SAP (DSAP and SSAP of every BPDU).</summary>
+    public const byte LlcSapBridgeSpanningTree = 0x42;
+
     /// <summary>Frames seen off the link. Interlocked.</summary>
     private long _framesSeen;
 

@@ -1,3 +1,4 @@
+using TelvoMex.Core.Network;
 using TelvoMex.Core.Network.Capture;
 using Microsoft.Extensions.Logging;
 using SharpPcap;

@@ -77,7 +77,7 @@ public class DnsResolver : IDnsResolver
 
         try
         {
-            var addresses = await Dns.GetHostAddressesAsync(hostOrAddress, family, ct);
+            var addresses = await System.Net.Dns.GetHostAddressesAsync(hostOrAddress, family, ct);
             _logger.LogDebug(
                 "Forward DNS resolved: {Hostname} → {Count} address(es)",
                 hostOrAddress, addresses.Length);
@@ -137,7 +137,7 @@ public class DnsResolver : IDnsResolver
 
         try
         {
-            var entry = await Dns.GetHostEntryAsync(ipAddress, ct);
+            var entry = await System.Net.Dns.GetHostEntryAsync(ipAddress, ct);
             var hostname = entry.HostName;
 
             //GetHostEntryAsync returns the IP unchanged when the PTR lookup comes back empty.
@@ -187,7 +187,7 @@ public class DnsResolver : IDnsResolver
 
         try
         {
-            var entry = await Dns.GetHostEntryAsync(hostOrAddress, ct);
+            var entry = await System.Net.Dns.GetHostEntryAsync(hostOrAddress, ct);
             _logger.LogDebug(
                 "Host entry resolved: {Query} → {Canonical} ({Count} addresses)",
                 hostOrAddress, entry.HostName, entry.AddressList.Length);

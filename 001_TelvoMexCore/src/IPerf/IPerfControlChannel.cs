@@ -136,12 +136,12 @@ public static class IPerfControlChannel
         // The state is a single byte; ReadExactAsync still guards against an early close.
         byte[] buf = new byte[1];
         await ReadExactAsync(stream, buf, stage, what).ConfigureAwait(false);
-        // The busy refusal carries no detail bytes, so it is thrown at once; servedTest is true
-        // because the peer did answer.
+        // The busy refusal carries no detail bytes, so it is thrown at once; busy is true
+        // because the peer is running another test.
         if (buf[0] == AccessDenied)
             throw new IPerfPeerRefusedException(
                 "The iperf3 server is busy running another test (ACCESS_DENIED) — try again later.",
-                servedTest: true, iErrno: null, errno: null, reason: null);
+                busy: true, iErrno: null, errno: null, iperfText: null);
         if (buf[0] == ServerError)
         {
             // SERVER_ERROR is followed by exactly eight bytes: i_errno, then errno, each a

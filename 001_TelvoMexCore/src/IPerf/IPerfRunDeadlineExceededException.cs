@@ -7,6 +7,11 @@ namespace TelvoMex.Core.IPerf;
 /// run truthfully instead of treating it as user-cancelled.
 /// </summary>
 public sealed class IPerfRunDeadlineExceededException : Exception {
+    internal IPerfRunDeadlineExceededException(TimeSpan deadline)
+        : base($"iperf-run:deadline-exceeded: the run did not finish within its {deadline.TotalSeconds:F0} s maximum duration.") {
+        Deadline = deadline;
+    }
+
     /// <summary>
     /// The maximum run duration that elapsed, for reporting the lost run.
     /// </summary>

@@ -14,6 +14,14 @@ public sealed class IPerfTestRefusedException : IOException {
     /// </summary>
     public const string Token = "iperf-test:refused";
 
+    /// <param name="refusal">The refused test length: iperf3's error number and the sentence saying why.</param>
+    /// <param name="peerTold">Whether the SERVER_ERROR carrying the refusal reached the client.</param>
+    internal IPerfTestRefusedException(IPerfTestLengthRefusal refusal, bool peerTold)
+        : base($"{Token}: {refusal.Reason} (iperf3 i_errno {refusal.IperfErrno}; " +
+               (peerTold ? "the client was told through SERVER_ERROR)" : "the client could not be told)")) {
+        IperfErrno = refusal.IperfErrno;
+    }
+
     /// <summary>
     /// iperf3's own refused-error number.
     /// </summary>

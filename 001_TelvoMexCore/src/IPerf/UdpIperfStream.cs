@@ -868,7 +868,7 @@ internal static class UdpIperfStream
         public long TotalPackets;
         public long LostPackets;
         public long OutOfOrderPackets;
-        public ulong HighestSequence;
+        public long HighestSequence;
         public double JitterMs;
         /// <summary>
         /// Bytes received before the omit window ended — the companion to
@@ -877,7 +877,7 @@ internal static class UdpIperfStream
         public long OmittedBytes;
         /// <summary>Packet count taken over from the receive accounting's
         /// omitted packets.</summary>
-        public ulong OmittedPackets;
+        public long OmittedPackets;
         /// <summary>
         /// Error count taken over from the receive accounting's omitted errors.
         /// </summary>

@@ -28,9 +28,9 @@ public class MulticastReceiver : IDisposable
 
     public bool IsListening { get; private set; }
 
-    public MulticastReceiver(string groupAddress, int port, ILogger logger)
+    public MulticastReceiver(string multicastGroupAddress, int port, ILogger logger)
     {
-        _groupAddress = groupAddress;
+        _groupAddress = multicastGroupAddress;
         _port = port;
         _logger = logger;
     }

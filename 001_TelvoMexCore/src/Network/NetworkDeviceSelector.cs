@@ -192,6 +192,6 @@ public static class NetworkDeviceSelector
     public interface IDeviceInfo
     {
         string Name { get; }
-        string Description { get; }
+        string? Description { get; }
     }
 }

@@ -7,7 +7,7 @@ namespace TelvoMex.Core.PathAnalysis;
 /// <summary>
 /// Analyzes traceroute results to determine network paths and detect changes.
 /// </summary>
-public class PathAnalyzer
+public partial class PathAnalyzer
 {
     /// <summary>
     /// Every field below is read and written only under this lock. PathDiscovered and PathChanged

@@ -41,7 +41,7 @@ internal struct DiscardTally
     /// <summary>
     /// Records a datagram's verdict against its sender.
     /// </summary>
-    public void Count(IcmpReplyVerdict verdict, IPAddress responder, ReadOnlySpan<byte> datagram, int receivedBytes, bool icmpV6)
+    public void Count(IcmpReplyVerdict verdict, IPAddress responder, ReadOnlySpan<byte> datagram, int receivedBytes, bool icmpV6 = false)
     {
         // Only the two discard verdicts are counted; a Match reaching here is a caller error and
         // throws.

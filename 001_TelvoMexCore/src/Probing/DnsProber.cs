@@ -26,10 +26,10 @@ public static class DnsProber
         var result = await udp.ReceiveAsync(ct); // just check we get *any* response
 
         return new ServiceVerificationResult(
-            TlsCert: null,
+            Tls: null,
             Http: null,
-            Notes: $"DNS {result.Buffer.Length}b",
-            Health: ServiceHealth.Healthy
+            Banner: $"DNS {result.Buffer.Length}b",
+            Status: ServiceHealth.Healthy
         );
     }
 

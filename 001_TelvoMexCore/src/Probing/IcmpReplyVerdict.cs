@@ -9,6 +9,13 @@ namespace TelvoMex.Core.Probing
     {
         BelongsToThisProbe = 0,
         BelongsToAnotherProbe = 1,
-        Unverifiable = 2
+        Unverifiable = 2,
+
+        // The executors name the "answers this probe" verdict by how they use it: an echo reply that
+        // matches (Match), the first ICMP error quoting a transport probe (First), an error the SYN
+        // owns (Owned). All three are BelongsToThisProbe.
+        Match = BelongsToThisProbe,
+        First = BelongsToThisProbe,
+        Owned = BelongsToThisProbe
     }
 }

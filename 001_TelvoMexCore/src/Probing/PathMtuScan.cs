@@ -4,19 +4,6 @@ using Microsoft.Extensions.Logging;
 
 namespace TelvoMex.Core.Probing;
 
-/// <summary>Outcome classification of one sized DF probe.</summary>
-public enum PathMtuProbeOutcome
-{
-    /// <summary>Echo reply — the full on-wire packet size reached the target.</summary>
-    Passed,
-    /// <summary>Peer's ICMP Destination Unreachable (Fragmentation needed) received.</summary>
-    TooBig,
-    /// <summary>No verifiable answer within the probe timeout (silence, TTL expiry, any other error).</summary>
-    NoReply,
-    /// <summary>The platform refuses Don't-Fragment sends outright.</summary>
-    Unsupported
-}
-
 /// <summary>
 /// RttMs and Ttl are meaningful only for Passed; every other outcome reports 0 for both.
 /// </summary>

@@ -8,6 +8,15 @@ namespace TelvoMex.Core.Probing
         Inconclusive = 2,
         Unreachable = 3,
         Unsupported = 4,
-        InvalidTarget = 5
+        InvalidTarget = 5,
+
+        // Names callers use for the same conclusions: an MTU established between the largest size
+        // that passed and the smallest refused (Measured), every size up to the ceiling passing
+        // (ReachedCeiling), and a size left unanswered after its retry (Inconclusive).
+        Discovered = Measured,
+        Established = Measured,
+        Bracketed = Measured,
+        CeilingReached = ReachedCeiling,
+        Unanswered = Inconclusive
     }
 }

@@ -7,6 +7,9 @@ namespace TelvoMex.Core.Probing
     {
         Icmp = 0,
         Udp = 1,
-        TcpSyn = 2
+        TcpSyn = 2,
+
+        /// <summary>ICMP through a raw socket only, never the unprivileged fallbacks; refused where no raw socket opens.</summary>
+        RawSocket = 3
     }
 }

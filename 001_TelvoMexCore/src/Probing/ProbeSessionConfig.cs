@@ -66,6 +66,22 @@ public record ProbeSessionConfig
     public int? SourcePort { get; init; }
 
     /// <summary>
+    /// Port chosen for this session's cycle (ECMP enumeration gives each cycle its own, see
+    /// <see cref="PortSelector"/>); null when the mode's default applies.
+    /// </summary>
+    public int? Port { get; init; }
+
+    /// <summary>
+    /// How the local (source) port is chosen for the probes.
+    /// </summary>
+    public LocalPortBehavior LocalPortBehavior { get; init; } = LocalPortBehavior.Ephemeral;
+
+    /// <summary>
+    /// Whether the destination port is taken from <see cref="Port"/> rather than the mode's base port.
+    /// </summary>
+    public bool UseRandomDestPort { get; init; }
+
+    /// <summary>
     /// Validates that an IP address is safe for probing (not loopback, multicast, or reserved).
     /// </summary>
     /// <param name="ipAddress">IP address to validate (IPv4 dotted decimal or IPv6).</param>

@@ -264,7 +264,7 @@ public class RawIcmpProbeExecutor(
                 // A null refusal means the failure is not treated as a refusal of the method, and
                 // the probe is reported as an unanswered hop instead.
                 var refusal = RefusalBeforeTheWire(
-                    _socketFactory, preWireStep, "raw ICMP", targetIp, ex, errorCode: null);
+                    _socketFactory, preWireStep, "raw ICMP", targetIp, ex, sourcePort: null);
                 if (refusal is not null)
                 {
                     _logger.LogWarning(ex,

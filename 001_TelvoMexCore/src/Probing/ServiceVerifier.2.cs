@@ -180,7 +180,7 @@ public static class ServiceVerifier
                 Expiry: expiry,
                 ChainValid: chainValid,
                 DaysUntilExpiry: daysUntilExpiry,
-                SubjectAltName: ExtractSans(x509)
+                Sans: ExtractSans(x509)
             );
         }
         catch (OperationCanceledException) when (!ct.IsCancellationRequested)

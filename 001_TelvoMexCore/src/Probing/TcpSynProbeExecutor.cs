@@ -1,6 +1,5 @@
 using System.Net;
 using System.Net.Sockets;
-using TelvoMex.Core.Helpers;
 using Microsoft.Extensions.Logging;
 
 namespace TelvoMex.Core.Probing;

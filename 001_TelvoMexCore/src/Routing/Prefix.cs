@@ -94,6 +94,20 @@ public readonly partial record struct Prefix
         return (UInt128.MaxValue << (maxLength - length)) & allBits;
     }
 
+    /// <summary>An address as bits of its family's width, first byte most significant.</summary>
+    public static UInt128 ToBits(IPAddress address)
+    {
+        ArgumentNullException.ThrowIfNull(address);
+        UInt128 bits = UInt128.Zero;
+        // Network byte order: the first byte ends up in the highest 8 bits.
+        foreach (byte b in address.GetAddressBytes())
+        {
+            bits = (bits << 8) | b;
+        }
+
+        return bits;
+    }
+
     /// <summary>Turns bits of the family's width back into an address.</summary>
     public static IPAddress ToAddress(UInt128 bits, AddressFamily family)
     {

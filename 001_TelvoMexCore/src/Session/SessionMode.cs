@@ -8,5 +8,6 @@ namespace TelvoMex.Core.Session
         Trace = 0,
         Monitor = 1,
         Both = 2,
+        Dashboard = 3,
     }
 }

@@ -7,18 +7,6 @@ namespace TelvoMex.Core.Settings;
 public sealed record AirgapSuppressedEndpoint(string Host, string Name, string Purpose, AirgapEndpointReach Reach);
 
 /// <summary>
-/// Where an air-gap-suppressed endpoint can still be reached from.
-/// </summary>
-public enum AirgapEndpointReach
-{
-    /// <summary>The application reaches it while it is running.</summary>
-    ApplicationWindow,
-
-    /// <summary>Only the self-test reaches it.</summary>
-    SelftestOnly,
-}
-
-/// <summary>
 /// The catalogue of non-operator endpoints a running application contacts on its own.
 /// </summary>
 public static class AirgapSuppressedEndpoints

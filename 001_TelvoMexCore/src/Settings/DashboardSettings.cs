@@ -2,12 +2,6 @@ using TelvoMex.Core.Dashboard;
 
 namespace TelvoMex.Core.Settings
 {
-    public enum LastStateChangeFormat
-    {
-        HoursMinutesSeconds = 0,
-        DaysHours = 1
-    }
-
     public sealed record DashboardSettings
     {
         /// <summary>

@@ -8,6 +8,10 @@ namespace TelvoMex.Core.Settings
         Timestamp = 0,
         Seconds = 1,
         MinutesSeconds = 2,
-        HoursMinutesSeconds = 3
+        HoursMinutesSeconds = 3,
+        DaysHours = 4,
+
+        /// <summary>The absolute change time (the same value as <see cref="Timestamp"/>).</summary>
+        ElapsedDateTime = Timestamp
     }
 }

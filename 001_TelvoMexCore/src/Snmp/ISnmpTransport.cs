@@ -5,6 +5,8 @@ using Lextm.SharpSnmpLib.Messaging;
 
 namespace TelvoMex.Core.Snmp
 {
+    using Discovery = Lextm.SharpSnmpLib.Messaging.Discovery;
+
     // Both operations are one-shot, timeout-bound requests to a single endpoint with no state carried between
     // calls.
     public interface ISnmpTransport

@@ -4,6 +4,8 @@ using System.Net;
 
 namespace TelvoMex.Core.Snmp;
 
+using Discovery = Lextm.SharpSnmpLib.Messaging.Discovery;
+
 /// <summary>
 /// SNMP transport backed by SharpSnmpLib's synchronous network I/O.
 /// </summary>

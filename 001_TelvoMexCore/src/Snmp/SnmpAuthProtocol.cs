@@ -10,6 +10,7 @@ namespace TelvoMex.Core.Snmp
         SHA1 = 2,
         SHA256 = 3,
         SHA384 = 4,
-        SHA512 = 5
+        SHA512 = 5,
+        Sha = SHA1, Sha1 = SHA1, Sha256 = SHA256
     }
 }

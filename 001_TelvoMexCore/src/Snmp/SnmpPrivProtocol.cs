@@ -9,6 +9,7 @@ namespace TelvoMex.Core.Snmp
         DES = 1,
         AES128 = 2,
         AES192 = 3,
-        AES256 = 4
+        AES256 = 4,
+        Aes = AES128, Aes128 = AES128
     }
 }

@@ -3,7 +3,7 @@ namespace TelvoMex.Core.Snmp;
 /// <summary>
 /// Terminal outcome of an SNMP walk, preserving usable rows separately from the
 /// way the walk ended: complete, timed out, refused, partial by a safety bound, or
-/// failed without usable rows.
+/// failed without usable rows. Refused stays apart from TimedOut: the device answered but declined.
 /// </summary>
 public enum SnmpWalkStatus
 {

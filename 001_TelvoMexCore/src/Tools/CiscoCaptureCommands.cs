@@ -19,7 +19,7 @@ public sealed record CiscoCaptureCommands(
     /// deleting the exported flash file or the first export command when data may remain,
     /// then the remove commands.
     /// </summary>
-    public IReadOnlyList<string> ManualCleanup(bool dataMayRemain, string? exportedFlashPath)
+    public IReadOnlyList<string> ManualCleanup(bool captureRan, string? exportedFlashPath)
     {
         // Only the first stop command is used; when Stop is empty this contributes nothing.
         List<string> commands = [.. Stop.Take(1)];
@@ -30,7 +30,7 @@ public sealed record CiscoCaptureCommands(
         {
             commands.Add($"delete {exportedFlashPath}");
         }
-        else if (dataMayRemain && Export.Count > 0)
+        else if (captureRan && Export.Count > 0)
         {
             commands.Add(Export[0]);
         }

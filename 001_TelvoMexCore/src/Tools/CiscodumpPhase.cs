@@ -6,6 +6,8 @@ namespace TelvoMex.Core.Tools
     public enum CiscodumpPhase
     {
         NotStarted = 0,
+        /// <summary>The run has been asked to start and has not yet begun connecting.</summary>
+        Starting,
         Connecting,
         Capturing,
         Stopping,

@@ -1,6 +1,4 @@
 using System.Security.Cryptography;
-using TelvoMex.Core.Cisco;
-using TelvoMex.Core.Common.Logging;
 
 namespace TelvoMex.Core.Tools;
 

@@ -10,6 +10,9 @@ namespace TelvoMex.Core.Tools
         BudgetExpired,
         Cancelled,
         Aborted,
-        TransportGone
+        TransportGone,
+
+        /// <summary>The name the dump reader uses for <see cref="PromptSeen"/>: the output ran to the prompt.</summary>
+        Completed = PromptSeen
     }
 }

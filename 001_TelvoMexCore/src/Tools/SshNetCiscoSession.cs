@@ -1,4 +1,3 @@
-using TelvoMex.Core.Network.Devices;
 using Renci.SshNet;
 using Renci.SshNet.Common;
 using System.Net.Sockets;

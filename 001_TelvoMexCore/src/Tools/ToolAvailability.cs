@@ -1,5 +1,3 @@
-using TelvoMex.Core.Utilities;
-
 namespace TelvoMex.Core.Tools;
 
 /// <summary>

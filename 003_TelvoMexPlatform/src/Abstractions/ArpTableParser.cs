@@ -153,9 +153,9 @@ public static class ArpTableParser
         return new ArpTableEntry(
             IpAddress: tokens[0],
             MacAddress: mac,
-            State: state,
-            InterfaceName: interfaceName,
-            Vendor: interfaceName);
+            Type: state,
+            InterfaceId: interfaceName,
+            InterfaceName: interfaceName);
     }
 
     // Pattern (BSD & net-tools): (192.168.1.1) at aa:bb:cc:dd:ee:ff [ether] on wlan0 — or "(incomplete)"
@@ -194,8 +194,8 @@ public static class ArpTableParser
         return new ArpTableEntry(
             IpAddress: ip,
             MacAddress: mac,
-            State: state,
-            InterfaceName: interfaceName,
-            Vendor: interfaceName);
+            Type: state,
+            InterfaceId: interfaceName,
+            InterfaceName: interfaceName);
     }
 }

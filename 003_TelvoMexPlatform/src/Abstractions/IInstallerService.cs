@@ -24,11 +24,18 @@ public interface IInstallerService
 /// </summary>
 public enum InstallerLaunchOutcome
 {
+    /// <summary>The OS accepted the launch: the installer is running. The current process
+    /// shows no success state and does nothing else — a restart or service stop kills the app that would
+    /// be reporting it (D264).</summary>
     Launched,
     DigestMismatch,
     SignatureInvalid,
     UntrustedSigner,
     ImageNotVerified,
+
+    /// <summary>The request never became a process: the package is missing, a verb is
+    /// missing, or a command is unrunnable. <see cref="InstallerLaunchResult.Detail"/>
+    /// carries the cause for the support bundle (D257).</summary>
     LaunchFailed,
     NotSupported
 }

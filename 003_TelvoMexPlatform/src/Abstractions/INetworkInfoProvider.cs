@@ -15,7 +15,14 @@ public record NetworkInterfaceInfo(
     string InterfaceType = "",
     string OperationalStatus = "",
     int? Ipv4Mtu = null,
-    int? Ipv6Mtu = null);
+    int? Ipv6Mtu = null)
+{
+    /// <summary>True for the host's own loopback interface.</summary>
+    public bool IsLoopback => InterfaceType == nameof(System.Net.NetworkInformation.NetworkInterfaceType.Loopback);
+
+    /// <summary>The first of <see cref="IpAddresses"/>, or null when the interface has none.</summary>
+    public string? IpAddress => IpAddresses.FirstOrDefault();
+}
 
 /// <summary>
 /// Describes a local default gateway.
@@ -33,7 +40,7 @@ public record ArpTableEntry(
     string Type,
     string InterfaceId,
     string InterfaceName,
-    int? InterfaceIndex);
+    int? InterfaceIndex = null);
 
 /// <summary>
 /// Describes one operating-system ARP cache read attempt.

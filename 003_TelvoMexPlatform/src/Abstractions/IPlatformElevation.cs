@@ -11,6 +11,21 @@ public interface IPlatformElevation
     bool IsElevated { get; }
 
     /// <summary>
+    /// <see cref="IsElevated"/> read as a result: a failed check carries its error rather than throwing.
+    /// </summary>
+    Task<ElevationCheckResult> IsElevatedAsync()
+    {
+        try
+        {
+            return Task.FromResult(ElevationCheckResult.Succeeded(IsElevated));
+        }
+        catch (Exception ex)
+        {
+            return Task.FromResult(ElevationCheckResult.Failed($"{ex.GetType().Name}: {ex.Message}"));
+        }
+    }
+
+    /// <summary>
     /// True if this OS allows requesting elevation programmatically.
     /// </summary>
     bool CanSelfElevate { get; }

@@ -11,6 +11,15 @@ public interface IPlatformNetwork
     Task<IReadOnlyList<NetworkInterfaceInfo>> GetNetworkInterfacesAsync(
         CancellationToken ct = default);
 
+    /// <summary>The same list as <see cref="GetNetworkInterfacesAsync"/>, waited for.</summary>
+    IReadOnlyList<NetworkInterfaceInfo> GetNetworkInterfaces() =>
+        GetNetworkInterfacesAsync().GetAwaiter().GetResult();
+
+    /// <summary>
+    /// Why this platform cannot read its network state, or <c>null</c> when it can.
+    /// </summary>
+    string? UnsupportedReason => null;
+
     /// <summary>
     /// Default gateway for the chosen address family, or <c>null</c> when none is configured.
     /// </summary>
@@ -49,6 +58,12 @@ public interface IPlatformNetwork
     /// </summary>
     Task<IReadOnlyList<VpnAdapterInfo>> GetVpnAdaptersAsync(
         CancellationToken ct = default);
+
+    /// <summary>
+    /// The first connected VPN adapter from <see cref="GetVpnAdaptersAsync"/>, or <c>null</c> when none is connected.
+    /// </summary>
+    async Task<VpnAdapterInfo?> GetVpnStateAsync(CancellationToken ct = default) =>
+        (await GetVpnAdaptersAsync(ct).ConfigureAwait(false)).FirstOrDefault(v => v.IsConnected);
 
     /// <summary>
     /// Subscribe to OS observations of network-configuration change.

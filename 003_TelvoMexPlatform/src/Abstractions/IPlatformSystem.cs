@@ -12,6 +12,12 @@ public interface IPlatformSystem
     /// </summary>
     string GetHostName();
 
+    /// <summary>The same host name as <see cref="GetHostName"/>.</summary>
+    string GetHostname() => GetHostName();
+
+    /// <summary>The same OS description as <see cref="GetOsDescription"/>.</summary>
+    string GetPlatform() => GetOsDescription();
+
     /// <summary>
     /// Get the OS description (e.g., "Windows 11 Pro", "Ubuntu 25.10", "macOS Sonoma").
     /// </summary>

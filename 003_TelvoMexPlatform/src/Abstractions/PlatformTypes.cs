@@ -84,18 +84,3 @@ public enum ArpProbeOutcome
     NoResponse,
     Unsupported,
 }
-
-/// <summary>
-/// Why a URL was not handed to the OS shell.
-/// </summary>
-public enum ExternalUrlRefusal
-{
-    /// <summary>
-    /// None is the zero value and means the URL was accepted; OpenUrlAsync compares against it.
-    /// </summary>
-    None,
-    Empty,
-    NotAbsolute,
-    SchemeNotWeb,
-    HostForbidden,
-}

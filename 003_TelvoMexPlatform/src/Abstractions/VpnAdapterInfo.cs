@@ -7,4 +7,11 @@ public record VpnAdapterInfo(
     string Name,
     string Type,
     bool IsConnected,
-    string RemoteAddress);
+    string RemoteAddress)
+{
+    /// <summary>The same value as <see cref="Type"/>.</summary>
+    public string VpnType => Type;
+
+    /// <summary>The same value as <see cref="Name"/>.</summary>
+    public string InterfaceName => Name;
+}

@@ -37,6 +37,15 @@ public sealed record WifiStateSnapshot
     /// </summary>
     public string Detail { get; }
 
+    /// <summary>The connected network's name; empty when not connected or not read.</summary>
+    public string Ssid => Connection?.Ssid ?? string.Empty;
+
+    /// <summary>The link's signal quality, 0–100; 0 when not connected.</summary>
+    public int SignalPercent => Connection?.SignalPercent ?? 0;
+
+    /// <summary>The link's channel number; 0 when not connected or not reported.</summary>
+    public int Channel => Connection?.Channel ?? 0;
+
     /// <summary>True only when a link to a network exists.</summary>
     public bool IsConnected => State == WifiState.Connected;
 

@@ -1,6 +1,7 @@
 namespace TelvoMex.Platform.Linux;
 
 using TelvoMex.Platform.Abstractions;
+using TelvoMex.Platform.MacOS;
 
 /// <summary>Reads the active Wi-Fi connection's state on Linux — through NetworkManager's <c>nmcli</c>.</summary>
 /// <remarks>
@@ -48,9 +49,9 @@ internal static class LinuxWifiStateReader {
     }
 
     var listed = await run(Tool, NetworkListArgs, ct).ConfigureAwait(false);
-    var connection = new WifiInfo(Ssid: "", Bssid: "", Channel: 0, Rssi: 0, Phy: "", Band: "", ChannelWidth: "",
-                                  SecurityLabel: "", RsnElement: "", Horizon: 0, RateMbps: 0, Cci: 0, BssLoad: "",
-                                  Description: "", Msg: "connected");
+    var connection = new WifiInfo(Ssid: "", Bssid: "", Channel: 0, SignalStrengthDbm: 0, PhyType: "", Band: "", ChannelWidth: "",
+                                  Authentication: "", Cipher: "", RxRate: 0, TxRate: 0, SignalPercent: 0, ProfileName: "",
+                                  NetworkType: "", State: "connected");
     if (!listed.Succeeded) {
       return WifiStateSnapshot.Connected(connection, $"NetworkManager reports {joined.Device} connected, but {listed.DescribeFailure(Tool + " " + NetworkListArgs)}");
     }
@@ -65,11 +66,11 @@ internal static class LinuxWifiStateReader {
 
     // A failed parse leaves channel 0.
     int.TryParse(active[3], out var channel);
-    // SIGNAL is a 0–100 percentage, carried in Cci, while Rssi stays 0 because nmcli gives no dBm
+    // SIGNAL is a 0–100 percentage, carried in SignalPercent, while SignalStrengthDbm stays 0 because nmcli gives no dBm
     // here.
     int.TryParse(active[5], out var quality);
-    var info = new WifiInfo(Ssid: active[1], Bssid: active[2], Channel: channel, Rssi: 0, Phy: "", Band: BandFromFrequency(active[4]), ChannelWidth: "",
-                            SecurityLabel: active[6], RsnElement: "", Horizon: 0, RateMbps: 0, Cci: quality, BssLoad: "", Description: "", Msg: "connected");
+    var info = new WifiInfo(Ssid: active[1], Bssid: active[2], Channel: channel, SignalStrengthDbm: 0, PhyType: "", Band: BandFromFrequency(active[4]), ChannelWidth: "",
+                            Authentication: active[6], Cipher: "", RxRate: 0, TxRate: 0, SignalPercent: quality, ProfileName: "", NetworkType: "", State: "connected");
     return WifiStateSnapshot.Connected(info, info.Ssid.Length == 0 ? $"NetworkManager listed the active network on {joined.Device} without a name" : "");
   }
 

@@ -134,12 +134,12 @@ internal static class MacOsWifiStateReader {
 
     var info = new WifiInfo(
         Ssid: ssid, Bssid: "",
-        Channel: channel, Rssi: rssi, Phy: network.PhyMode,
+        Channel: channel, SignalStrengthDbm: rssi, PhyType: network.PhyMode,
         Band: channelBand, ChannelWidth: channelWidth,
-        SecurityLabel: DescribeSecurityMode(network.SecurityMode), RsnElement: "",
-        Horizon: 0, RateMbps: network.Rate,
-        Cci: 0, BssLoad: "",
-        Description: "", Msg: "connected");
+        Authentication: DescribeSecurityMode(network.SecurityMode), Cipher: "",
+        RxRate: 0, TxRate: network.Rate,
+        SignalPercent: 0, ProfileName: "",
+        NetworkType: "", State: "connected");
     return WifiStateSnapshot.Connected(info, unread);
   }
 

@@ -90,9 +90,9 @@ internal sealed class WlanWifiStateReader
                         "WlanQueryInterface refused with ERROR_ACCESS_DENIED — Windows location access is off for desktop apps");
                     return WifiStateSnapshot.Connected(
                         new WifiInfo(
-                            Ssid: "", Bssid: "", Channel: 0, SignalStrength: 0, Band: "",
-                            BandDisplay: "", Mode: "", Authentication: "", Cipher: "",
-                            Frequency: 0, RxRate: 0, TxRate: 0, Interface: "", IpAddress: "", State: ""),
+                            Ssid: "", Bssid: "", Channel: 0, SignalStrengthDbm: 0, PhyType: "",
+                            Band: "", ChannelWidth: "", Authentication: "", Cipher: "",
+                            RxRate: 0, TxRate: 0, SignalPercent: 0, ProfileName: "", NetworkType: "", State: ""),
                         "Connected — Windows refused to give TelvoMex the network's details: location access for desktop apps is off " +
                         "(Windows Settings ▸ Privacy & security ▸ Location)");
                 }
