@@ -116,11 +116,11 @@ public static class AppCompositionRoot
             "TelvoMex",
             BuildInfo.SemVer,
             NordeRix.Argus.PlatformRid.Detect(),
-            "https://updates.example");
+            System.Environment.GetEnvironmentVariable("TELVOMEX_UPDATE_BASE_URL") is { Length: > 0 } updateBaseUrl ? updateBaseUrl : "https://updates.example");
         // The policy and persister are registered before AddNordeRixUpdateCheck, which takes the
         // UpdateCheckConfig built just above.
-        NordeRix.Argus.ServiceCollectionExtensions.AddUpdateCheckPolicy<App.UpdateCheck.TelvoMexUpdateCheckPolicy>(services);
-        NordeRix.Argus.ServiceCollectionExtensions.AddLastCheckPersister<App.UpdateCheck.TelvoMexLastCheckPersister>(services);
+        NordeRix.Argus.ServiceCollectionExtensions.AddUpdateCheckPolicy<UpdateCheck.TelvoMexUpdateCheckPolicy>(services);
+        NordeRix.Argus.ServiceCollectionExtensions.AddLastCheckPersister<UpdateCheck.TelvoMexLastCheckPersister>(services);
         // Background worker re-checks every UpdateCheckCadence, so a
         // long-running app picks up new releases without a relaunch.
         services.AddSingleton<NordeRix.Argus.UpdateCheckService>(sp =>

@@ -25,7 +25,7 @@ public static partial class SelfTest
                 // A TCP SYN executor can be unavailable on this host or without the needed rights;
                 // InvalidOperationException is taken as that and turns the phase into a skip
                 // rather than a failure.
-                executor = await executorFactory.CreateAsync(ProbeMode.TcpSyn, "8.8.8.8", default);
+                executor = await executorFactory.CreateAsync(ProbeMode.TcpSyn, SelfTest.SelfTestHost, default);
             }
             catch (InvalidOperationException ex)
             {
@@ -39,14 +39,14 @@ public static partial class SelfTest
                 // The name is resolved here and the IPv4 address is passed as ResolvedIp, so the
                 // engine probes that exact address and the destination comparison below uses the
                 // same text.
-                var addrs = await System.Net.Dns.GetHostAddressesAsync("google.com");
+                var addrs = await System.Net.Dns.GetHostAddressesAsync(SelfTest.SelfTestHost);
                 var ipv4 = addrs.FirstOrDefault(a => a.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork);
                 if (ipv4 is null)
-                    return SelfTest.Fail("DNS returned no IPv4 address for google.com");
+                    return SelfTest.Fail($"DNS returned no IPv4 address for {SelfTest.SelfTestHost}");
 
                 var config = new ProbeSessionConfig
                 {
-                    Target = "google.com",
+                    Target = SelfTest.SelfTestHost,
                     ResolvedIp = ipv4.ToString(),
                     MaxHops = SelfTest.IsCI ? SelfTest.CIMaxHops : 10,
                     Timeout = SelfTest.IsCI ? SelfTest.CIProbeTimeout : TimeSpan.FromSeconds(3),

@@ -89,7 +89,7 @@ public static partial class SelfTest
             // platform.
             if (!OperatingSystem.IsWindows())
                 hosts.Add(("127.0.0.1", 22));
-            hosts.Add(("172.31.100.102", 22));
+            hosts.Add((SelfTestHost, 22));
 
             foreach (var (ip, port) in hosts)
             {
@@ -359,13 +359,13 @@ public static partial class SelfTest
             var executorFactory = provider.GetRequiredService<IProbeExecutorFactory>();
             // Without an ICMP executor (for example, no raw-socket rights) the helper's outcome is
             // returned as is.
-            var (executor, unavailable) = await TryCreateIcmpExecutorAsync(executorFactory, "8.8.8.8");
+            var (executor, unavailable) = await TryCreateIcmpExecutorAsync(executorFactory, SelfTestHost);
             if (executor is null)
                 return unavailable;
 
             var config = new ProbeSessionConfig
             {
-                Target = "8.8.8.8", ResolvedIp = "8.8.8.8",
+                Target = SelfTestHost, ResolvedIp = SelfTestHost,
                 MaxHops = IsCI ? CIMaxHops : 3,
                 Timeout = IsCI ? CIProbeTimeout : TimeSpan.FromSeconds(2),
                 Interval = TimeSpan.FromSeconds(1)

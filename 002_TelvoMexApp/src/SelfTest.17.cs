@@ -5,11 +5,9 @@ using System.Runtime.InteropServices;
 using System.Runtime.Versioning;
 using System.Text.Json;
 using TelvoMex.Core.IPerf;
-using TelvoMex.Core.Export;
 using TelvoMex.Core.Probing;
 using TelvoMex.Core.Snmp;
 using TelvoMex.Core.Tools;
-using TelvoMex.Core.TopologyDiscovery;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 

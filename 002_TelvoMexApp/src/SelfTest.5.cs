@@ -3,8 +3,8 @@ using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Security;
 using System.Net.Sockets;
+using TelvoMex.Core;
 using TelvoMex.Core.Discovery;
-using TelvoMex.Core.Host;
 using TelvoMex.Core.Multicast;
 using TelvoMex.Core.PathAnalysis;
 using TelvoMex.Core.Probing;
@@ -14,7 +14,7 @@ using TelvoMex.Core.Settings;
 using TelvoMex.Core.Snmp;
 using TelvoMex.Core.Tools;
 using TelvoMex.Platform.Abstractions;
-using TelvoMex.Platform.Macos;
+using TelvoMex.Platform.MacOS;
 using TelvoMex.Platform.Windows;
 using TelvoMex.UI.ViewModels;
 using System.Text.Json;
@@ -36,14 +36,21 @@ public static partial class SelfTest
     {
         public static async Task<PhaseOutcome> DnsForwardResolutionAsync()
         {
-            var addrs = await Dns.GetHostAddressesAsync("dns.google");
-            return Pass("dns.google → " + string.Join(", ", addrs.Select(a => a.ToString())));
+            // An address literal proves nothing about name resolution, so the OS resolver is asked
+            // for "localhost" when the self-test host is one.
+            var name = IPAddress.TryParse(SelfTestHost, out _) ? "localhost" : SelfTestHost;
+            var addrs = await Dns.GetHostAddressesAsync(name);
+            if (addrs.Length == 0)
+                return Fail($"{name} resolved to no address");
+            return Pass(name + " → " + string.Join(", ", addrs.Select(a => a.ToString())));
         }
 
         public static async Task<PhaseOutcome> DnsReverseResolutionAsync()
         {
-            var entry = await Dns.GetHostEntryAsync("8.8.8.8");
-            return Pass($"8.8.8.8 → {entry.HostName}");
+            var entry = await Dns.GetHostEntryAsync(SelfTestHost);
+            if (string.IsNullOrEmpty(entry.HostName))
+                return Skip($"{SelfTestHost} has no reverse name on this machine's resolver");
+            return Pass($"{SelfTestHost} → {entry.HostName}");
         }
 
         public static async Task<PhaseOutcome> IcmpEchoGoogleAsync()
@@ -51,14 +58,18 @@ public static partial class SelfTest
             using var ping = new Ping();
             // A reply with a status other than Success still passes; only an exception fails this
             // phase.
-            var reply = await ping.SendPingAsync("8.8.8.8", 3000);
+            var reply = await ping.SendPingAsync(SelfTestHost, 3000);
+            if (reply.Status != IPStatus.Success)
+                return Skip($"{SelfTestHost} did not answer the echo ({reply.Status}) — no ICMP peer here");
             return Pass($"Status={reply.Status}, RTT={reply.RoundtripTime}ms");
         }
 
         public static async Task<PhaseOutcome> IcmpEchoCloudflareAsync()
         {
             using var ping = new Ping();
-            var reply = await ping.SendPingAsync("1.1.1.1", 3000);
+            var reply = await ping.SendPingAsync(SelfTestHost, 3000);
+            if (reply.Status != IPStatus.Success)
+                return Skip($"{SelfTestHost} did not answer the echo ({reply.Status}) — no ICMP peer here");
             return Pass($"Status={reply.Status}, RTT={reply.RoundtripTime}ms");
         }
 
@@ -97,19 +108,33 @@ public static partial class SelfTest
             // The connect is cancelled after 3000 ms; the Google probe below sets no timeout and
             // relies on the OS connect timeout.
             using var cts = new CancellationTokenSource(3000);
-            await tcp.ConnectAsync("1.1.1.1", 443, cts.Token);
-            return Pass("Connected to 1.1.1.1:443");
+            try
+            {
+                await tcp.ConnectAsync(SelfTestHost, 443, cts.Token);
+            }
+            catch (SocketException ex) when (ex.SocketErrorCode is SocketError.ConnectionRefused or SocketError.HostUnreachable or SocketError.NetworkUnreachable)
+            {
+                return Skip($"no TLS/TCP peer listens on {SelfTestHost}:443 ({ex.SocketErrorCode})");
+            }
+            return Pass($"Connected to {SelfTestHost}:443");
         }
 
         public static async Task<PhaseOutcome> TcpProbeGoogleAsync()
         {
             using var tcp = new TcpClient();
-            await tcp.ConnectAsync("www.google.com", 443);
+            try
+            {
+                await tcp.ConnectAsync(SelfTestHost, 443);
+            }
+            catch (SocketException ex) when (ex.SocketErrorCode is SocketError.ConnectionRefused or SocketError.HostUnreachable or SocketError.NetworkUnreachable)
+            {
+                return Skip($"no TLS peer listens on {SelfTestHost}:443 ({ex.SocketErrorCode})");
+            }
 
             // leaveInnerStreamOpen is false, so disposing the SslStream also closes the
             // TcpClient's network stream.
             using var ssl = new SslStream(tcp.GetStream(), leaveInnerStreamOpen: false);
-            await ssl.AuthenticateAsClientAsync("www.google.com");
+            await ssl.AuthenticateAsClientAsync(SelfTestHost);
 
             var cert = ssl.RemoteCertificate;
             // A completed handshake can still leave RemoteCertificate null, which is reported as a
@@ -172,14 +197,14 @@ public static partial class SelfTest
             {
                 cmd = "tracert";
                 // -d turns off reverse lookups, so each hop's wait is spent on the probe alone.
-                args = $"-d -h {hops} -w {waitMs} 8.8.8.8";
+                args = $"-d -h {hops} -w {waitMs} {SelfTestHost}";
             }
             else
             {
                 cmd = "traceroute";
                 // The Unix -w flag takes whole seconds while tracert's -w takes milliseconds, so
                 // CI uses 1 s against 500 ms and other runs use 2 s against 2000 ms.
-                args = $"-m {hops} -w {(IsCI ? 1 : 2)} 8.8.8.8";
+                args = $"-m {hops} -w {(IsCI ? 1 : 2)} {SelfTestHost}";
             }
 
             try

@@ -143,7 +143,7 @@ public static partial class SelfTest
         bool v3AuthNoPriv = v3NoPriv.SecurityLevel == TelvoMex.Core.Snmp.SnmpSecurityLevel.AuthNoPriv;
 
         TelvoMex.Core.Snmp.SnmpCredentials v3NoAuth = new() { Version = TelvoMex.Core.Snmp.SnmpVersion.V3, UserName = "testuser" };
-        bool v3NoAuth = v3NoAuth.SecurityLevel == TelvoMex.Core.Snmp.SnmpSecurityLevel.NoAuthNoPriv;
+        bool v3NoAuthLevel = v3NoAuth.SecurityLevel == TelvoMex.Core.Snmp.SnmpSecurityLevel.NoAuthNoPriv;
 
         string log = v3Full.ToLogString();
         // Only the password stems are searched for, so any log text containing "authpass" or
@@ -168,7 +168,7 @@ public static partial class SelfTest
             wrong.Add($"v3 auth only→{v3NoPriv.SecurityLevel} (expected AuthNoPriv)");
         }
 
-        if (!v3NoAuth)
+        if (!v3NoAuthLevel)
         {
             wrong.Add($"v3 user only→{v3NoAuth.SecurityLevel} (expected NoAuthNoPriv)");
         }

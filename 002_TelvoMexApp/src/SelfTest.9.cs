@@ -204,8 +204,8 @@ public static partial class SelfTest
     /// The phase skips when the machine offers <em>no</em> raw ICMP socket or
     /// when the measurement cannot decide.
     ///
-    /// The probe goes to a public address, never the default gateway, so it
-    /// tests the path past the first hop rather than the LAN.
+    /// The probe goes to <see cref="SelfTestHost"/>, never the default gateway, so
+    /// it tests the path to that peer rather than the LAN.
     /// </summary>
     static async Task<PhaseOutcome> RunRawIcmpTracerouteCapabilityTest(IServiceProvider provider)
     {
@@ -235,7 +235,7 @@ public static partial class SelfTest
         var verdict = await RawIcmpTracerouteVerdict.Probe.MeasureAsync(
             SystemRawSocketFactory.Instance,
             fallbackExecutor,
-            "8.8.8.8",
+            SelfTestHost,
             RawIcmpTracerouteVerdict.Probe.DefaultWindow,
             logger);
 
@@ -244,7 +244,8 @@ public static partial class SelfTest
         var counters = verdict.Evidence?.Counters
             ?? "(no counters — the measurement did not run to a decision)";
 
-        if (verdict.Outcome == RawIcmpTracerouteOutcome.Inconclusive)
+        // Unmeasured: the target was refused or is not IPv4 (SelfTestHost may name either).
+        if (verdict.Outcome is RawIcmpTracerouteOutcome.Inconclusive or RawIcmpTracerouteOutcome.Unmeasured)
         {
             return Skip($"the measurement could not decide: {verdict.Summary}");
         }
@@ -277,7 +278,7 @@ public static partial class SelfTest
         IProbeExecutor executor;
         try
         {
-            executor = await factory.CreateAsync(ProbeMode.Icmp, "8.8.8.8");
+            executor = await factory.CreateAsync(ProbeMode.Icmp, SelfTestHost);
         }
         catch (ProbeExecutorUnavailableException ex)
         {
@@ -386,7 +387,7 @@ public static partial class SelfTest
         IProbeExecutor executor;
         try
         {
-            executor = await factory.CreateAsync(ProbeMode.Icmp, "8.8.8.8");
+            executor = await factory.CreateAsync(ProbeMode.Icmp, SelfTestHost);
         }
         catch (ProbeExecutorUnavailableException ex)
         {
@@ -462,7 +463,7 @@ public static partial class SelfTest
     {
         var factory = provider.GetRequiredService<IProbeExecutorFactory>();
 
-        var (executor, refusal) = await TryCreateIcmpExecutorAsync(factory, "8.8.8.8");
+        var (executor, refusal) = await TryCreateIcmpExecutorAsync(factory, SelfTestHost);
         if (executor is null)
             return refusal;
 
@@ -474,8 +475,8 @@ public static partial class SelfTest
         var engine = provider.GetRequiredService<ITracerouteEngine>();
         var config = new ProbeSessionConfig
         {
-            Target = "8.8.8.8",
-            ResolvedIp = "8.8.8.8",
+            Target = SelfTestHost,
+            ResolvedIp = SelfTestHost,
             MaxHops = IsCI ? CIMaxHops : 10,
             Timeout = IsCI ? CIProbeTimeout : TimeSpan.FromSeconds(3),
             Interval = TimeSpan.FromSeconds(1),
@@ -504,7 +505,7 @@ public static partial class SelfTest
         {
             // Only InvalidOperationException from the factory becomes a skip; any other exception
             // here propagates out of the phase.
-            executor = await factory.CreateAsync(ProbeMode.Udp, "8.8.8.8");
+            executor = await factory.CreateAsync(ProbeMode.Udp, SelfTestHost);
         }
         catch (InvalidOperationException ex)
         {
@@ -516,8 +517,8 @@ public static partial class SelfTest
             var engine = provider.GetRequiredService<ITracerouteEngine>();
             var config = new ProbeSessionConfig
             {
-                Target = "8.8.8.8",
-                ResolvedIp = "8.8.8.8",
+                Target = SelfTestHost,
+                ResolvedIp = SelfTestHost,
                 MaxHops = IsCI ? CIMaxHops : 10,
                 Timeout = IsCI ? CIProbeTimeout : TimeSpan.FromSeconds(3),
                 Interval = TimeSpan.FromSeconds(1),

@@ -31,6 +31,27 @@ public static partial class SelfTest
     internal const Core.Snmp.SnmpPrivProtocol SnmpV3PrivProtocol = Core.Snmp.SnmpPrivProtocol.Aes128;
     private static int? _registeredPhaseCount;
 
+    /// <summary>
+    /// The one peer every phase that would name a public host (8.8.8.8, 1.1.1.1, Google, Cloudflare,
+    /// whois servers, the update server) talks to instead, so no self-test traffic leaves this
+    /// machine. Read once from <c>TELVOMEX_SELFTEST_HOST</c>; loopback when unset. A phase whose
+    /// peer does not answer there skips with that reason.
+    /// </summary>
+    internal static readonly string SelfTestHost =
+        Environment.GetEnvironmentVariable("TELVOMEX_SELFTEST_HOST") is { Length: > 0 } host ? host.Trim() : "127.0.0.1";
+
+    // Run state shared by the phase bodies (the PhaseContext/PhaseScope/ci classes and the
+    // diagnostics read these by name); RunAllPhasesAsync sets them before the phases that use them.
+    private static IServiceProvider provider = null!;
+    private static Core.Dns.IDnsResolver productDns = null!;
+    private static Core.Settings.IAirgapPolicy productAirgap = null!;
+    private static Platform.Abstractions.IPlatformElevation elevation = null!;
+    private static SelfInvocation selfInvocation;
+    private static TimeSpan flapBudget;
+    private static int flapMaxHops;
+    private static TimeSpan flapTimeout;
+    private static int flapCycles;
+
     private static PhaseOutcome Pass(string detail) { return PhaseOutcome.Pass(detail); }
     private static PhaseOutcome Fail(string reason) { return PhaseOutcome.Fail(reason); }
     private static PhaseOutcome Skip(string reason) { return PhaseOutcome.Skip(reason); }

@@ -728,6 +728,14 @@ public sealed partial class IPerfServer
                     if (Volatile.Read(ref phase.downloadBytes) == 0L)
                         ClientError?.Invoke(this, remoteEp + ": the send (download) task failed before any data moved: " + ex.Message);
                 }
+                // iperf3 closes its data sockets at TEST_END. An iperf3 client reads whole blocks
+                // once it has sent TEST_END, so without the end of stream it waits for the rest of
+                // a block that never comes and misses EXCHANGE_RESULTS.
+                foreach (TcpClient writeConn in phase.writeConns)
+                {
+                    try { writeConn.Client.Shutdown(SocketShutdown.Send); }
+                    catch (Exception ex) when (ex is SocketException or ObjectDisposedException) { }
+                }
             }
 
             List<UdpIperfStream.UdpSendStats> udpSendStats = new(udpSendTasks.Count);

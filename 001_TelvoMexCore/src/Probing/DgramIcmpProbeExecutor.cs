@@ -135,6 +135,12 @@ public class DgramIcmpProbeExecutor : ProbeExecutorBase
             // as pre-wire.
             sent = true;
 
+            // A Linux ping socket writes its own port into the echo Identifier, so replies (and
+            // the request a Time Exceeded quotes) carry that value, not echoId.
+            var wireId = OperatingSystem.IsLinux() && socket.LocalEndPoint is IPEndPoint { Port: > 0 } local
+                ? (ushort)local.Port
+                : echoId;
+
             _recorder?.RecordSent(packetData, timestamp);
 
             // Wait for a reply addressed to this probe.
@@ -172,7 +178,7 @@ public class DgramIcmpProbeExecutor : ProbeExecutorBase
 
                     // A reply answers this probe only when its identity decodes and is ours (see IcmpReplyMatcher).
                     var verdict = IcmpReplyMatcher.Classify(receiveBuffer, result.ReceivedBytes, responderIp,
-                        new ProbeIdentity { Destination = targetAddress, Identifier = echoId, Sequence = echoId });
+                        new ProbeIdentity { Destination = targetAddress, Identifier = wireId, Sequence = echoId });
                     if (verdict == IcmpReplyVerdict.Match)
                     {
                         var responderIpStr = responderIp.ToString();

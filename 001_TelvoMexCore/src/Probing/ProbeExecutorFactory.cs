@@ -93,6 +93,16 @@ public sealed class ProbeExecutorFactory : IProbeExecutorFactory
                     return ProbeExecutorAvailability.Ready(mode);
                 if (!UnprivilegedIcmpAvailable())
                     return ProbeExecutorAvailability.Refused(IcmpRefusal(mode, null));
+                if (OperatingSystem.IsLinux())
+                {
+                    // A Linux ping socket is never handed ICMP Time Exceeded (it arrives only on the
+                    // socket's error queue), so on that path the hops before the destination stay silent.
+                    return new ProbeExecutorAvailability(mode, ProbeModeReadiness.Ready, null, null, null,
+                        (raw ? $"A raw ICMP socket opens here but {RawTracerouteVerdict.Headline}" : "No raw ICMP socket opens for this process")
+                        + ", so TelvoMex is using the unprivileged datagram ICMP socket. Linux does not give that socket "
+                        + "ICMP Time Exceeded, so only the destination answers and the hops before it show as silent. "
+                        + "Not available on that path: DSCP marking.");
+                }
                 return ProbeExecutorAvailability.ReadyWithCaveat(
                     mode,
                     raw ? $"A raw ICMP socket opens here but {RawTracerouteVerdict.Headline}" : "No raw ICMP socket opens for this process",

@@ -55,7 +55,9 @@ public static class SecureFileHelper
             using (var stream = OpenOwnerOnly(tempPath))
             {
                 result = write(stream);
-                stream.Flush(flushToDisk: true);
+                // A writer that disposed the stream (a GZipStream or StreamWriter without
+                // leaveOpen) already flushed it; only an open stream is forced to disk here.
+                if (stream.CanWrite) stream.Flush(flushToDisk: true);
             }
             File.Move(tempPath, fullPath, overwrite: true);
         }
@@ -122,7 +124,9 @@ public static class SecureFileHelper
             using (stream)
             {
                 result = write(stream);
-                stream.Flush(flushToDisk: true);
+                // A writer that disposed the stream (a GZipStream or StreamWriter without
+                // leaveOpen) already flushed it; only an open stream is forced to disk here.
+                if (stream.CanWrite) stream.Flush(flushToDisk: true);
             }
             return (path, result);
         }

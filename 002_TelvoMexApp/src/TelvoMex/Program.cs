@@ -381,8 +381,8 @@ internal static class Program
     /// </summary>
     private static async Task<int> RunUpdateCheckNowAsync()
     {
-        // The tray icon is turned off because this path exits without starting the GUI.
-        var services = AppCompositionRoot.Build(enableTrayIcon: false);
+        // No tray icon: App creates it, and this path exits without starting the GUI.
+        var services = AppCompositionRoot.Build();
         var check = services.GetRequiredService<UpdateCheckService>();
         var config = services.GetRequiredService<UpdateCheckConfig>();
         return await CliRunner.RunCheckUpdatesNowAsync(check, config);
