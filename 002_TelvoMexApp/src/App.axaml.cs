@@ -218,7 +218,9 @@ public class App : Avalonia.Application
                 // shutdown. After the timeout exit continues and any unfinished write is
                 // abandoned. Wait rethrows task faults as AggregateException, which the catch
                 // logs.
-                try { autoSaver.FlushAndStopAsync().Wait(TimeSpan.FromSeconds(3)); }
+                // Run off the UI thread: its awaits would otherwise queue on the very thread
+                // blocked in this Wait, and the final save would never happen within the timeout.
+                try { Task.Run(autoSaver.FlushAndStopAsync).Wait(TimeSpan.FromSeconds(3)); }
                 catch (Exception ex) { logger.LogDebug(ex, "Auto-save exit flush failed"); }
             };
 

@@ -5,10 +5,12 @@ using TelvoMex.Platform.Abstractions;
 using Net = TelvoMex.Platform.Net;
 using Tools = TelvoMex.Platform.Tools;
 using Timing = TelvoMex.Platform.Timing;
-using Windows = TelvoMex.Platform.Windows;
 using MacOS = TelvoMex.Platform.MacOS;
 
 namespace TelvoMex.App;
+
+// Inside the namespace: Avalonia.Win32 brings a global "Windows" namespace that an outer alias would clash with.
+using Windows = TelvoMex.Platform.Windows;
 
 public static class PlatformServiceRegistration
 {

@@ -18,6 +18,16 @@ namespace TelvoMex.App;
 
 public static partial class SelfTest
 {
+    /// <summary>
+    /// The IPv6 peer for phases that need one: <see cref="SelfTestHost"/> when it is an IPv6
+    /// literal, else this machine's IPv6 loopback, so no IPv6 self-test probe leaves the machine.
+    /// </summary>
+    private static string SelfTestHostV6 =>
+        System.Net.IPAddress.TryParse(SelfTestHost, out var address)
+        && address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetworkV6
+            ? SelfTestHost
+            : System.Net.IPAddress.IPv6Loopback.ToString();
+
     private static async Task RunNetworkAndViewModelPhasesAsync(
         IServiceProvider provider,
         IPlatformElevation elevation,
@@ -57,12 +67,12 @@ public static partial class SelfTest
                     var factory = provider.GetRequiredService<IProbeExecutorFactory>();
                     // The executor is created for the same literal target that is passed to
                     // SendProbeAsync and set in the config. All three must stay in step.
-                    var exec = await factory.CreateAsync(ProbeMode.RawSocket, "8.8.8.8");
+                    var exec = await factory.CreateAsync(ProbeMode.RawSocket, SelfTestHost);
 
                     var cfg = new ProbeSessionConfig
                     {
-                        Target = "8.8.8.8",
-                        ResolvedIp = "8.8.8.8",
+                        Target = SelfTestHost,
+                        ResolvedIp = SelfTestHost,
                         MaxHops = 3,
                         Timeout = IsCI ? CIProbeTimeout : TimeSpan.FromSeconds(3),
                         Interval = TimeSpan.FromSeconds(1),
@@ -73,11 +83,11 @@ public static partial class SelfTest
                     // The second argument is the hop TTL, and it is larger than MaxHops in the
                     // config. The result can still be a timeout when no hop answers within
                     // Timeout.
-                    var result = await exec.SendProbeAsync("8.8.8.8", 5, cfg);
-                    // On IPv4 a timeout still passes, because raw-socket acceptance with DSCP set
-                    // is what this phase checks. The IPv6 phase instead skips on timeout.
+                    var result = await exec.SendProbeAsync(SelfTestHost, 5, cfg);
+                    // A timeout means no peer answered the marked probe: nothing came back to
+                    // check, so the phase skips (as the IPv6 phase does) rather than passes.
                     if (result.IsTimeout)
-                        return Pass("DSCP=46(EF) probe sent but timed out (hop may filter marked traffic)");
+                        return Skip($"DSCP=46(EF) probe sent but {SelfTestHost} returned no response (no ICMP peer answering there, or a hop filters marked traffic)");
 
                     return Pass($"DSCP=46(EF) probe: responder={result.ResponderIp}, RTT={result.RttMs:F1}ms, type={result.IcmpType}");
                 }
@@ -120,12 +130,12 @@ public static partial class SelfTest
                     // Passing an IPv6 literal selects the IPv6 path of the factory. Routing
                     // failures surface as ProbeExecutorUnavailableException and are handled by the
                     // filtered catch below.
-                    var exec = await factory.CreateAsync(ProbeMode.RawSocket, "2001:4860:4860::8888");
+                    var exec = await factory.CreateAsync(ProbeMode.RawSocket, SelfTestHostV6);
 
                     var cfg = new ProbeSessionConfig
                     {
-                        Target = "2001:4860:4860::8888",
-                        ResolvedIp = "2001:4860:4860::8888",
+                        Target = SelfTestHostV6,
+                        ResolvedIp = SelfTestHostV6,
                         MaxHops = 3,
                         Timeout = IsCI ? CIProbeTimeout : TimeSpan.FromSeconds(3),
                         Interval = TimeSpan.FromSeconds(1),
@@ -135,7 +145,7 @@ public static partial class SelfTest
 
                     // Timeout is a real outcome, not a failure: it is not evidence
                     // that IPV6_TCLASS is wrong.
-                    var result = await exec.SendProbeAsync("2001:4860:4860::8888", 5, cfg);
+                    var result = await exec.SendProbeAsync(SelfTestHostV6, 5, cfg);
                     // When no reply comes back, the outcome is reported as Skip rather than Pass
                     // or Fail, so a runner without IPv6 connectivity neither breaks nor falsely
                     // confirms the suite.
@@ -522,7 +532,7 @@ public static partial class SelfTest
 
                     // Exercise the external-add path, which issue #295 and the host
                     // `--import` flag both depend on.
-                    dashboardVm.AddTargetFromExternal("8.8.8.8");
+                    dashboardVm.AddTargetFromExternal(SelfTestHost);
                     // The add publishes its row asynchronously, so the row count is read only
                     // after a short delay. On a slow machine the count could still be read before
                     // the row appears.
@@ -538,7 +548,7 @@ public static partial class SelfTest
                     // Exactly one row must exist after a single external add. Zero means the add
                     // was lost, and more than one means it was duplicated.
                     if (dashboardVm.Targets.Count != 1)
-                        return Fail($"AddTargetFromExternal(\"8.8.8.8\") left {dashboardVm.Targets.Count} rows, expected 1 — " +
+                        return Fail($"AddTargetFromExternal(\"{SelfTestHost}\") left {dashboardVm.Targets.Count} rows, expected 1 — " +
                                     "the external add path is the one #295 and --import both go through");
 
                     return Pass($"initial={initialCount} targets, interval={defaultInterval}s, timeout={defaultTimeout}ms, " +

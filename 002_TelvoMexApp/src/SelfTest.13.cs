@@ -129,13 +129,13 @@ public static partial class SelfTest
                 var traceEngine = provider.GetRequiredService<ITracerouteEngine>();
                 var executorFactory = provider.GetRequiredService<IProbeExecutorFactory>();
 
-                var (executor, skipReason) = await TryCreateIcmpExecutorAsync(executorFactory, "8.8.8.8");
+                var (executor, skipReason) = await TryCreateIcmpExecutorAsync(executorFactory, SelfTestHost);
                 if (executor is null) return skipReason!;
 
                 var cfg = new ProbeSessionConfig
                 {
-                    Target = "8.8.8.8",
-                    ResolvedIp = "8.8.8.8",
+                    Target = SelfTestHost,
+                    ResolvedIp = SelfTestHost,
                     MaxHops = IsCI ? CIMaxHops : 10,
                     Timeout = IsCI ? CIProbeTimeout : TimeSpan.FromSeconds(3),
                     Interval = TimeSpan.FromSeconds(1),
@@ -153,8 +153,8 @@ public static partial class SelfTest
                     {
                         new TraceSessionData
                         {
-                            Target = "8.8.8.8",
-                            ResolvedIp = "8.8.8.8",
+                            Target = SelfTestHost,
+                            ResolvedIp = SelfTestHost,
                             StartedAt = DateTimeOffset.UtcNow.AddMinutes(-5),
                             StoppedAt = DateTimeOffset.UtcNow,
                             MaxHops = 10,

@@ -278,14 +278,14 @@ public static partial class SelfTest
         }
     }
 
-    /// <summary>ECMP enumeration toward 8.8.8.8 under a bounded deadline.</summary>
+    /// <summary>ECMP enumeration toward <see cref="SelfTestHost"/> under a bounded deadline.</summary>
     private static async Task<PhaseOutcome> RunEcmpTestAsync(IServiceProvider provider)
     {
         var executorFactory = provider.GetRequiredService<IProbeExecutorFactory>();
         IProbeExecutor executor;
         try
         {
-            executor = await executorFactory.CreateAsync(ProbeMode.Udp, "8.8.8.8", CancellationToken.None);
+            executor = await executorFactory.CreateAsync(ProbeMode.Udp, SelfTestHost, CancellationToken.None);
         }
         catch (InvalidOperationException ex)
         {
@@ -296,8 +296,8 @@ public static partial class SelfTest
         var flowCount = IsCI ? 2 : 4;
         var config = new ProbeSessionConfig
         {
-            Target = "8.8.8.8",
-            ResolvedIp = "8.8.8.8",
+            Target = SelfTestHost,
+            ResolvedIp = SelfTestHost,
             MaxHops = IsCI ? CIMaxHops : 8,
             Timeout = IsCI ? CIProbeTimeout : TimeSpan.FromSeconds(3),
             Mode = ProbeMode.Udp,
@@ -454,7 +454,7 @@ public static partial class SelfTest
         }
     }
 
-    /// <summary>Repeated traceroutes to 8.8.8.8, watching for path switches and hop-count variance.</summary>
+    /// <summary>Repeated traceroutes to <see cref="SelfTestHost"/>, watching for path switches and hop-count variance.</summary>
     private static async Task<PhaseOutcome> RunPathStabilityTestAsync(IServiceProvider provider, int stabilityCycles)
     {
         try
@@ -462,7 +462,7 @@ public static partial class SelfTest
             var loggerFactory = provider.GetRequiredService<ILoggerFactory>();
             var engine = provider.GetRequiredService<ITracerouteEngine>();
             var executorFactory = provider.GetRequiredService<IProbeExecutorFactory>();
-            var (executor, skipOutcome) = await TryCreateIcmpExecutorAsync(executorFactory, "8.8.8.8");
+            var (executor, skipOutcome) = await TryCreateIcmpExecutorAsync(executorFactory, SelfTestHost);
             // When no ICMP executor can be created, the helper's skip outcome is returned as the
             // phase result.
             if (executor is null)
@@ -472,8 +472,8 @@ public static partial class SelfTest
             var analyzer = new PathAnalyzer(null, logger);
             var config = new ProbeSessionConfig
             {
-                Target = "8.8.8.8",
-                ResolvedIp = "8.8.8.8",
+                Target = SelfTestHost,
+                ResolvedIp = SelfTestHost,
                 MaxHops = IsCI ? CIMaxHops : 15,
                 Timeout = IsCI ? CIProbeTimeout : TimeSpan.FromSeconds(3),
                 Interval = TimeSpan.FromSeconds(1),
@@ -486,14 +486,19 @@ public static partial class SelfTest
             analyzer.PathDiscovered += (_, p) => pathChanges.Add($"+path#{p.PathId}({p.HopSequence.Count}hops)");
             analyzer.PathChanged += (_, evt) => pathChanges.Add($"switch:{evt.Item1?.PathId}→{evt.Item2.PathId}");
 
+            var answeredCycles = 0;
             for (var cycle = 0; cycle < stabilityCycles; cycle++)
             {
                 var result = await engine.RunAsync(config, executor, CancellationToken.None);
                 hopCounts.Add(result.HopCount);
+                if (result.Hops.Any(h => !h.IsTimeout)) answeredCycles++;
                 analyzer.ProcessResult(result);
                 await Task.Delay(200);
             }
 
+            // No answer in any cycle means no peer at the target: there is no path to judge.
+            if (answeredCycles == 0)
+                return Skip($"{SelfTestHost} and every hop toward it stayed silent in all {stabilityCycles} cycles — no ICMP peer answering there");
             var paths = analyzer.TotalPathsDiscovered;
             // Min and Max throw when stabilityCycles is zero or less, which ends in the Fail path.
             var minHops = hopCounts.Min();

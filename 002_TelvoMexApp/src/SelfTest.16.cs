@@ -67,6 +67,8 @@ public static partial class SelfTest
             {
                 var loggerFactory = provider.GetRequiredService<ILoggerFactory>();
                 var vm = new DashboardViewModel(loggerFactory.CreateLogger<DashboardViewModel>(), productDns, productAirgap, null, null, null);
+                // Filtering needs rows, not probes: the three public addresses stay data and are never sent to.
+                vm.AutoStartOnAdd = false;
                 vm.AddTargetFromExternal("8.8.8.8");
                 vm.AddTargetFromExternal("1.1.1.1");
                 vm.AddTargetFromExternal("9.9.9.9");
@@ -247,6 +249,18 @@ public static partial class SelfTest
                 $"alerts fired={alertsFired.Count} (initial={initialCount}, after re-fire={alertsFired.Count}); " +
                 $"first description='{alertsFired[0].Description}'");
         }
+
+        /// <summary>
+        /// The label written for row <paramref name="i"/> of the CSV round trip: row 1 holds a comma, a
+        /// quote and a line break (all three force RFC 4180 quoting), row 2 is shaped as a spreadsheet
+        /// formula, every other row is plain text.
+        /// </summary>
+        private static string RoundTripLabel(int i) => i switch
+        {
+            1 => "Core, \"north\" rack\r\nsecond line",
+            2 => "=SUM(A1:A2)",
+            _ => $"Host {i}",
+        };
 
         internal async Task<PhaseOutcome> DashboardCsvRoundTrip()
         {

@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.Net.Sockets;
 using System.Text.Json;
 using TelvoMex.Core.IPerf;
+using TelvoMex.Core.Dns;
 using TelvoMex.Core.Multicast;
 using TelvoMex.Core.Network.Capture;
 using TelvoMex.Platform.Net;

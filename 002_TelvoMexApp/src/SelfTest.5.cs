@@ -3,7 +3,6 @@ using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Security;
 using System.Net.Sockets;
-using TelvoMex.Core;
 using TelvoMex.Core.Discovery;
 using TelvoMex.Core.Multicast;
 using TelvoMex.Core.PathAnalysis;

@@ -446,22 +446,36 @@ public static partial class SelfTest
         }
 
         var config = provider.GetRequiredService<UpdateCheckConfig>();
-        // IsCI is passed along so the beacon phase can run in its own CI mode.
-        var detail = await BeaconCheck.RunSelfTestPhaseAsync(config, IsCI, product: "selftest");
-        return Pass(detail);
+        // The beacon is asked on the self-test host, never on the release server the product names.
+        var local = config with { BaseUrl = new UriBuilder(config.BaseUrl) { Host = SelfTestHost }.Uri.ToString() };
+        try
+        {
+            // IsCI is passed along so the beacon phase can run in its own CI mode.
+            var detail = await BeaconCheck.RunSelfTestPhaseAsync(local, IsCI, product: "selftest");
+            return Pass(detail);
+        }
+        catch (HttpRequestException ex) when (ex.HttpRequestError is HttpRequestError.ConnectionError or HttpRequestError.NameResolutionError)
+        {
+            return Skip($"no update server answers at {local.BaseUrl} ({ex.Message}) — start the local update server to check the beacon");
+        }
     }
 
     /// <summary>Phase "Dns.OuiLookup" (also run by the self-test registry).</summary>
     private static async Task<PhaseOutcome> OuiLookupPhaseAsync(IServiceProvider provider)
     {
         var db = provider.GetRequiredService<OuiDatabase>();
-        // Unknown prefixes give null. They are printed as "unknown" and still pass, so this
-        // phase only proves that lookup does not throw.
+        // The embedded table is loaded on first use, as the OUI page does.
+        await db.LoadAsync();
+        if (!db.IsLoaded)
+            return Fail("the embedded OUI database did not load — every vendor lookup would answer nothing");
+        // Unknown prefixes give null and are printed as "unknown"; 00:50:56 is a registered block,
+        // so at least one answer is required.
         var hyperV = db.Lookup("00:50:56:00:00:00");
         var vmWare = db.Lookup("28:C5:C8:00:00:00");
-        await Task.CompletedTask;
+        if (hyperV is null && vmWare is null)
+            return Fail($"neither 00:50:56 nor 28:C5:C8 resolved to a vendor in {db.EntryCount} loaded entries");
         return Pass(
-            $"00:50:56='{hyperV?.VendorName ?? "unknown"}', 28:C5:C8='{vmWare?.VendorName ?? "unknown"}', DB loaded");
+            $"00:50:56='{hyperV?.VendorName ?? "unknown"}', 28:C5:C8='{vmWare?.VendorName ?? "unknown"}', {db.EntryCount} entries loaded");
     }
 
     /// <summary>Phase "Dns.AsnResolver" (also run by the self-test registry).</summary>

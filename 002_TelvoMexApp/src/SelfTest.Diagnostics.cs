@@ -27,7 +27,7 @@ public static partial class SelfTest
     // ------------------------------------------------------------------
     // Phase W — the flap diagnostic.
     //
-    // google.com and microsoft.com are each traced for several cycles back
+    // The self-test peer (SelfTestHost) is traced for several cycles back
     // to back, and a path analyzer counts the distinct paths and the path
     // changes it sees per target. A target whose first cycle returns no
     // responder at all is skipped; if every target is silent, the phase
@@ -42,18 +42,19 @@ public static partial class SelfTest
             var engine = provider.GetRequiredService<ITracerouteEngine>();
             var factory = provider.GetRequiredService<IProbeExecutorFactory>();
 
-            // The executor is created once against google.com and reused for both targets; when no
+            // The executor is created once against SelfTestHost and reused for every target; when no
             // ICMP executor can be made, the returned skip outcome ends the phase before any trace
             // runs.
             var (executor, skip) = await TryCreateIcmpExecutorAsync(
-                factory, "google.com");
+                factory, SelfTestHost);
             if (executor is null) return skip!;
 
             // Every trace and inter-cycle delay of this phase shares one token, so flapBudget
             // bounds the whole phase rather than each target; expiry surfaces as
             // OperationCanceledException and is reported by the handler below.
             using var flapCts = new CancellationTokenSource(flapBudget);
-            var targets = new[] { "google.com", "microsoft.com" };
+            // The one self-test peer stands in for the public names this phase once traced.
+            var targets = new[] { SelfTestHost };
             var targetResults =
                 new Dictionary<string, (int paths, int changes, int hopRange, string note)>();
 
@@ -202,13 +203,13 @@ public static partial class SelfTest
         var engine = provider.GetRequiredService<ITracerouteEngine>();
         var factory = provider.GetRequiredService<IProbeExecutorFactory>();
 
-        var (executor, skip) = await TryCreateIcmpExecutorAsync(factory, "8.8.8.8");
+        var (executor, skip) = await TryCreateIcmpExecutorAsync(factory, SelfTestHost);
         if (executor is null) return skip!;
 
         ProbeSessionConfig config = new()
         {
-            Target = "8.8.8.8",
-            ResolvedIp = "8.8.8.8",
+            Target = SelfTestHost,
+            ResolvedIp = SelfTestHost,
             MaxHops = 5,
             Timeout = TimeSpan.FromSeconds(2),
             Interval = TimeSpan.FromSeconds(1)
@@ -234,7 +235,7 @@ public static partial class SelfTest
         // system.
         var exporter = new TelvoMex.Core.Session.CsvExporter(null);
         using var writer = new StringWriter();
-        exporter.Export(writer, records, "8.8.8.8");
+        exporter.Export(writer, records, SelfTestHost);
 
         string csv = writer.ToString();
         // Splitting on '\n' and dropping blank lines tolerates both "\n" and "\r\n" line endings
@@ -246,7 +247,7 @@ public static partial class SelfTest
         // lines[0] assumes the export produced at least one non-blank line; an empty export throws
         // here and, with no catch in this phase, the exception reaches the caller.
         bool headerOk = lines[0].Contains("timestamp") && lines[0].Contains("ttl");
-        bool rowTargetOk = lines.Length > 1 && lines[1].Contains("8.8.8.8");
+        bool rowTargetOk = lines.Length > 1 && lines[1].Contains(SelfTestHost);
         // Every line after the header is counted as a data row. Example: a header plus 5 hop rows
         // gives 6 lines and dataRows=5.
         int dataRows = lines.Length - 1;
@@ -272,7 +273,7 @@ public static partial class SelfTest
         {
             return Fail(
                 $"the first data row does not carry the target: '{lines[1]}' — the " +
-                "exporter was handed \"8.8.8.8\" and every row must be attributable to it");
+                $"exporter was handed \"{SelfTestHost}\" and every row must be attributable to it");
         }
 
         return Pass(
@@ -301,8 +302,9 @@ public static partial class SelfTest
                 loggerFactory.CreateLogger<DashboardViewModel>(),
                 productDns, productAirgap, null, null, null);
 
-            vm.AddTargetFromExternal("8.8.8.8");
-            vm.AddTargetFromExternal("1.1.1.1");
+            // Two distinct peers on this machine: StartAll really probes them.
+            vm.AddTargetFromExternal(SelfTestHost);
+            vm.AddTargetFromExternal(SelfTestHostV6 != SelfTestHost ? SelfTestHostV6 : System.Net.IPAddress.Loopback.ToString());
             // Adds may complete asynchronously, so the count is read after a short settle delay
             // rather than straight after the calls.
             await Task.Delay(TimeSpan.FromMilliseconds(500));
@@ -357,7 +359,7 @@ public static partial class SelfTest
     // Phase Z — the Trace tab's Stop command and its running-state gate.
     //
     // With a valid target set, CanStart must be true. The phase starts a
-    // real trace to 8.8.8.8, stops it, and asserts IsRunning is false
+    // real trace to SelfTestHost, stops it, and asserts IsRunning is false
     // afterwards.
     // ------------------------------------------------------------------
 
@@ -380,7 +382,7 @@ public static partial class SelfTest
                 provider.GetRequiredService<IPathMtuProbeSender>(),
                 provider.GetRequiredService<IAirgapPolicy>());
 
-            vm.TargetInput = "8.8.8.8";
+            vm.TargetInput = SelfTestHost;
             // CanStart is sampled right after setting the target, before availability can skip the
             // phase, yet it is asserted only after the Stop below.
             bool canStartBefore = vm.CanStart;
@@ -410,7 +412,7 @@ public static partial class SelfTest
             if (!canStartBefore)
             {
                 return Fail(
-                    "CanStart was false with TargetInput set to 8.8.8.8 — the Start " +
+                    $"CanStart was false with TargetInput set to {SelfTestHost} — the Start " +
                     "button would be dead for a perfectly valid target");
             }
 
@@ -446,7 +448,7 @@ public static partial class SelfTest
         var engine = provider.GetRequiredService<ITracerouteEngine>();
         var factory = provider.GetRequiredService<IProbeExecutorFactory>();
 
-        const string target = "8.8.8.8";
+        string target = SelfTestHost;
 
         var (executor, skip) = await TryCreateIcmpExecutorAsync(factory, target);
         if (executor is null) return skip!;
@@ -561,6 +563,8 @@ public static partial class SelfTest
         var vm = new DashboardViewModel(
             loggerFactory.CreateLogger<DashboardViewModel>(),
             productDns, productAirgap, null, null, null);
+        // Clearing needs rows, not probes: the three public addresses stay data and are never sent to.
+        vm.AutoStartOnAdd = false;
 
         vm.AddTargetFromExternal("8.8.8.8");
         vm.AddTargetFromExternal("1.1.1.1");
@@ -627,7 +631,7 @@ public static partial class SelfTest
                 provider.GetRequiredService<IPathMtuProbeSender>(),
                 provider.GetRequiredService<IAirgapPolicy>());
 
-            vm.TargetInput = "8.8.8.8";
+            vm.TargetInput = SelfTestHost;
             // Availability is checked before Start, so a refusing host skips the phase without
             // starting anything.
             if (!vm.ProbeAvailability.Available)
@@ -669,7 +673,7 @@ public static partial class SelfTest
             {
                 return Skip(
                     "the tab was not running after 2s, so the Pause/Resume toggle " +
-                    "had nothing to act on — no probe reached 8.8.8.8 from this machine");
+                    $"had nothing to act on — no probe reached {SelfTestHost} from this machine");
             }
 
             if (pausedBefore)

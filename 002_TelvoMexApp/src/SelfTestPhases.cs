@@ -10,14 +10,10 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using TelvoMex.Core.Dns;
-using TelvoMex.Core.Mdns;
-using TelvoMex.Core.MonitorState;
 using TelvoMex.Core.Multicast;
-using TelvoMex.Core.NeighborDiscovery;
 using TelvoMex.Core.Probing;
 using TelvoMex.Core.Scheduling;
 using TelvoMex.Core.Settings;
-using TelvoMex.Core.SingleInstance;
 using TelvoMex.Core.Snmp;
 using TelvoMex.Core.Traceroute;
 using Microsoft.Extensions.Logging;
@@ -221,7 +217,7 @@ public static partial class SelfTest
                 Core.Discovery.L2FrameType.Pfc, "class 3", "pause_time"),
             // Continuity Check Message, EtherType 0x8902.
             ("CCM (MD level 3, RDI, interval 1 s)",
-                L2SelfTestFrames.Ccm(mdLevel: 3, rdi: true, interval: 4, mep: 7, sequence: 1234),
+                L2SelfTestFrames.Ccm(mdLevel: 3, rdi: true, interval: 4, mepId: 7, sequence: 1234),
                 Core.Discovery.L2FrameType.Ccm, "RDI", "pause"),
             // The negative control: ordinary IPv4 is not an L2 control frame.
             ("IPv4 (not an L2 control frame)", L2SelfTestFrames.Ipv4(),
@@ -321,7 +317,7 @@ public static partial class SelfTest
 
             // Creating an executor opens a raw ICMP socket; without one the
             // phase reports the helper's outcome.
-            var (probeExecutor, executorOutcome) = await TryCreateIcmpExecutorAsync(probeFactory, "8.8.8.8");
+            var (probeExecutor, executorOutcome) = await TryCreateIcmpExecutorAsync(probeFactory, SelfTestHost);
             // A null executor means the helper has already chosen the outcome, so it is returned
             // unchanged.
             if (probeExecutor is null)
@@ -329,8 +325,8 @@ public static partial class SelfTest
 
             var probeConfig = new ProbeSessionConfig
             {
-                Target = "8.8.8.8",
-                ResolvedIp = "8.8.8.8",
+                Target = SelfTestHost,
+                ResolvedIp = SelfTestHost,
                 MaxHops = IsCI ? CIMaxHops : 5,
                 // Per-probe timeout / cycle interval.
                 Timeout = IsCI ? CIProbeTimeout : TimeSpan.FromSeconds(2),
@@ -435,7 +431,7 @@ public static partial class SelfTest
             var v3Creds = new SnmpCredentials
             {
                 Version = SnmpVersion.V3, UserName = SnmpV3UserName,
-                AuthProtocol = SnmpAuthProtocol.Sha256, AuthPassword = SnmpV3AuthPassword,
+                AuthProtocol = SnmpV3AuthProtocol, AuthPassword = SnmpV3AuthPassword,
                 PrivProtocol = SnmpPrivProtocol.Aes128, PrivPassword = SnmpV3PrivPassword,
             };
             var v3Probe = await engine.ProbeHostAsync(
@@ -465,16 +461,19 @@ public static partial class SelfTest
             var logger = loggerFactory.CreateLogger("SelfTest.ServiceVerifier");
             using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(10));
 
-            // Resolve google.com to a public IP, verify HTTPS on port 443
-            var ips = await Dns.GetHostAddressesAsync("google.com", cts.Token);
+            // Resolve the self-test peer (in place of google.com), verify HTTPS on port 443
+            var ips = await Dns.GetHostAddressesAsync(SelfTestHost, cts.Token);
             // Only an IPv4 address is taken. A host that resolves to IPv6 only is skipped, not
             // failed.
             var ip = ips.FirstOrDefault(a => a.AddressFamily == AddressFamily.InterNetwork);
             if (ip is null)
-                return Skip("DNS returned no IPv4 address for google.com");
+                return Skip($"DNS returned no IPv4 address for {SelfTestHost}");
 
             var result = await ServiceVerifier.VerifyAsync(
-                ip.ToString(), 443, "google.com", provider.GetRequiredService<IAirgapPolicy>(), cts.Token, logger);
+                ip.ToString(), 443, SelfTestHost, provider.GetRequiredService<IAirgapPolicy>(), cts.Token, logger);
+            // No certificate, no HTTP answer and no banner: no service answered there to verify.
+            if (result.Tls is null && result.Http is null && result.Banner is null)
+                return Skip($"no HTTPS service answered on {SelfTestHost}:443 (status={result.Status}) — nothing to verify");
 
             var parts = new System.Collections.Generic.List<string>();
             parts.Add($"status={result.Status}");

@@ -68,6 +68,11 @@ public sealed class UpdateCheckClient
             var body = await response.Content.ReadAsStringAsync(cancellationToken).ConfigureAwait(false);
             using var doc = JsonDocument.Parse(body);
             var root = doc.RootElement;
+            if (root.ValueKind != JsonValueKind.Object)
+            {
+                return new UpdateCheckResult(UpdateCheckStatus.Failed, currentVersion,
+                    Error: "release document is not a JSON object");
+            }
             var latest = root.TryGetProperty("version", out var v) && v.ValueKind == JsonValueKind.String ? v.GetString()! : null;
             if (latest is null)
             {
@@ -83,7 +88,7 @@ public sealed class UpdateCheckClient
                 root.TryGetProperty("url", out var u) && u.ValueKind == JsonValueKind.String ? u.GetString() : null,
                 root.TryGetProperty("notes", out var n) && n.ValueKind == JsonValueKind.String ? n.GetString() : null);
         }
-        catch (Exception ex) when ((ex is HttpRequestException or TaskCanceledException or JsonException or FormatException)
+        catch (Exception ex) when ((ex is HttpRequestException or TaskCanceledException or JsonException or FormatException or InvalidOperationException)
                                    && !cancellationToken.IsCancellationRequested)
         {
             _logger.LogDebug(ex, "Update check against {Url} failed", url);

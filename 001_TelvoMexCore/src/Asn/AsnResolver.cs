@@ -282,7 +282,10 @@ public class AsnResolver : IAsnResolver
         }
     }
 
-    static readonly System.Net.IPEndPoint CymruFallbackResolver = new(System.Net.IPAddress.Parse("8.8.8.8"), 53);
+    // TELVOMEX_LOOKUP_HOST sends the TXT queries to the local stand-in's UDP port instead.
+    static System.Net.IPEndPoint CymruFallbackResolver => TelvoMex.Core.Settings.LookupHostOverride.DnsServer(CymruPublicResolver);
+
+    static readonly System.Net.IPEndPoint CymruPublicResolver = new(System.Net.IPAddress.Parse("8.8.8.8"), 53);
 
     static byte[] BuildDnsTxtQuery(string domain)
     {

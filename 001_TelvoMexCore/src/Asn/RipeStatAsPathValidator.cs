@@ -29,7 +29,7 @@ public class AsPathValidator
         // no-anomaly result.
         _httpClient = new HttpClient
         {
-            BaseAddress = new Uri("https://stat.ripe.net/"),
+            BaseAddress = LookupHostOverride.HttpBase(new Uri("https://stat.ripe.net/")),
             Timeout = TimeSpan.FromSeconds(10),
         };
     }
@@ -184,7 +184,7 @@ public class AsPathValidator
 
     // RIPEstat API response types
     private record RipeStatResponse(RipeStatData Data);
-    private record RipeStatData(RipeStatBgpState[] BgpState);
+    private record RipeStatData([property: System.Text.Json.Serialization.JsonPropertyName("bgp_state")] RipeStatBgpState[] BgpState);
     private record RipeStatBgpState(object?[] Path);
 }
 

@@ -416,6 +416,12 @@ public sealed class L2InspectorCapture : PcapCaptureSession
                 ? "CDP: " + string.Join(" ", summaryParts)
                 : "CDP frame",
             DecodedDetail = sb.ToString(),
+            // A CDP frame that names its device is a neighbour, as an LLDP frame's chassis is.
+            NeighborRecord = string.IsNullOrEmpty(deviceId) ? null : new NeighborRecord
+            {
+                Protocol = "CDP", DeviceId = deviceId, RemotePort = port, Platform = platform,
+                NativeVlan = nativeVlan, Ttl = payload.Length >= 2 ? payload[1] : 0, LastSeen = ctx.Timestamp,
+            },
         };
     }
 

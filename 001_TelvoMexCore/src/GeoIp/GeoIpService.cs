@@ -78,9 +78,9 @@ public class GeoIpService : IGeoIpService, IDisposable
 
         // ip-api.com Pro lives on a different subdomain (pro.ip-api.com) and
         // requires the "key" parameter on every request. Select host based on key presence.
-        var endpoint = credentials?.HasKey == true
+        var endpoint = LookupHostOverride.HttpBase(credentials?.HasKey == true
             ? new Uri("https://pro.ip-api.com/")
-            : new Uri("http://ip-api.com/");
+            : new Uri("http://ip-api.com/"));
 
         // The 10-second timeout surfaces as TaskCanceledException, which TryOnlineLookupAsync
         // swallows.

@@ -26,7 +26,11 @@ public sealed class RouteTable
         _v4 = new PrefixIndex(AddressFamily.InterNetwork, all.Where(r => r.Prefix.Family == AddressFamily.InterNetwork));
         _v6 = new PrefixIndex(AddressFamily.InterNetworkV6, all.Where(r => r.Prefix.Family == AddressFamily.InterNetworkV6));
         Unparsed = [.. unparsed ?? []];
+        Routes = all;
     }
+
+    /// <summary>Every route, both families, in the order given.</summary>
+    public IReadOnlyList<Route> Routes { get; }
 
     /// <summary>The number of routes, both families together.</summary>
     public int Count => _v4.Count + _v6.Count;

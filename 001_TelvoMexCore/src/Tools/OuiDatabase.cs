@@ -154,23 +154,24 @@ public sealed class OuiDatabase
             return null;
         }
 
-        // For example, "d4-ca-6d-aa-bb-cc" becomes "D4CA6DAABBCC" and the block ID "D4CA6D".
-        var blockId = normalized[..6];
-        if (_byPrefix.TryGetValue(blockId, out var entry))
+        // MA-S/IAB (9 hex) and MA-M (7 hex) blocks first: the registry also lists each one's
+        // 6-hex parent as an MA-L row for "IEEE Registration Authority", which would hide them.
+        if (normalized.Length >= 9 && _byPrefix.TryGetValue(normalized[..9], out var entry))
         {
-            _logger.LogDebug("OUI match for {Mac}: {Vendor} ({Prefix})",
-                macAddress, entry.VendorName, entry.Prefix);
             return entry;
         }
 
-        // Fallback: try 7 and 9 hex prefixes (MA-M and MA-S blocks).
         if (normalized.Length >= 7 && _byPrefix.TryGetValue(normalized[..7], out entry))
         {
             return entry;
         }
 
-        if (normalized.Length >= 9 && _byPrefix.TryGetValue(normalized[..9], out entry))
+        // For example, "d4-ca-6d-aa-bb-cc" becomes "D4CA6DAABBCC" and the block ID "D4CA6D".
+        var blockId = normalized[..6];
+        if (_byPrefix.TryGetValue(blockId, out entry))
         {
+            _logger.LogDebug("OUI match for {Mac}: {Vendor} ({Prefix})",
+                macAddress, entry.VendorName, entry.Prefix);
             return entry;
         }
 

@@ -37,6 +37,12 @@ public sealed class OwnedChildProcess : IDisposable
     /// <summary>The child's standard output; needs <see cref="ProcessStartInfo.RedirectStandardOutput"/>.</summary>
     public StreamReader StandardOutput => _process.StandardOutput;
 
+    /// <summary>The child's standard error; needs <see cref="ProcessStartInfo.RedirectStandardError"/>.</summary>
+    public StreamReader StandardError => _process.StandardError;
+
+    /// <summary>The child's exit code, once it has exited.</summary>
+    public int ExitCode => _process.ExitCode;
+
     /// <summary>Waits for the child to exit; a cancelled wait leaves the child to <see cref="Dispose"/>.</summary>
     public Task WaitForExitAsync(CancellationToken ct) => _process.WaitForExitAsync(ct);
 

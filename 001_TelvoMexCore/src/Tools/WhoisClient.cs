@@ -115,7 +115,9 @@ public sealed class WhoisClient
         // Caller cancellation also ends it.
         timeoutCts.CancelAfter(TimeoutMs);
 
-        await client.ConnectAsync(server, WhoisPort, timeoutCts.Token)
+        // TELVOMEX_LOOKUP_HOST sends every WHOIS server's query to the local stand-in.
+        var (host, port) = LookupHostOverride.WhoisServer(server, WhoisPort);
+        await client.ConnectAsync(host, port, timeoutCts.Token)
                     .ConfigureAwait(false);
 
         await using var stream = client.GetStream();

@@ -5,7 +5,6 @@ using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using TelvoMex.App.SelfTestSupport;
-using TelvoMex.Core;
 using TelvoMex.Core.Alerts;
 using TelvoMex.Core.Dashboard;
 using TelvoMex.Core.Discovery;
@@ -102,7 +101,7 @@ public static partial class SelfTest
         {
             var hit = found.FirstOrDefault(p => p.NormalizedMac == mac);
             if (hit is null) problems.Add($"{mac} not extracted");
-            else if (ip.Length > 0 && hit.IpAddress != ip) problems.Add($"{mac} paired with '{hit.IpAddress}', expected {ip}");
+            else if (ip.Length > 0 && (hit.IpAddress ?? "") != ip) problems.Add($"{mac} paired with '{hit.IpAddress}', expected {ip}");
         }
 
         if (found.Any(p => p.IpAddress == "10.9.9.9"))
@@ -111,7 +110,7 @@ public static partial class SelfTest
             problems.Add("NormalizeMac does not normalise a colon MAC or refuse non-hex input");
 
         return Task.FromResult(problems.Count == 0
-            ? Pass($"{found.Count} MACs from 4 vendor formats: {string.Join(", ", found.Select(p => p.NormalizedMac + (p.IpAddress.Length > 0 ? "@" + p.IpAddress : "")))}")
+            ? Pass($"{found.Count} MACs from 4 vendor formats: {string.Join(", ", found.Select(p => p.NormalizedMac + (string.IsNullOrEmpty(p.IpAddress) ? "" : "@" + p.IpAddress)))}")
             : Fail(string.Join("; ", problems) + $" | extracted: {string.Join(", ", found.Select(p => p.NormalizedMac))}"));
     }
 

@@ -1,4 +1,4 @@
-namespace TelvoMex.Core;
+namespace TelvoMex.App;
 
 /// <summary>
 /// Pulls the host and port out of whatever a user types or pastes as a target: a URL with or

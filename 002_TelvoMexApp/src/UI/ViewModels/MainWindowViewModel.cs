@@ -299,7 +299,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         return onUiThread.Wait(SnapshotMarshalWait) ? onUiThread.Result : BuildSessionSnapshotCore();
     }
 
-    private static readonly TimeSpan SnapshotMarshalWait = TimeSpan.FromSeconds(2);
+    private static readonly TimeSpan SnapshotMarshalWait = TimeSpan.FromSeconds(1);
 
     private SessionDocument BuildSessionSnapshotCore()
     {

@@ -17,6 +17,7 @@ using TelvoMex.Core.PathAnalysis;
 using TelvoMex.Core.Probing;
 using TelvoMex.Core.Scheduling;
 using TelvoMex.Core.Settings;
+using TelvoMex.Core.Tools;
 using TelvoMex.Core.Traceroute;
 using TelvoMex.Platform.Abstractions;
 
@@ -184,7 +185,12 @@ public sealed partial class TraceTabViewModel : ObservableObject
     [NotifyPropertyChangedFor(nameof(HealthText))]
     private string _healthStatus = "";
 
-    [ObservableProperty] private HopRowViewModel? _selectedHop;
+    [ObservableProperty]
+    [NotifyCanExecuteChangedFor(nameof(LookupWhoisCommand))]
+    private HopRowViewModel? _selectedHop;
+
+    /// <summary>The WHOIS answer for the selected hop's address, once asked for.</summary>
+    [ObservableProperty] private string? _whoisText;
 
     /// <summary>The detail panel's text for <see cref="SelectedHop"/>; null with no selection.</summary>
     [ObservableProperty] private string? _hopDetail;
@@ -247,7 +253,11 @@ public sealed partial class TraceTabViewModel : ObservableObject
         if (!MaxPathsOptions.Contains(SelectedMaxPaths)) SelectedMaxPaths = MaxPathsOptions[^1];
     }
 
-    partial void OnSelectedHopChanged(HopRowViewModel? value) => HopDetail = value is null ? null : DescribeHop(value);
+    partial void OnSelectedHopChanged(HopRowViewModel? value)
+    {
+        HopDetail = value is null ? null : DescribeHop(value);
+        WhoisText = null;
+    }
 
     // ---- Commands -----------------------------------------------------------------------
 
@@ -382,6 +392,28 @@ public sealed partial class TraceTabViewModel : ObservableObject
             }
         }
         cts?.Dispose();
+    }
+
+    private bool CanLookupWhois() => SelectedHop?.IpAddress is not null;
+
+    /// <summary>WHOIS for the selected hop's address; the client refuses while airgap forbids enrichment.</summary>
+    [RelayCommand(CanExecute = nameof(CanLookupWhois))]
+    private async Task LookupWhoisAsync(CancellationToken ct)
+    {
+        if (SelectedHop?.IpAddress is not { } ip) return;
+        WhoisText = $"Looking up {ip}…";
+        try
+        {
+            WhoisText = await new WhoisClient(_airgap, _logger).LookupAsync(ip, ct);
+        }
+        catch (WhoisAirgapBlockedException)
+        {
+            WhoisText = "WHOIS is off while airgap mode forbids external lookups.";
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException)
+        {
+            WhoisText = $"WHOIS for {ip} failed: {ex.Message}";
+        }
     }
 
     // ---- Running ------------------------------------------------------------------------
