@@ -47,8 +47,10 @@ public sealed class IPerfClientServerTests
         Assert.True(summary.UploadBytes > 0, "client sent nothing");
         Assert.True(summary.DownloadBytes > 0, "client received nothing");
         Assert.Equal(IPerfDirection.Bidirectional, seen.Direction);
-        // Neither side may have read more than the other wrote.
-        Assert.InRange(seen.UploadBytes, summary.UploadBytes / 2, summary.UploadBytes);
+        // Neither side may have read more than the other wrote, but for the one write that
+        // TEST_END cancels in flight: part of it may reach the peer without being counted.
+        const long OneWrite = 128 * 1024;
+        Assert.InRange(seen.UploadBytes, summary.UploadBytes / 2, summary.UploadBytes + OneWrite);
         Assert.InRange(summary.DownloadBytes, seen.DownloadBytes / 2, seen.DownloadBytes);
         lock (intervals)
         {

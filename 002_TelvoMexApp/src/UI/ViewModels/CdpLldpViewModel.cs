@@ -74,8 +74,7 @@ public sealed partial class CdpLldpViewModel : ObservableObject, IDisposable
     [ObservableProperty] private string _countersText = "";
 
     /// <summary>Where CSV and pcapng exports are written.</summary>
-    [ObservableProperty] private string _exportDirectory =
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "TelvoMex");
+    [ObservableProperty] private string _exportDirectory = Path.Combine(DocumentsFolder(), "TelvoMex");
 
     /// <summary>The frame whose decode is shown.</summary>
     [ObservableProperty] private L2Frame? _selectedFrame;
@@ -88,6 +87,13 @@ public sealed partial class CdpLldpViewModel : ObservableObject, IDisposable
 
     /// <summary>CDP/LLDP neighbours, one row per device and port, refreshed as they re-announce.</summary>
     public ObservableCollection<NeighborRecord> Neighbors { get; } = new();
+
+    /// <summary>The user's documents folder, or the home folder where the system names none.</summary>
+    private static string DocumentsFolder()
+    {
+        var documents = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
+        return string.IsNullOrEmpty(documents) ? Environment.GetFolderPath(Environment.SpecialFolder.UserProfile) : documents;
+    }
 
     partial void OnSelectedFilterChanged(string value) => RebuildVisible();
 
@@ -297,6 +303,7 @@ public sealed partial class CdpLldpViewModel : ObservableObject, IDisposable
             _capture = null;
         }
         cts.Dispose();
+        CaptureStatusText = "";
         IsCapturing = false;
     }
 
