@@ -395,13 +395,14 @@ public static partial class SelfTest
 
             // Some hosts cannot create an ICMP executor. In that case the helper's outcome is
             // returned as it stands and no probe is sent.
-            var (executor, earlyOut) = await TryCreateIcmpExecutorAsync(execFactory, "198.51.100.1");
+            if (SelfTestSilentHost is not { } silentHost) return Skip(SilentHostUnsetReason);
+            var (executor, earlyOut) = await TryCreateIcmpExecutorAsync(execFactory, silentHost);
             if (executor == null) return earlyOut;
 
             var config = new ProbeSessionConfig
             {
-                Target = "198.51.100.1", // RFC 5737 TEST-NET-2 Address (expects timeout)
-                ResolvedIp = "198.51.100.1",
+                Target = silentHost, // stands for RFC 5737 TEST-NET-2 198.51.100.1 (expects timeout)
+                ResolvedIp = silentHost,
                 MaxHops = 3,
                 Timeout = TimeSpan.FromSeconds(1),
                 Interval = TimeSpan.FromSeconds(1),
@@ -409,7 +410,7 @@ public static partial class SelfTest
 
             // One hop toward a documentation-only address, expected to time out within the 1 s
             // timeout. The outcome is only recorded here and judged at the end.
-            var res = await executor.SendProbeAsync("198.51.100.1", 1, config);
+            var res = await executor.SendProbeAsync(silentHost, 1, config);
             var isTimeout = res.IsTimeout;
 
             // A malformed address must be refused once, at ProbeExecutorBase, before the
@@ -439,7 +440,7 @@ public static partial class SelfTest
             // Checked after the invalid-address rule, so that rule is enforced even on networks
             // where the test address answers. An answer there gives Skip, not Fail, because it
             // depends on the network and not on the code.
-            if (!isTimeout) return Skip($"198.51.100.1 (RFC 5737 TEST-NET-2) answered a probe on " +
+            if (!isTimeout) return Skip($"{silentHost} (the silent host) answered a probe on " +
                 $"this network, so the unreachable-target path never ran (invalidIp={invalidTypeName})");
             return Pass($"unreachable={isTimeout}, invalidIp={invalidTypeName}");
         }

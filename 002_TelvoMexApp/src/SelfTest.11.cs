@@ -378,6 +378,7 @@ public static partial class SelfTest
             int maxHopsBefore = 0;
             int maxHopsAfter = 0;
             bool swapped = false;
+            bool reachedBefore = false;
             // Cycle events arrive from the scheduler while this method polls the counters every
             // 200 ms.
             scheduler.TracerouteCycleCompleted += (_, result) =>
@@ -386,6 +387,7 @@ public static partial class SelfTest
                 {
                     cyclesBeforeSwap++;
                     maxHopsBefore = Math.Max(maxHopsBefore, result.HopCount);
+                    reachedBefore |= result.ReachedDestination;
                     return;
                 }
                 cyclesAfterSwap++;
@@ -417,6 +419,11 @@ public static partial class SelfTest
 
             int oldMaxHops = config.MaxHops;
             int newMaxHops = newConfig.MaxHops;
+            // A path that ends inside the old ceiling reads the same under either ceiling, so the
+            // raise cannot show there.
+            if (reachedBefore && maxHopsBefore <= oldMaxHops)
+                return Skip($"the path to {SelfTestHost} ends at hop {maxHopsBefore}, within the old MaxHops {oldMaxHops}, so " +
+                            $"raising it to {newMaxHops} cannot show — needs a peer more than {oldMaxHops} hops away");
             // Only a raised ceiling can be verified: if the deepest hop after the swap never
             // passes the old MaxHops, the running scheduler is still on the old config.
             if (newMaxHops > oldMaxHops && maxHopsAfter <= oldMaxHops)
@@ -488,10 +495,8 @@ public static partial class SelfTest
             var loggerFactory = provider.GetRequiredService<ILoggerFactory>();
             var prober = new PathMtuProber(loggerFactory.CreateLogger("SelfTest.PathMtu"),
                 provider.GetRequiredService<IPathMtuProbeSender>());
-            var network = provider.GetRequiredService<IPlatformNetwork>();
-            var gw = await network.GetDefaultGatewayAsync(false, default);
-            if (gw == null)
-                return Skip("no gateway");
+            // The setting's peer stands in for the default gateway, so no probe leaves this machine.
+            var gw = SelfTestHost;
 
             // The timeout gives every probe a 1500-byte search can send three seconds, plus two
             // extra probe slots, so the deadline grows with the search bound.

@@ -43,13 +43,14 @@ public static partial class SelfTest
 
                 // The phase returns a skip outcome when no ICMP executor can be made here. A
                 // missing executor is not a failure.
-                var (executor, skipReason) = await TryCreateIcmpExecutorAsync(executorFactory, "192.0.2.1");
+                if (SelfTestSilentHost is not { } silentHost) return Skip(SilentHostUnsetReason);
+                var (executor, skipReason) = await TryCreateIcmpExecutorAsync(executorFactory, silentHost);
                 if (executor is null) return skipReason!;
 
                 var cfg = new ProbeSessionConfig
                 {
-                    Target = "192.0.2.1",
-                    ResolvedIp = "192.0.2.1",
+                    Target = silentHost,
+                    ResolvedIp = silentHost,
                     MaxHops = 3,
                     Timeout = TimeSpan.FromSeconds(1),
                     Interval = TimeSpan.FromSeconds(1),
@@ -87,7 +88,7 @@ public static partial class SelfTest
                     // feeds the aggregator but raises nothing.
                     if (snaps.TryGetValue("last", out var snap))
                     {
-                        var subject = AlertSubject.ForTarget("192.0.2.1");
+                        var subject = AlertSubject.ForTarget(silentHost);
                         alertEngine.Evaluate(subject, snap);
                     }
                 };

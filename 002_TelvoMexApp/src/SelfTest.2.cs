@@ -103,10 +103,10 @@ public static partial class SelfTest
 
         results.Add(await RunTestAsync("DNS Forward Lookup", Phases.DnsForwardResolutionAsync));
         results.Add(await RunTestAsync("DNS Reverse Lookup", Phases.DnsReverseResolutionAsync));
-        results.Add(await RunTestAsync("ICMP Ping (8.8.8.8)", Phases.IcmpEchoGoogleAsync));
-        results.Add(await RunTestAsync("ICMP Ping (1.1.1.1)", Phases.IcmpEchoCloudflareAsync));
+        results.Add(await RunTestAsync($"ICMP Ping ({SelfTestHost}, for 8.8.8.8)", Phases.IcmpEchoGoogleAsync));
+        results.Add(await RunTestAsync($"ICMP Ping ({SelfTestHost}, for 1.1.1.1)", Phases.IcmpEchoCloudflareAsync));
 
-        results.Add(await RunTestAsync("Traceroute Engine (8.8.8.8, 3 hops max)", () => TracerouteEnginePhaseAsync(provider)));
+        results.Add(await RunTestAsync($"Traceroute Engine ({SelfTestHost}, 3 hops max)", () => TracerouteEnginePhaseAsync(provider)));
 
         results.Add(await RunTestAsync("URL Parser", Phases.UrlParserAsync));
 
@@ -114,8 +114,8 @@ public static partial class SelfTest
 
         results.Add(await RunTestAsync("Session Save/Load Round-Trip", () => SessionRoundTripPhaseAsync(provider)));
         results.Add(await RunTestAsync("Health Score Calculator", () => HealthScorePhaseAsync(provider)));
-        results.Add(await RunTestAsync("TCP Connect (1.1.1.1:443)", Phases.TcpProbeCloudflareAsync));
-        results.Add(await RunTestAsync("TLS Certificate (google.com:443)", Phases.TcpProbeGoogleAsync));
+        results.Add(await RunTestAsync($"TCP Connect ({SelfTestHost}:443)", Phases.TcpProbeCloudflareAsync));
+        results.Add(await RunTestAsync($"TLS Certificate ({SelfTestHost}:443)", Phases.TcpProbeGoogleAsync));
         results.Add(await RunTestAsync("Update server beacon (/v1/health)", () => UpdateBeaconPhaseAsync(provider)));
         results.Add(await RunTestAsync("OUI Database Lookup", () => OuiLookupPhaseAsync(provider)));
         results.Add(await RunTestAsync("ASN — embedded name table names a routed ASN", () => AsnNamesRoutedPhaseAsync(provider)));
@@ -156,7 +156,7 @@ public static partial class SelfTest
         results.Add(await RunTestAsync("Raw Socket Traceroute Validation", () => RunRawSocketTracerouteSelfTest(provider)));
         results.Add(await RunTestAsync("SNMP Engine — GET/WALK", () => RunSnmpProbeTest(provider, productDns)));
         results.Add(await RunTestAsync("UDP Probe Executor (traceroute)", () => RunUdpProbeTest(provider)));
-        results.Add(await RunTestAsync("TCP SYN Probe Executor (traceroute to google.com:443)", new PhaseContext().Phase0_TcpSynTraceroute));
+        results.Add(await RunTestAsync($"TCP SYN Probe Executor (traceroute to {SelfTestHost}:443)", new PhaseContext().Phase0_TcpSynTraceroute));
 
         results.Add(await RunTestAsync("iPerf Loopback (UDP, 2s)", new PhaseContext().Phase1_IPerfUdpLoopback));
         results.Add(await RunTestAsync("iPerf Loopback (TCP Bidirectional, 2s)", new PhaseContext().Phase2_IPerfBidirectional));
@@ -208,7 +208,7 @@ public static partial class SelfTest
         results.Add(await RunTestAsync("Scheduler Config Hot-Swap", () => TestHotSwapConfig(provider)));
         results.Add(await RunTestAsync("Alert Chain — probe → metrics → alert", () => PhaseAlertChainAsync(provider)));
         results.Add(await RunTestAsync("DashboardPresetStore — round-trip", () => TestDashboardPreset(provider)));
-        results.Add(await RunTestAsync("Path MTU Discovery (gateway)", () => TestPathMtu(provider)));
+        results.Add(await RunTestAsync($"Path MTU Discovery ({SelfTestHost}, for the gateway)", () => TestPathMtu(provider)));
         // The DSCP, download, discovery, notification, IPv6 GeoIP and view-model checks are the bodies
         // RunNetworkAndViewModelPhasesAsync hands to RunPhaseAsync; each runs here under its registry name.
         var networkPhases = await CollectNetworkAndViewModelPhasesAsync(provider, elevation, productDns, productAirgap);
@@ -251,12 +251,12 @@ public static partial class SelfTest
         var stabilityCycles = IsCI ? CIPathStabilityCycles : 6;
         // The phase title shows the cycle count chosen above, so the report states which setting
         // ran.
-        results.Add(await RunTestAsync($"Path Stability — {stabilityCycles} cycles to 8.8.8.8", () => RunPathStabilityTestAsync(provider, stabilityCycles)));
+        results.Add(await RunTestAsync($"Path Stability — {stabilityCycles} cycles to {SelfTestHost}", () => RunPathStabilityTestAsync(provider, stabilityCycles)));
 
         // Multi-IP convergence: www.google.com resolves to several A records, so an honest
         // trace must consolidate them into ONE route analysis at a gateway hop -- never a
         // doubled "connection lost / changed path" flag. MEASUREMENT signal, not a CI gate.
-        results.Add(await RunTestAsync("Trace Services — www.google.com multi-IP convergence", () => RunQuickConvergenceAsync(provider)));
+        results.Add(await RunTestAsync($"Trace Services — {SelfTestHost} multi-IP convergence", () => RunQuickConvergenceAsync(provider)));
 
         // iperf3 reverse direction: exercises the reverse download path against an
         // external iperf3 endpoint over a clean loopback path.
@@ -289,7 +289,7 @@ public static partial class SelfTest
         // Two targets each run flapCycles traces of up to flapMaxHops hops at flapTimeout, hence 2
         // × flapCycles sequential traces; 30 s of slack is added to the outer deadline.
         flapBudget = SequentialProbeBudget(2 * flapCycles, flapMaxHops, flapTimeout);
-        results.Add(await RunTestAsync($"Path Flapping Diagnostic — google.com + microsoft.com ({flapCycles} cycles)", flapBudget + TimeSpan.FromSeconds(30), Flap));
+        results.Add(await RunTestAsync($"Path Flapping Diagnostic — {SelfTestHost} ({flapCycles} cycles)", flapBudget + TimeSpan.FromSeconds(30), Flap));
 
         // Enterprise UI observation phase
         results.Add(await RunTestAsync("Annotation Store — save/load round-trip", TestAnnotationStoreRoundTrip));

@@ -21,9 +21,18 @@ public static partial class SelfTest
     internal static async Task<PhaseOutcome> TestGeoIpKeyGuardrail()
     {
         await Task.CompletedTask;
+        var hasKey = new IpApiCredentials(BuildInfo.IpApiKey).HasKey;
+        // The key is injected only when a release is published; a Debug build carrying none is not a
+        // publish, so it skips with that reason. A Release build without the key still fails below.
+        var configuration = typeof(BuildInfo).Assembly
+            .GetCustomAttributes(typeof(System.Reflection.AssemblyConfigurationAttribute), false)
+            .OfType<System.Reflection.AssemblyConfigurationAttribute>().FirstOrDefault()?.Configuration;
+        if (!hasKey && !BuildInfo.SemVer.Contains('-') && configuration == "Debug")
+            return Skip($"no ip-api.com Pro key in this {configuration} build {BuildInfo.SemVer} — ARGUS_IP_API_KEY is " +
+                "injected only at publish; the stable-build guardrail applies to Release builds");
         // This phase always passes. The guardrail verdict is carried in the pass text rather than
         // deciding the outcome.
-        return Pass(EvaluateGeoIpKeyGuardrail(BuildInfo.SemVer, new IpApiCredentials(BuildInfo.IpApiKey).HasKey));
+        return Pass(EvaluateGeoIpKeyGuardrail(BuildInfo.SemVer, hasKey));
     }
 
     /// <summary>

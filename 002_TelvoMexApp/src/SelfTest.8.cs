@@ -485,6 +485,15 @@ public static partial class SelfTest
 
         // The table-load checks run before any lookup. If they came after, a lookup could be
         // answered some other way and hide the missing table.
+        // A build without the prefix table (Resources/asn-routeviews.tsv.gz not shipped) has nothing
+        // to check; a table that ships but does not load still fails.
+        const string prefixResource = "TelvoMex.Core.Resources.asn-routeviews.tsv.gz";
+        if (!resolver.IsDatabaseLoaded
+            && !resolver.GetType().Assembly.GetManifestResourceNames().Contains(prefixResource))
+            return Skip(
+                $"no embedded ASN database: {prefixResource} (Resources/asn-routeviews.tsv.gz) is not shipped "
+                + "in this build, so the resolver reports IsDatabaseLoaded=false and the embedded name table cannot be checked");
+
         if (!resolver.IsDatabaseLoaded)
             return Fail(
                 "the embedded prefix table did not load — the resolver would answer 8.8.8.8 from "

@@ -317,8 +317,8 @@ public static partial class SelfTest
         {
             try
             {
-                var network = provider.GetRequiredService<IPlatformNetwork>();
-                var gw = await network.GetDefaultGatewayAsync();
+                // The setting's peer stands in for the default gateway, so no probe leaves this machine.
+                var gw = SelfTestHost;
                 if (gw != null)
                 {
                     var config = new ProbeSessionConfig
@@ -381,6 +381,7 @@ public static partial class SelfTest
     static async Task<PhaseOutcome> RunProbeExecutionEvidenceFabricationTest(IServiceProvider provider)
     {
         var factory = provider.GetRequiredService<IProbeExecutorFactory>();
+        if (SelfTestSilentHost is not { } silentHost) return Skip(SilentHostUnsetReason);
 
         var rawSocketOpens = RawIcmpSocketOpens();
 
@@ -406,8 +407,8 @@ public static partial class SelfTest
 
         var config = new ProbeSessionConfig
         {
-            Target = "198.51.100.1",
-            ResolvedIp = "198.51.100.1",
+            Target = silentHost,
+            ResolvedIp = silentHost,
             MaxHops = 1,
             Timeout = FabricationProbeTimeout,
             Interval = TimeSpan.FromSeconds(1),
@@ -422,7 +423,7 @@ public static partial class SelfTest
         for (var probe = 0; probe < 3; probe++)
         {
             var sw = Stopwatch.StartNew();
-            var result = await executor.SendProbeAsync("198.51.100.1", 1, config);
+            var result = await executor.SendProbeAsync(silentHost, 1, config);
             sw.Stop();
             elapsedMs.Add(sw.ElapsedMilliseconds);
 

@@ -40,6 +40,17 @@ public static partial class SelfTest
     internal static readonly string SelfTestHost =
         Environment.GetEnvironmentVariable("TELVOMEX_SELFTEST_HOST") is { Length: > 0 } host ? host.Trim() : "127.0.0.1";
 
+    /// <summary>
+    /// An address on this machine that never answers (e.g. the blackholed host of <c>.ci/netns</c>), used by
+    /// the phases that need a probe to go unanswered instead of the TEST-NET addresses they name. Read once
+    /// from <c>TELVOMEX_SELFTEST_SILENT_HOST</c>; null when unset, and those phases then skip.
+    /// </summary>
+    internal static readonly string? SelfTestSilentHost =
+        Environment.GetEnvironmentVariable("TELVOMEX_SELFTEST_SILENT_HOST") is { Length: > 0 } silent ? silent.Trim() : null;
+
+    private const string SilentHostUnsetReason =
+        "no silent peer: TELVOMEX_SELFTEST_SILENT_HOST is unset (an address on this machine that never answers)";
+
     // Run state shared by the phase bodies (the PhaseContext/PhaseScope/ci classes and the
     // diagnostics read these by name); RunAllPhasesAsync sets them before the phases that use them.
     private static IServiceProvider provider = null!;

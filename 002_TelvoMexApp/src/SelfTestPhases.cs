@@ -62,6 +62,11 @@ public static partial class SelfTest
             {
                 // Expected
             }
+            catch (InvalidOperationException ex) when (ex.Message.StartsWith("Could not join", StringComparison.Ordinal))
+            {
+                // No up, non-loopback IPv4 interface accepted the membership: nothing to listen on.
+                return Skip($"no interface here can join 224.0.0.251 — {ex.Message}");
+            }
             finally
             {
                 receiver.Dispose();

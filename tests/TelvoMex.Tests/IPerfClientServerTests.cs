@@ -51,7 +51,7 @@ public sealed class IPerfClientServerTests
         // TEST_END cancels in flight: part of it may reach the peer without being counted.
         const long OneWrite = 128 * 1024;
         Assert.InRange(seen.UploadBytes, summary.UploadBytes / 2, summary.UploadBytes + OneWrite);
-        Assert.InRange(summary.DownloadBytes, seen.DownloadBytes / 2, seen.DownloadBytes);
+        Assert.InRange(summary.DownloadBytes, seen.DownloadBytes / 2, seen.DownloadBytes + OneWrite);
         lock (intervals)
         {
             Assert.Equal(summary.UploadBytes, intervals.Sum(i => i.UploadBytes));

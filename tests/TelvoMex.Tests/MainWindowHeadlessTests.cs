@@ -31,7 +31,7 @@ public sealed class MainWindowHeadlessTests
     };
 
     [Fact]
-    public void EveryModeShowsItsPageAndViewTogglesPersist()
+    public async Task EveryModeShowsItsPageAndViewTogglesPersist()
     {
         var configHome = Directory.CreateTempSubdirectory("telvomex-mainwindow-").FullName;
         var previous = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
@@ -40,7 +40,7 @@ public sealed class MainWindowHeadlessTests
         try
         {
             using var session = HeadlessUnitTestSession.StartNew(typeof(TelvoMex.App.App));
-            session.Dispatch(() =>
+            await session.Dispatch(() =>
             {
                 var provider = AppCompositionRoot.Build();
                 var settings = provider.GetRequiredService<ISettingsStore>();
