@@ -8,7 +8,7 @@ namespace TelvoMex.Core.Traceroute;
 /// Runs a trace towards a target, either one TTL at a time or with every TTL
 /// probed at once.
 /// </summary>
-public partial class TracerouteEngine : ITracerouteEngine
+public class TracerouteEngine : ITracerouteEngine
 {
     private readonly ILogger<TracerouteEngine> _logger;
 
