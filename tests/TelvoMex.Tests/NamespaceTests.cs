@@ -75,40 +75,21 @@ public sealed class NamespaceTests : IDisposable
     private static readonly string SenderAddr = NetnsFixture.Env("TMX_NETNS_SENDER_ADDR", "10.83.9.2");
     private static readonly byte[] SrcMac = [0x00, 0x11, 0x22, 0x33, 0x44, 0x55];
 
-    private readonly string _dir = Path.Combine(Path.GetTempPath(), "telvomex-netns-" + Guid.NewGuid().ToString("N"));
-    private readonly ServiceProvider _provider;
-
-    public NamespaceTests()
-    {
-        Directory.CreateDirectory(_dir);
-        var services = new ServiceCollection();
-        AppCompositionRoot.Configure(services);
-        services.AddSingleton<ISettingsStore>(new JsonSettingsStore(Path.Combine(_dir, "settings.json")));
-        services.AddSingleton<IAirgapPolicy>(sp => new SessionAirgapPolicy(new AirgapPolicy(sp.GetRequiredService<ISettingsStore>())));
-        _provider = services.BuildServiceProvider();
-    }
+    private readonly ProgramServices _services = new();
+    private readonly string _dir = Directory.CreateTempSubdirectory("telvomex-netns-").FullName;
 
     public void Dispose()
     {
-        _provider.Dispose();
+        _services.Dispose();
         try { Directory.Delete(_dir, recursive: true); } catch (IOException) { }
     }
 
-    private static async Task<bool> WaitFor(Func<bool> condition, TimeSpan limit)
-    {
-        var deadline = DateTime.UtcNow + limit;
-        while (!condition())
-        {
-            if (DateTime.UtcNow > deadline) return false;
-            await Task.Delay(100);
-        }
-        return true;
-    }
+    private static Task<bool> WaitFor(Func<bool> condition, TimeSpan limit) => ProgramServices.WaitFor(condition, limit);
 
     [Fact]
     public async Task TraceTwoRoutersAwayShowsThreeHopsWithRttAndLoss()
     {
-        var tab = _provider.GetRequiredService<TraceTabViewModel>();
+        var tab = _services.Get<TraceTabViewModel>();
         tab.TargetInput = TraceHost;
         tab.SelectedInterval = "0.5s";
         await tab.StartCommand.ExecuteAsync(null);
@@ -138,7 +119,7 @@ public sealed class NamespaceTests : IDisposable
     [Fact]
     public async Task DashboardMonitorsDnsNtpAndASilentHost()
     {
-        var dash = _provider.GetRequiredService<DashboardViewModel>();
+        var dash = _services.Get<DashboardViewModel>();
         dash.AutoStartOnAdd = false;
         dash.ProbeIntervalSeconds = 1;
         dash.ProbeTimeoutMs = 800;
@@ -196,7 +177,7 @@ public sealed class NamespaceTests : IDisposable
     [Fact]
     public async Task L2PageCapturesLldpAndCdpNeighboursFiltersAndExportsPcapng()
     {
-        var page = _provider.GetRequiredService<CdpLldpViewModel>();
+        var page = _services.Get<CdpLldpViewModel>();
         page.SelectedDevice = CaptureIf;
         page.ExportDirectory = _dir;
         await page.StartCaptureCommand.ExecuteAsync(null);
@@ -247,7 +228,7 @@ public sealed class NamespaceTests : IDisposable
     [Fact]
     public async Task MulticastPageOnTheVethListsAnMdnsQueryWithItsSource()
     {
-        var page = _provider.GetRequiredService<MulticastViewModel>();
+        var page = _services.Get<MulticastViewModel>();
         page.GroupAddress = "224.0.0.251";
         page.Port = 5353;
         page.PortAny = true;             // NIC capture, so the page listens on the veth only

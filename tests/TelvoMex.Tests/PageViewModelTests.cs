@@ -18,28 +18,15 @@ public sealed class PageViewModelTests : IDisposable
 {
     private static readonly string SnmpPort = Environment.GetEnvironmentVariable("TELVOMEX_SNMPD_PORT") is { Length: > 0 } p ? p : "16161";
 
-    private readonly string _dir = Directory.CreateTempSubdirectory("telvomex-pages-").FullName;
-    private readonly ServiceProvider _provider;
+    private readonly ProgramServices _services = new(airgapped: false);
 
-    public PageViewModelTests()
-    {
-        var services = new ServiceCollection();
-        AppCompositionRoot.Configure(services);
-        services.AddSingleton<ISettingsStore>(new JsonSettingsStore(Path.Combine(_dir, "settings.json")));
-        _provider = services.BuildServiceProvider();
-    }
-
-    public void Dispose()
-    {
-        _provider.Dispose();
-        try { Directory.Delete(_dir, recursive: true); } catch (IOException) { }
-    }
+    public void Dispose() => _services.Dispose();
 
     /// <summary>
     /// Resolves a page off any synchronization context, the way the self-test builds pages: results
     /// from network threads are then applied at once instead of being posted to xunit's context.
     /// </summary>
-    private Task<T> Page<T>() where T : notnull => Task.Run(() => _provider.GetRequiredService<T>());
+    private Task<T> Page<T>() where T : notnull => Task.Run(() => _services.Get<T>());
 
     [Fact]
     public async Task IPerfPageClientRunsATestAgainstTheProjectsServer()

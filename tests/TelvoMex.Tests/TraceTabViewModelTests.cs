@@ -12,41 +12,16 @@ namespace TelvoMex.Tests;
 /// </summary>
 public sealed class TraceTabViewModelTests : IDisposable
 {
-    private readonly string _dir = Path.Combine(Path.GetTempPath(), "telvomex-tracetab-" + Guid.NewGuid().ToString("N"));
-    private readonly ServiceProvider _provider;
+    private readonly ProgramServices _services = new();
 
-    public TraceTabViewModelTests()
-    {
-        Directory.CreateDirectory(_dir);
-        var services = new ServiceCollection();
-        AppCompositionRoot.Configure(services);
-        // A private settings file, and no lookup may leave the machine.
-        services.AddSingleton<ISettingsStore>(new JsonSettingsStore(Path.Combine(_dir, "settings.json")));
-        services.AddSingleton<IAirgapPolicy>(sp => new SessionAirgapPolicy(new AirgapPolicy(sp.GetRequiredService<ISettingsStore>())));
-        _provider = services.BuildServiceProvider();
-    }
+    public void Dispose() => _services.Dispose();
 
-    public void Dispose()
-    {
-        _provider.Dispose();
-        try { Directory.Delete(_dir, recursive: true); } catch (IOException) { }
-    }
-
-    private static async Task<bool> WaitFor(Func<bool> condition, TimeSpan limit)
-    {
-        var deadline = DateTime.UtcNow + limit;
-        while (!condition())
-        {
-            if (DateTime.UtcNow > deadline) return false;
-            await Task.Delay(100);
-        }
-        return true;
-    }
+    private static Task<bool> WaitFor(Func<bool> condition, TimeSpan limit) => ProgramServices.WaitFor(condition, limit);
 
     [Fact]
     public async Task EmptyOrMalformedTargetShowsValidationErrorAndDoesNotStart()
     {
-        var tab = _provider.GetRequiredService<TraceTabViewModel>();
+        var tab = _services.Get<TraceTabViewModel>();
 
         Assert.False(tab.CanStart);
         await tab.StartCommand.ExecuteAsync(null);
@@ -64,7 +39,7 @@ public sealed class TraceTabViewModelTests : IDisposable
     [Fact]
     public async Task LoopbackTraceShowsTheHopPausesResumesAndStops()
     {
-        var tab = _provider.GetRequiredService<TraceTabViewModel>();
+        var tab = _services.Get<TraceTabViewModel>();
         tab.TargetInput = "127.0.0.1";
         tab.SelectedInterval = "0.5s";
         Assert.True(tab.CanStart);
