@@ -119,7 +119,7 @@ public static partial class SelfTest
 
             // No answering host is a Skip, not a Fail; only an error outside the loop fails the
             // phase.
-            return Skip("no SSH banner — SSH not reachable on any target");
+            return Skip($"no SSH banner — SSH not reachable on {string.Join(", ", hosts.Select(h => $"{h.Ip}:{h.Port}"))}");
         }
         catch (Exception ex)
         {
