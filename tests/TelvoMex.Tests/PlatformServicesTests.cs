@@ -1,6 +1,8 @@
 using System.Net;
 using System.Net.NetworkInformation;
 using System.Security.Cryptography;
+using Microsoft.Extensions.DependencyInjection;
+using TelvoMex.App;
 using TelvoMex.Core.Updates;
 using TelvoMex.Platform;
 using TelvoMex.Platform.Abstractions;
@@ -14,12 +16,15 @@ namespace TelvoMex.Tests;
 /// </summary>
 public class PlatformServicesTests
 {
-    private readonly MacOsNetworkService _network = new();
+    private readonly ServiceProvider _registered = new ServiceCollection().AddPlatformServices().BuildServiceProvider();
+    private readonly MacOsNetworkService _network;
+
+    public PlatformServicesTests() => _network = Assert.IsType<MacOsNetworkService>(_registered.GetRequiredService<IPlatformNetwork>());
 
     [Fact]
     public void System_names_this_host_and_its_os()
     {
-        IPlatformSystem system = new MacOsSystemService();
+        IPlatformSystem system = _registered.GetRequiredService<IPlatformSystem>();
 
         Assert.Equal(Dns.GetHostName(), system.GetHostName());
         Assert.Equal(system.GetHostName(), system.GetHostname());
@@ -40,7 +45,7 @@ public class PlatformServicesTests
     [Fact]
     public async Task Elevation_matches_root_or_cap_net_raw()
     {
-        IPlatformElevation elevation = new MacOsElevationService();
+        IPlatformElevation elevation = _registered.GetRequiredService<IPlatformElevation>();
         var capNetRaw = OperatingSystem.IsLinux() && MacOsElevationService.HasCapability(File.ReadAllText("/proc/self/status"), 13);
 
         Assert.Equal(Environment.IsPrivilegedProcess || capNetRaw, elevation.IsElevated);
@@ -119,7 +124,7 @@ public class PlatformServicesTests
         Assert.True(table.WasRead, table.UnavailableReason);
         Assert.All(table.Entries, e => Assert.True(IPAddress.TryParse(e.IpAddress, out _)));
 
-        var prober = new MacOsArpProber(_network);
+        var prober = _registered.GetRequiredService<IArpProber>();
         Assert.Equal(ArpProbeResult.NoResponse, await prober.LookupCachedAsync("not an address"));
         if (table.Entries.FirstOrDefault(e => e.MacAddress is { Length: > 0 }) is { } known)
         {
@@ -165,7 +170,7 @@ public class PlatformServicesTests
     [Fact]
     public void Update_staging_folder_is_private_to_this_user()
     {
-        var outcome = new HandOffUpdateStagingArea().Create();
+        var outcome = _registered.GetRequiredService<IUpdateStagingArea>().Create();
 
         Assert.Null(outcome.Refusal);
         try
@@ -184,7 +189,7 @@ public class PlatformServicesTests
     [Fact]
     public async Task Hand_off_installer_keeps_a_verified_download_and_deletes_a_tampered_one()
     {
-        var installer = new HandOffInstallerService();
+        var installer = _registered.GetRequiredService<IInstallerService>();
         Assert.Equal(InstallEdition.Portable, installer.DetectInstallEdition());
 
         var path = Path.GetTempFileName();
