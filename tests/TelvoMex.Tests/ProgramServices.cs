@@ -6,7 +6,8 @@ namespace TelvoMex.Tests;
 
 /// <summary>
 /// The program's own registrations (AppCompositionRoot.Configure) with a private settings file;
-/// <paramref name="airgapped"/> forces airgap so no lookup leaves the machine.
+/// <paramref name="airgapped"/> saves airgap on with in-app DNS blocked, so no lookup (not even a
+/// hop's reverse name) leaves the machine.
 /// </summary>
 public sealed class ProgramServices : IDisposable
 {
@@ -16,9 +17,10 @@ public sealed class ProgramServices : IDisposable
     {
         var services = new ServiceCollection();
         AppCompositionRoot.Configure(services);
-        services.AddSingleton<ISettingsStore>(new JsonSettingsStore(Path.Combine(_dir, "settings.json")));
+        var store = new JsonSettingsStore(Path.Combine(_dir, "settings.json"));
         if (airgapped)
-            services.AddSingleton<IAirgapPolicy>(sp => new SessionAirgapPolicy(new AirgapPolicy(sp.GetRequiredService<ISettingsStore>())));
+            store.Save(store.Current with { Airgap = new AirgapSettings { Enabled = true, BlockInAppDns = true } });
+        services.AddSingleton<ISettingsStore>(store);
         Provider = services.BuildServiceProvider();
     }
 

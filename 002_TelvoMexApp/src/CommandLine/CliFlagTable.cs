@@ -43,6 +43,11 @@ namespace TelvoMex.App.CommandLine
         public static readonly IReadOnlyList<CliFlag> All = new[]
         {
             // ── Mode launchers (A1/CLI-D4) — also carried by protocol-association ──
+            new CliFlag("--trace",     System.Array.Empty<string>(), CliArity.TargetList, CliCategory.ModeLaunchers,
+                        "<target>...", new[]
+                        {
+                            "Open a trace tab for each target (the same as bare targets).",
+                        }),
             new CliFlag("--monitor",   new[] { "-m" }, CliArity.TargetList, CliCategory.ModeLaunchers,
                         "<target>...", new[]
                         {
