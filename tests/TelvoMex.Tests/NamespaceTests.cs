@@ -119,7 +119,9 @@ public sealed class NamespaceTests : IDisposable
     [Fact]
     public async Task DashboardMonitorsDnsNtpAndASilentHost()
     {
-        var dash = _services.Get<DashboardViewModel>();
+        // The DNS probe is in-app DNS: this test alone leaves it unblocked (its targets are addresses).
+        using var services = new ProgramServices(blockInAppDns: false);
+        var dash = services.Get<DashboardViewModel>();
         dash.AutoStartOnAdd = false;
         dash.ProbeIntervalSeconds = 1;
         dash.ProbeTimeoutMs = 800;
@@ -194,7 +196,8 @@ public sealed class NamespaceTests : IDisposable
         {
             await page.StopCaptureCommand.ExecuteAsync(null);
         }
-        Assert.False(page.IsCapturing);
+        // The capture's end is posted back to the context the page was built on.
+        Assert.True(await WaitFor(() => !page.IsCapturing, TimeSpan.FromSeconds(5)));
 
         var l = page.Neighbors.Single(n => n.Protocol == "LLDP");
         Assert.Equal("00:11:22:33:44:55", l.DeviceId);
@@ -253,7 +256,8 @@ public sealed class NamespaceTests : IDisposable
         {
             await page.StopCaptureCommand.ExecuteAsync(null);
         }
-        Assert.False(page.IsCapturing);
+        // The capture's end is posted back to the context the page was built on.
+        Assert.True(await WaitFor(() => !page.IsCapturing, TimeSpan.FromSeconds(5)));
         var packet = page.Packets.First(p => p.Protocol == "mDNS");
         Assert.Equal(SenderAddr, packet.SourceAddress);
         Assert.Equal($"{SenderAddr}:5353", packet.SourceDisplay);

@@ -6,20 +6,20 @@ namespace TelvoMex.Tests;
 
 /// <summary>
 /// The program's own registrations (AppCompositionRoot.Configure) with a private settings file;
-/// <paramref name="airgapped"/> saves airgap on with in-app DNS blocked, so no lookup (not even a
-/// hop's reverse name) leaves the machine.
+/// <paramref name="airgapped"/> saves airgap on, and <paramref name="blockInAppDns"/> blocks in-app DNS
+/// too, so no lookup (not even a hop's reverse name) leaves the machine.
 /// </summary>
 public sealed class ProgramServices : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("telvomex-tests-").FullName;
 
-    public ProgramServices(bool airgapped = true)
+    public ProgramServices(bool airgapped = true, bool blockInAppDns = true)
     {
         var services = new ServiceCollection();
         AppCompositionRoot.Configure(services);
         var store = new JsonSettingsStore(Path.Combine(_dir, "settings.json"));
         if (airgapped)
-            store.Save(store.Current with { Airgap = new AirgapSettings { Enabled = true, BlockInAppDns = true } });
+            store.Save(store.Current with { Airgap = new AirgapSettings { Enabled = true, BlockInAppDns = blockInAppDns } });
         services.AddSingleton<ISettingsStore>(store);
         Provider = services.BuildServiceProvider();
     }
