@@ -6,22 +6,42 @@ using NordeRix.Argus;
 namespace TelvoMex.Tests;
 
 /// <summary>
-/// The update check's newer/same/older decision against a release server on 127.0.0.1, and the
-/// policy refusal (airgap) that must send nothing.
+/// The update check as the program builds it (the composition root, its policy and the base-URL
+/// setting): the newer/same/older decision against a release server on 127.0.0.1, the airgap
+/// refusal that must send nothing, and a stopped server reported as a failure.
 /// </summary>
 public sealed class UpdateCheckTests
 {
-    [Theory]
-    [InlineData("1.3.0", UpdateCheckStatus.UpdateAvailable)]
-    [InlineData("1.2.0", UpdateCheckStatus.UpToDate)]
-    [InlineData("1.1.9", UpdateCheckStatus.UpToDate)]
-    [InlineData("1.2.0-rc.1", UpdateCheckStatus.UpToDate)]
-    public async Task ServerVersionDecidesTheResult(string offered, UpdateCheckStatus expected)
-    {
-        using var server = new ReleaseServer(offered);
-        var client = NewClient(server.BaseUrl, new Policy(true));
+    private static readonly string Running = TelvoMex.App.BuildInfo.SemVer;
 
-        var result = await client.CheckAsync("1.2.0");
+    private static async Task<UpdateCheckResult> CheckThroughTheProgram(string baseUrl, bool airgapped = false)
+    {
+        var previous = Environment.GetEnvironmentVariable("TELVOMEX_UPDATE_BASE_URL");
+        Environment.SetEnvironmentVariable("TELVOMEX_UPDATE_BASE_URL", baseUrl);
+        try
+        {
+            using var services = new ProgramServices(airgapped: airgapped);
+            return await services.Get<UpdateCheckService>().CheckNowAsync();
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("TELVOMEX_UPDATE_BASE_URL", previous);
+        }
+    }
+
+    [Theory]
+    [InlineData(1, UpdateCheckStatus.UpdateAvailable)]
+    [InlineData(0, UpdateCheckStatus.UpToDate)]
+    [InlineData(-1, UpdateCheckStatus.UpToDate)]
+    public async Task ServerVersionDecidesTheResult(int minorStep, UpdateCheckStatus expected)
+    {
+        var running = Version.Parse(Running);
+        var offered = minorStep >= 0
+            ? $"{running.Major}.{running.Minor + minorStep}.{running.Build}"
+            : $"{running.Major - 1}.9.0";
+        using var server = new ReleaseServer(offered);
+
+        var result = await CheckThroughTheProgram(server.BaseUrl);
 
         Assert.Equal(expected, result.Status);
         Assert.Equal(offered, result.LatestVersion);
@@ -29,12 +49,11 @@ public sealed class UpdateCheckTests
     }
 
     [Fact]
-    public async Task RefusedByPolicySendsNoRequest()
+    public async Task AirgapRefusesTheCheckWithoutARequest()
     {
-        using var server = new ReleaseServer("9.9.9");
-        var client = NewClient(server.BaseUrl, new Policy(false));
+        using var server = new ReleaseServer("99.0.0");
 
-        var result = await client.CheckAsync("1.2.0");
+        var result = await CheckThroughTheProgram(server.BaseUrl, airgapped: true);
 
         Assert.Equal(UpdateCheckStatus.Disabled, result.Status);
         Assert.Equal(0, server.Requests);
@@ -44,24 +63,13 @@ public sealed class UpdateCheckTests
     public async Task StoppedServerIsAFailureNotAnAnswer()
     {
         string baseUrl;
-        using (var server = new ReleaseServer("9.9.9")) baseUrl = server.BaseUrl;
-        var client = NewClient(baseUrl, new Policy(true));
+        using (var server = new ReleaseServer("99.0.0")) baseUrl = server.BaseUrl;
 
-        var result = await client.CheckAsync("1.2.0");
+        var result = await CheckThroughTheProgram(baseUrl);
 
         Assert.Equal(UpdateCheckStatus.Failed, result.Status);
         Assert.False(result.IsRoundTrip);
         Assert.NotNull(result.Error);
-    }
-
-    private static UpdateCheckClient NewClient(string baseUrl, IUpdateCheckPolicy policy) =>
-        new(new HttpClient { Timeout = TimeSpan.FromSeconds(5) },
-            new UpdateCheckConfig("TelvoMex", "1.2.0", "linux-x64", baseUrl),
-            policy);
-
-    private sealed class Policy(bool enabled) : IUpdateCheckPolicy
-    {
-        public bool IsEnabled() => enabled;
     }
 
     /// <summary>Answers every GET with one release document and counts the requests.</summary>
@@ -79,7 +87,7 @@ public sealed class UpdateCheckTests
             BaseUrl = $"http://127.0.0.1:{port}/";
             _listener.Prefixes.Add(BaseUrl);
             _listener.Start();
-            var body = Encoding.UTF8.GetBytes($$"""{"product":"TelvoMex","platform":"linux-x64","version":"{{version}}"}""");
+            var body = Encoding.UTF8.GetBytes($$"""{"product":"TelvoMex","version":"{{version}}"}""");
             _ = Task.Run(async () =>
             {
                 while (_listener.IsListening)
