@@ -120,7 +120,7 @@ public sealed class AlertEngine
         AlertRaised?.Invoke(this, alert);
     }
 
-    private static AlertThresholds FromSettings(AlertThresholdsSettings s) => new()
+    internal static AlertThresholds FromSettings(AlertThresholdsSettings s) => new()
     {
         RttMs = s.RttWarningMs,
         RttConsecutive = s.ConsecutiveBreaches,

@@ -681,19 +681,8 @@ public sealed partial class DashboardViewModel : ObservableObject
     }
 
     /// <summary>The engine used when none is injected: the default alert levels of the settings.</summary>
-    private static AlertThresholds DefaultThresholds(ISettingsStore? settings)
-    {
-        var s = settings?.Current.AlertThresholds ?? new AlertThresholdsSettings();
-        return new AlertThresholds
-        {
-            RttMs = s.RttWarningMs,
-            RttConsecutive = s.ConsecutiveBreaches,
-            LinkLossPercent = s.LossWarningPercent,
-            LinkLossConsecutive = s.ConsecutiveBreaches,
-            JitterMs = s.JitterWarningMs,
-            JitterConsecutive = s.ConsecutiveBreaches,
-        };
-    }
+    private static AlertThresholds DefaultThresholds(ISettingsStore? settings) =>
+        AlertEngine.FromSettings(settings?.Current.AlertThresholds ?? new AlertThresholdsSettings());
 
     // ---- Presets --------------------------------------------------------------------------
 
