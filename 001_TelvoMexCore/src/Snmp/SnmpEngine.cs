@@ -218,7 +218,8 @@ public sealed class SnmpEngine
         return hosts;
     }
 
-    private async Task<IPAddress> ResolveAsync(string host, CancellationToken ct)
+    /// <summary>Resolves a host through the program's DNS resolver, so the airgap's DNS block holds.</summary>
+    internal async Task<IPAddress> ResolveAsync(string host, CancellationToken ct)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(host);
         if (IPAddress.TryParse(host.Trim(), out var literal)) return literal;

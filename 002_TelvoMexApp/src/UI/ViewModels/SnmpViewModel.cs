@@ -178,7 +178,7 @@ public sealed partial class SnmpViewModel : ObservableObject
             else
             {
                 StatusText = $"Probing {target}:{port} ({credentials})…";
-                var address = await ResolveAsync(target, ct);
+                var address = await _engine.ResolveAsync(target, ct);
                 var result = await _engine.ProbeHostAsync(address, credentials, port, TimeoutMs, ct);
                 _ui.Post(() => DiscoveryResults.Add(result));
                 if (!result.IsResponsive)
@@ -307,15 +307,6 @@ public sealed partial class SnmpViewModel : ObservableObject
     {
         if (ReferenceEquals(_runCts, cts)) _runCts = null;
         IsRunning = false;
-    }
-
-    private static async Task<IPAddress> ResolveAsync(string host, CancellationToken ct)
-    {
-        if (IPAddress.TryParse(host, out var literal)) return literal;
-        var addresses = await Dns.GetHostAddressesAsync(host, ct);
-        return addresses.FirstOrDefault(a => a.AddressFamily == AddressFamily.InterNetwork)
-               ?? addresses.FirstOrDefault()
-               ?? throw new InvalidOperationException($"{host} has no address");
     }
 
     /// <summary>Hands each walk row to the page as it arrives, on the walking thread.</summary>
