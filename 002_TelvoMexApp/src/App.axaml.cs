@@ -288,6 +288,9 @@ public class App : Avalonia.Application
             try
             {
                 var updateRunner = provider.GetRequiredService<UpdateCheckRunner>();
+                // Each check's result reaches the window, which offers a newer release.
+                provider.GetRequiredService<UpdateCheckService>().CheckCompleted +=
+                    (_, result) => Dispatcher.UIThread.Post(() => viewModel.OfferUpdate(result));
                 updateRunner.Start();
                 desktop.Exit += (_, _) => updateRunner.Stop();
                 logger.LogDebug("UpdateCheckRunner started");

@@ -139,6 +139,8 @@ public static class AppCompositionRoot
             new HttpUpdateDownloader(
                 handler: null,
                 logger: sp.GetService<ILogger<HttpUpdateDownloader>>()));
+        // Update Now: the offered release's asset, staged, downloaded and verified.
+        services.AddSingleton<UpdateCheck.UpdateNowRunner>();
 
         // DNS resolution
         services.AddSingleton<IDnsResolver, DnsResolver>();

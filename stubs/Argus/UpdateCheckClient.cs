@@ -9,7 +9,8 @@ using Microsoft.Extensions.Logging.Abstractions;
 
 /// <summary>
 /// One HTTP GET of <c>{BaseUrl}/v1/releases/latest?product=…&amp;platform=…</c>, whose JSON answer
-/// carries <c>version</c> (and optionally <c>url</c>, <c>notes</c>), compared with the running
+/// carries <c>version</c> (and optionally <c>url</c>, <c>notes</c>, and the asset maps
+/// <c>downloads</c> and <c>sha256</c>: objects from asset name to link and to digest), compared with the running
 /// version. The policy is asked first: while it refuses, nothing is sent. A check that reached
 /// the server is recorded through the persister.
 /// </summary>
@@ -86,7 +87,9 @@ public sealed class UpdateCheckClient
                 currentVersion,
                 latest,
                 root.TryGetProperty("url", out var u) && u.ValueKind == JsonValueKind.String ? u.GetString() : null,
-                root.TryGetProperty("notes", out var n) && n.ValueKind == JsonValueKind.String ? n.GetString() : null);
+                root.TryGetProperty("notes", out var n) && n.ValueKind == JsonValueKind.String ? n.GetString() : null,
+                Downloads: StringMap(root, "downloads"),
+                Sha256: StringMap(root, "sha256"));
         }
         catch (Exception ex) when ((ex is HttpRequestException or TaskCanceledException or JsonException or FormatException or InvalidOperationException)
                                    && !cancellationToken.IsCancellationRequested)
@@ -96,4 +99,11 @@ public sealed class UpdateCheckClient
             return new UpdateCheckResult(UpdateCheckStatus.Failed, currentVersion, Error: $"{url}: {reason}");
         }
     }
+
+    /// <summary>The string members of the object <paramref name="name"/>, or null when there is none.</summary>
+    private static IReadOnlyDictionary<string, string>? StringMap(JsonElement root, string name) =>
+        root.TryGetProperty(name, out var map) && map.ValueKind == JsonValueKind.Object
+            ? map.EnumerateObject().Where(p => p.Value.ValueKind == JsonValueKind.String)
+                .ToDictionary(p => p.Name, p => p.Value.GetString()!)
+            : null;
 }

@@ -16,7 +16,9 @@ public enum UpdateCheckStatus
 
 /// <summary>
 /// What one check found. <see cref="LatestVersion"/> and <see cref="DownloadUrl"/> are set when
-/// the server answered; <see cref="Error"/> when it did not.
+/// the server answered; <see cref="Error"/> when it did not. <see cref="Downloads"/> is the
+/// release's asset map (asset name → download link) and <see cref="Sha256"/> the published digest
+/// of each asset (asset name → lowercase hex), when the release document carries them.
 /// </summary>
 public sealed record UpdateCheckResult(
     UpdateCheckStatus Status,
@@ -24,7 +26,9 @@ public sealed record UpdateCheckResult(
     string? LatestVersion = null,
     string? DownloadUrl = null,
     string? Notes = null,
-    string? Error = null)
+    string? Error = null,
+    IReadOnlyDictionary<string, string>? Downloads = null,
+    IReadOnlyDictionary<string, string>? Sha256 = null)
 {
     /// <summary>True when the server was reached and its answer read.</summary>
     public bool IsRoundTrip => Status is UpdateCheckStatus.UpToDate or UpdateCheckStatus.UpdateAvailable;

@@ -15,6 +15,7 @@ public class UpdateCheckService
     private sealed class SharedState
     {
         public readonly SemaphoreSlim Gate = new(1, 1);
+        public EventHandler<UpdateCheckResult>? Completed;
     }
 
     private readonly UpdateCheckClient _client;
@@ -52,6 +53,16 @@ public class UpdateCheckService
         _state = shared._state;
     }
 
+    /// <summary>
+    /// Raised with the result of every check, scheduled or on demand, on the thread that ran it;
+    /// every handle on the same service raises it.
+    /// </summary>
+    public event EventHandler<UpdateCheckResult>? CheckCompleted
+    {
+        add => _state.Completed += value;
+        remove => _state.Completed -= value;
+    }
+
     /// <summary>Checks now, whatever the schedule says. The policy still decides.</summary>
     public async Task<UpdateCheckResult> CheckNowAsync(CancellationToken cancellationToken = default)
     {
@@ -67,6 +78,7 @@ public class UpdateCheckService
         }
         _logger.LogInformation("Update check: {Status} (running {Current}, latest {Latest}){Error}",
             result.Status, result.CurrentVersion, result.LatestVersion ?? "-", result.Error is null ? "" : " " + result.Error);
+        _state.Completed?.Invoke(this, result);
         return result;
     }
 

@@ -3,10 +3,13 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
+using NordeRix.Argus;
+using TelvoMex.App.UpdateCheck;
 using TelvoMex.Core.Dns;
 using TelvoMex.Core.Lifecycle;
 using TelvoMex.Core.Session;
 using TelvoMex.Core.Settings;
+using TelvoMex.Core.Updates;
 using TelvoMex.Platform.Abstractions;
 using TelvoMex.UI.Dialogs;
 using TelvoMex.UI.Modes;
@@ -230,6 +233,62 @@ public sealed partial class MainWindowViewModel : ObservableObject
 
     /// <summary>"Administrator" or "Standard user" — raw-socket probes need the former.</summary>
     public string ElevationText { get; }
+
+    // ---- Offered update -------------------------------------------------------------------
+
+    // The release the window offers, while it does.
+    private UpdateCheckResult? _offeredUpdate;
+
+    [ObservableProperty] private bool _isUpdateOffered;
+    [ObservableProperty] private string _updateOfferText = "";
+    [ObservableProperty] private string _updateProgressText = "";
+    [ObservableProperty] private string _updateStatusText = "";
+
+    /// <summary>
+    /// Offers the release a check found, unless it is not newer or is the version the operator
+    /// dismissed (<see cref="UpdateCheckSettings.DismissedUpdateVersion"/>).
+    /// </summary>
+    public void OfferUpdate(UpdateCheckResult result)
+    {
+        ArgumentNullException.ThrowIfNull(result);
+        if (result.Status != UpdateCheckStatus.UpdateAvailable || result.LatestVersion is null
+            || result.LatestVersion == _settings.Current.UpdateCheck.DismissedUpdateVersion)
+            return;
+        _offeredUpdate = result;
+        UpdateOfferText = $"TelvoMex {result.LatestVersion} is available (running {result.CurrentVersion})"
+                          + (string.IsNullOrWhiteSpace(result.Notes) ? "" : " — " + result.Notes);
+        UpdateProgressText = "";
+        UpdateStatusText = "";
+        IsUpdateOffered = true;
+        StatusText = "Update available: TelvoMex " + result.LatestVersion;
+    }
+
+    /// <summary>Downloads and verifies the offered release, showing the progress and the outcome.</summary>
+    [RelayCommand]
+    private async Task UpdateNowAsync()
+    {
+        if (_offeredUpdate is null) return;
+        var progress = new Progress<UpdateDownloadProgress>(p => UpdateProgressText = p.TotalBytes is > 0 and var total
+            ? $"Downloaded {p.BytesReceived:N0} of {total:N0} bytes ({p.BytesReceived * 100 / total} %)"
+            : $"Downloaded {p.BytesReceived:N0} bytes");
+        UpdateStatusText = "Downloading TelvoMex " + _offeredUpdate.LatestVersion + "…";
+        UpdateStatusText = await _services.GetRequiredService<UpdateNowRunner>()
+            .RunAsync(_offeredUpdate, progress, CancellationToken.None).ConfigureAwait(true);
+        StatusText = UpdateStatusText;
+    }
+
+    /// <summary>Records the offered version as dismissed and hides the offer.</summary>
+    [RelayCommand]
+    private void DismissUpdate()
+    {
+        if (_offeredUpdate?.LatestVersion is not { } version) return;
+        var current = _settings.Current;
+        if (!_settings.TrySave(current with { UpdateCheck = current.UpdateCheck with { DismissedUpdateVersion = version } },
+                out var error, _logger))
+            StatusText = "Dismissal not saved: " + error;
+        _offeredUpdate = null;
+        IsUpdateOffered = false;
+    }
 
     // ---- View toggles (persisted in Display settings) ----------------------------------------
 
@@ -478,7 +537,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         {
             Title = "Settings",
             Width = 480,
-            Height = 420,
+            Height = 480,
             WindowStartupLocation = Avalonia.Controls.WindowStartupLocation.CenterOwner,
             Content = new Avalonia.Controls.ContentControl { Content = Settings },
         };

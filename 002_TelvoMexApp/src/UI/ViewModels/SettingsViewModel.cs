@@ -7,7 +7,8 @@ using TelvoMex.UI.Theme;
 namespace TelvoMex.UI.ViewModels;
 
 /// <summary>
-/// The Settings page: the probe defaults a new trace starts with and the theme. Values are
+/// The Settings page: the probe defaults a new trace starts with, the theme, and whether the
+/// update check runs (Settings → Updates). Values are
 /// edited here and only reach the settings file on <see cref="SaveCommand"/>; a theme choice
 /// is previewed live through <see cref="DisplayPreview"/> until then. Built without a store
 /// (self-test) it holds and resets values in memory only.
@@ -16,6 +17,7 @@ public sealed partial class SettingsViewModel : ObservableObject
 {
     private static readonly ProbeDefaultsSettings Defaults = new();
     private static readonly DisplaySettings DisplayDefaults = new();
+    private static readonly UpdateCheckSettings UpdateDefaults = new();
 
     private readonly ISettingsStore? _store;
     private readonly DisplayPreview? _preview;
@@ -29,6 +31,7 @@ public sealed partial class SettingsViewModel : ObservableObject
     [ObservableProperty] private int _maxHops = Defaults.MaxHops;
     [ObservableProperty] private int _payloadSize = Defaults.PayloadSize;
     [ObservableProperty] private string _theme = DisplayDefaults.Theme;
+    [ObservableProperty] private bool _checkForUpdatesEnabled = UpdateDefaults.CheckForUpdatesEnabled;
 
     /// <summary>The outcome of the last save, or empty.</summary>
     [ObservableProperty] private string _statusText = "";
@@ -48,6 +51,7 @@ public sealed partial class SettingsViewModel : ObservableObject
         MaxHops = settings.ProbeDefaults.MaxHops;
         PayloadSize = settings.ProbeDefaults.PayloadSize;
         Theme = settings.Display.Theme;
+        CheckForUpdatesEnabled = settings.UpdateCheck.CheckForUpdatesEnabled;
         // Loading is not a choice by the operator: nothing to preview.
         _preview?.Clear();
     }
@@ -67,10 +71,11 @@ public sealed partial class SettingsViewModel : ObservableObject
         MaxHops = Defaults.MaxHops;
         PayloadSize = Defaults.PayloadSize;
         Theme = DisplayDefaults.Theme;
+        CheckForUpdatesEnabled = UpdateDefaults.CheckForUpdatesEnabled;
         StatusText = "Defaults restored — Save to keep them";
     }
 
-    /// <summary>Writes the probe defaults and theme in one save; a failure is shown, not swallowed.</summary>
+    /// <summary>Writes the probe defaults, theme and update switch in one save; a failure is shown, not swallowed.</summary>
     [RelayCommand]
     private void Save()
     {
@@ -93,6 +98,7 @@ public sealed partial class SettingsViewModel : ObservableObject
                     MaxHops = MaxHops,
                     PayloadSize = PayloadSize,
                 },
+                UpdateCheck = s.UpdateCheck with { CheckForUpdatesEnabled = CheckForUpdatesEnabled },
             });
         if (ok)
         {
