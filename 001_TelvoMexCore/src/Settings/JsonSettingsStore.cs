@@ -46,7 +46,7 @@ public sealed class JsonSettingsStore : ISettingsStore
         }
 
         // Reached when there is no marker or the marker check threw.
-        string appData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+        string appData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify);
         return Path.Combine(appData, "TelvoMex", "settings.json");
     }
 
