@@ -98,4 +98,15 @@ public sealed class PageViewModelTests : IDisposable
         Assert.Empty(page.WalkResults);
         Assert.Contains("no SNMP answer", page.StatusText);
     }
+
+    [Fact]
+    public async Task OuiPageKeepsItsAnswerWhenShownAgain()
+    {
+        var page = await Page<OuiLookupViewModel>();
+        page.SearchText = "ZZ:12:xx";
+        await page.SearchCommand.ExecuteAsync(null);
+        await page.InitializeAsync();
+
+        Assert.Contains("is not a valid MAC address", page.StatusText);
+    }
 }

@@ -44,6 +44,7 @@ public sealed partial class OuiLookupViewModel : ObservableObject
     /// <summary>Loads the embedded registry (once); the page calls it when first shown.</summary>
     public async Task InitializeAsync()
     {
+        if (_database.IsLoaded) return;
         await _database.LoadAsync().ConfigureAwait(true);
         StatusText = _database.IsLoaded
             ? $"OUI database: {_database.EntryCount:N0} registry blocks loaded."
