@@ -461,7 +461,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         var dialog = new Avalonia.Controls.Window
         {
             Title = "Subnet Calculator — " + cidr.Trim(),
-            Width = 900,
+            Width = 1100,
             Height = 640,
             WindowStartupLocation = Avalonia.Controls.WindowStartupLocation.CenterOwner,
             Content = new Avalonia.Controls.ContentControl { Content = Subnet },
