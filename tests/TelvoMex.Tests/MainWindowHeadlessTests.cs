@@ -31,6 +31,13 @@ public sealed class MainWindowHeadlessTests
     };
 
     [Fact]
+    public void ViewLocatorLeavesAvaloniasOwnViewModelsToAvalonia()
+    {
+        Assert.False(new ViewLocator().Match(new Avalonia.Dialogs.Internal.ManagedFileChooserFilterViewModel(new("CSV"))));
+        Assert.True(new ViewLocator().Match(new SettingsViewModel()));
+    }
+
+    [Fact]
     public async Task EveryModeShowsItsPageAndViewTogglesPersist()
     {
         var configHome = Directory.CreateTempSubdirectory("telvomex-mainwindow-").FullName;

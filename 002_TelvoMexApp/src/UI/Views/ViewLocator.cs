@@ -15,7 +15,8 @@ public sealed class ViewLocator : IDataTemplate
     private static readonly ConcurrentDictionary<Type, Type?> ViewTypes = new();
 
     public bool Match(object? data) =>
-        data is not null && data.GetType().Name.EndsWith("ViewModel", StringComparison.Ordinal);
+        data is not null && data.GetType().Assembly == typeof(ViewLocator).Assembly
+        && data.GetType().Name.EndsWith("ViewModel", StringComparison.Ordinal);
 
     public Control? Build(object? param)
     {
