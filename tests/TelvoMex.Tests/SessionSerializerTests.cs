@@ -103,6 +103,31 @@ public sealed class SessionSerializerTests : IDisposable
     }
 
     [Fact]
+    public async Task AutoSavedTraceKeepsItsProbeModeIntervalDscpAndStartTime()
+    {
+        using var services = new ProgramServices();
+        var vm = services.Get<TelvoMex.UI.ViewModels.MainWindowViewModel>();
+        var tab = vm.OpenNewTabWithTarget("127.0.0.1", startTrace: false);
+        tab.SelectedProbeMode = TelvoMex.UI.ViewModels.TraceTabViewModel.UdpMode;
+        tab.SelectedInterval = "5s";
+        tab.SelectedDscp = "EF (46)";
+        var before = DateTimeOffset.UtcNow;
+        await tab.StartCommand.ExecuteAsync(null);
+        tab.SelectedProbeMode = TelvoMex.UI.ViewModels.TraceTabViewModel.IcmpMode; // not applied to the running trace
+        await tab.StopCommand.ExecuteAsync(null);
+
+        using var saver = new SessionAutoSaver(_dir, _serializer, NullLogger<SessionAutoSaver>.Instance,
+            interval: TimeSpan.FromMinutes(1), retention: TimeSpan.Zero, maxFiles: 3) { GetCurrentSession = vm.BuildSessionSnapshot };
+        Assert.True(saver.SaveNow());
+        var trace = Assert.Single(_serializer.Load(Directory.GetFiles(_dir, "autosave_*").Single())!.TraceSessions);
+
+        Assert.Equal("Udp", trace.ProbeMode);
+        Assert.Equal(5, trace.IntervalSeconds);
+        Assert.Equal(46, trace.DscpValue);
+        Assert.InRange(trace.StartedAt, before, DateTimeOffset.UtcNow);
+    }
+
+    [Fact]
     public void PresetSavedLoadsBackAndDeletes()
     {
         var store = new DashboardPresetStore(Path.Combine(_dir, "Presets"), NullLogger<DashboardPresetStore>.Instance);

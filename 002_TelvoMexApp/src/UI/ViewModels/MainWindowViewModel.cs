@@ -311,10 +311,16 @@ public sealed partial class MainWindowViewModel : ObservableObject
 
         foreach (var tab in TraceTabs.ToArray())
         {
+            var config = tab.Config; // the trace's own settings; the tab's choices before its first start
             var data = new TraceSessionData
             {
                 Target = tab.TargetInput ?? "",
-                MaxHops = _settings.Current.ProbeDefaults.MaxHops,
+                ProbeMode = (config?.Mode ?? TraceTabViewModel.ToProbeMode(tab.SelectedProbeMode)).ToString(),
+                IntervalSeconds = config?.Interval.TotalSeconds ?? TraceTabViewModel.ParseInterval(tab.SelectedInterval),
+                TimeoutSeconds = config?.Timeout.TotalSeconds ?? _settings.Current.ProbeDefaults.TimeoutSeconds,
+                DscpValue = config?.DscpValue ?? TraceTabViewModel.ParseDscp(tab.SelectedDscp),
+                MaxHops = config?.MaxHops ?? _settings.Current.ProbeDefaults.MaxHops,
+                StartedAt = tab.StartedAt,
             };
             foreach (var hop in tab.Hops.ToArray())
             {

@@ -201,6 +201,12 @@ public sealed partial class TraceTabViewModel : ObservableObject
     /// <summary>The executor the running trace uses.</summary>
     [ObservableProperty] private string _executorName = "";
 
+    /// <summary>The settings the running (or last) trace was started with; null before the first start.</summary>
+    public ProbeSessionConfig? Config => _config;
+
+    /// <summary>When the running (or last) trace was started.</summary>
+    public DateTimeOffset StartedAt { get; private set; }
+
     public string SourceHostname { get; }
 
     public bool IsElevated => _elevation.IsElevated;
@@ -319,6 +325,7 @@ public sealed partial class TraceTabViewModel : ObservableObject
                 PayloadSize = Math.Max(0, _settings.Current.ProbeDefaults.PayloadSize),
             };
             _config = config;
+            StartedAt = DateTimeOffset.UtcNow;
 
             var scheduler = new SingleTargetScheduler(_engine, executor, config, _logger, _timerResolution);
             scheduler.TracerouteCycleCompleted += OnCycleCompleted;
