@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using Avalonia.Headless;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
 using TelvoMex.App;
@@ -6,6 +7,7 @@ using TelvoMex.App.CommandLine;
 using TelvoMex.App.SingleInstance;
 using TelvoMex.UI.Modes;
 using TelvoMex.UI.ViewModels;
+using TelvoMex.UI.Views;
 
 namespace TelvoMex.Tests;
 
@@ -98,5 +100,30 @@ public class CommandLineTests
 
         Assert.Equal(["127.0.0.1", "127.0.0.2"], vm.Dashboard.Targets.Select(t => t.Target));
         Assert.False(vm.Dashboard.IsProbing);
+    }
+
+    [Fact]
+    public async Task MonitorTcpPortStaysInTheProbeBoxForTheNextAdd()
+    {
+        using var services = new ProgramServices();
+        using var session = HeadlessUnitTestSession.StartNew(typeof(TelvoMex.App.App));
+        await await session.Dispatch(async () =>
+        {
+            var vm = services.Get<MainWindowViewModel>();
+            var dash = vm.Dashboard;
+            var window = new Avalonia.Controls.Window { Content = new DashboardView { DataContext = dash } };
+            window.Show();
+
+            // Handed to the running window, whose probe box shows ICMP.
+            await StartupIntentApplier.ApplyAsync(vm,
+                CliParser.Parse(["--monitor", "127.0.0.1", "--probe", "tcp", "--port", "2222", "--no-start"]), NullLogger.Instance);
+            Assert.Null(dash.AddTargetError);
+            dash.NewTargetInput = "127.0.0.2";
+            await dash.ConfirmAddTargetCommand.ExecuteAsync(null);
+
+            Assert.Null(dash.AddTargetError);
+            Assert.Equal(["TCP:2222", "TCP:2222"], dash.Targets.Select(t => t.ProbeMode));
+            window.Close();
+        }, CancellationToken.None);
     }
 }

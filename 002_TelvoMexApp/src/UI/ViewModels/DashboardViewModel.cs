@@ -92,7 +92,7 @@ public sealed partial class DashboardViewModel : ObservableObject
             ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "TelvoMex");
         _presets = new DashboardPresetStore(Path.Combine(settingsDir, "Presets"), NullLogger<DashboardPresetStore>.Instance);
 
-        ProbeModeChoices = MonitorProbeChoices.Build(settings?.Current.Dashboard.CustomTcpPorts);
+        ProbeModeChoices = new(MonitorProbeChoices.Build(settings?.Current.Dashboard.CustomTcpPorts));
         Targets.CollectionChanged += OnTargetsChanged;
         RefreshPresetNames();
     }
@@ -105,8 +105,8 @@ public sealed partial class DashboardViewModel : ObservableObject
     /// <summary>The alerts raised while monitoring, newest first.</summary>
     public ObservableCollection<string> Alerts { get; } = [];
 
-    /// <summary>The probe modes offered for a new target.</summary>
-    public IReadOnlyList<string> ProbeModeChoices { get; }
+    /// <summary>The probe modes offered for a new target, and any other one it was given (e.g. <c>--port 2222</c>).</summary>
+    public ObservableCollection<string> ProbeModeChoices { get; }
 
     /// <summary>The stored preset names.</summary>
     public ObservableCollection<string> PresetNames { get; } = [];
@@ -179,6 +179,12 @@ public sealed partial class DashboardViewModel : ObservableObject
     };
 
     // ---- Adding targets -------------------------------------------------------------------
+
+    /// <summary>A probe mode set from elsewhere joins the choices, so the probe box keeps it.</summary>
+    partial void OnNewTargetProbeModeChanged(string value)
+    {
+        if (MonitorProbeMode.Parse(value).IsHonoured && !ProbeModeChoices.Contains(value)) ProbeModeChoices.Add(value);
+    }
 
     /// <summary>
     /// Adds one target handed over from elsewhere (another page, <c>--monitor</c>), in the
