@@ -228,13 +228,15 @@ public sealed class NamespaceTests : IDisposable
         Assert.Contains(read, d => d.SequenceEqual(cdp));
     }
 
-    [Fact]
-    public async Task MulticastPageOnTheVethListsAnMdnsQueryWithItsSource()
+    [Theory]
+    [InlineData(true)]  // NIC capture, so the page listens on the veth only
+    [InlineData(false)] // the UDP join, on the chosen interface
+    public async Task MulticastPageOnTheVethListsAnMdnsQueryWithItsSource(bool portAny)
     {
         var page = _services.Get<MulticastViewModel>();
         page.GroupAddress = "224.0.0.251";
         page.Port = 5353;
-        page.PortAny = true;             // NIC capture, so the page listens on the veth only
+        page.PortAny = portAny;
         page.InterfaceName = CaptureIf;
         await page.JoinGroupCommand.ExecuteAsync(null);
         try

@@ -69,9 +69,10 @@ public class MulticastReceiver : IDisposable
     /// <summary>
     /// Joins the group and returns the membership the join produces — the join
     /// half of <see cref="ListenAsync"/>, which calls this and then
-    /// <see cref="ReceiveAsync"/>.
+    /// <see cref="ReceiveAsync"/>. A named <paramref name="interfaceName"/> is joined by its index,
+    /// so an interface without an IPv4 address of its own can be joined too.
     /// </summary>
-    public virtual async Task<MulticastMembership> JoinAsync(IPAddress? localAddress, CancellationToken ct)
+    public virtual async Task<MulticastMembership> JoinAsync(IPAddress? localAddress, CancellationToken ct, string? interfaceName = null)
     {
         // This is checked before Task.Run, so a bad group fails without opening a socket, and the
         // IPAddress.Parse in JoinCore can rely on it.
@@ -83,7 +84,7 @@ public class MulticastReceiver : IDisposable
 
         // Enumerating interfaces and joining are blocking calls, so they run off the caller's
         // thread. ct only stops the work from starting.
-        return await Task.Run(() => JoinCore(localAddress), ct).ConfigureAwait(false);
+        return await Task.Run(() => JoinCore(localAddress, interfaceName), ct).ConfigureAwait(false);
     }
 
     /// <summary>
@@ -91,7 +92,7 @@ public class MulticastReceiver : IDisposable
     /// <see cref="IPAddress.Any"/>, on the first suitable one that accepts the
     /// join), and returns the membership describing what it holds.
     /// </summary>
-    private MulticastMembership JoinCore(IPAddress? localAddress)
+    private MulticastMembership JoinCore(IPAddress? localAddress, string? interfaceName)
     {
         var groupAddr = IPAddress.Parse(_groupAddress);
         var bindAddr = localAddress ?? IPAddress.Any;
@@ -111,8 +112,17 @@ public class MulticastReceiver : IDisposable
             // so the later leave uses the same interface.
             IPAddress? interfaceAddress = null;
 
+            if (interfaceName is not null)
+            {
+                var nic = System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces()
+                    .FirstOrDefault(n => n.Name == interfaceName)
+                    ?? throw new InvalidOperationException($"There is no network interface named {interfaceName}");
+                socket.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.AddMembership,
+                    new MulticastOption(groupAddr, nic.GetIPProperties().GetIPv4Properties().Index));
+                interfaceAddress = bindAddr;
+            }
             // A null localAddress ends up here too.
-            if (bindAddr.Equals(IPAddress.Any))
+            else if (bindAddr.Equals(IPAddress.Any))
             {
                 // Try joining on all suitable interfaces
                 foreach (var nic in System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces())

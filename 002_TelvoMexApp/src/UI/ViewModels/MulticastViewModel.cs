@@ -141,6 +141,7 @@ public sealed partial class MulticastViewModel : ObservableObject, IDisposable
 
         var cts = new CancellationTokenSource();
         var nicCapture = PortAny || CaptureAllMulticast;
+        var hint = string.IsNullOrWhiteSpace(InterfaceName) ? null : InterfaceName.Trim();
         try
         {
             Task run;
@@ -149,7 +150,6 @@ public sealed partial class MulticastViewModel : ObservableObject, IDisposable
                 _filter = CaptureAllMulticast ? new RunFilter(null, null) : new RunFilter(group, PortAny ? null : Port);
                 var capture = new NpcapMulticastCapture(_logger);
                 capture.PacketCaptured += OnPacket;
-                var hint = string.IsNullOrWhiteSpace(InterfaceName) ? null : InterfaceName.Trim();
                 var includeBroadcast = IncludeBroadcast;
                 try
                 {
@@ -185,7 +185,7 @@ public sealed partial class MulticastViewModel : ObservableObject, IDisposable
                 MulticastMembership membership;
                 try
                 {
-                    membership = await receiver.JoinAsync(null, cts.Token);
+                    membership = await receiver.JoinAsync(null, cts.Token, hint);
                 }
                 catch (Exception ex)
                 {
@@ -198,7 +198,7 @@ public sealed partial class MulticastViewModel : ObservableObject, IDisposable
                 }
                 _receiver = receiver;
                 run = Task.Run(() => receiver.ReceiveAsync(membership, cts.Token));
-                StatusText = $"Joined {group}:{Port} on {membership.InterfaceAddress}";
+                StatusText = $"Joined {group}:{Port} on {hint ?? membership.InterfaceAddress.ToString()}";
             }
 
             _runCts = cts;
