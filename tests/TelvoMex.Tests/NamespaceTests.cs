@@ -234,7 +234,10 @@ public sealed class NamespaceTests : IDisposable
     public async Task MulticastPageOnTheVethListsAnMdnsQueryWithItsSource(bool portAny)
     {
         var page = _services.Get<MulticastViewModel>();
+        page.GroupAddress = "10.0.0.1";
+        Assert.Equal("10.0.0.1 is not an IPv4 multicast group — multicast is 224.0.0.0 to 239.255.255.255", page.GroupError);
         page.GroupAddress = "224.0.0.251";
+        Assert.Null(page.GroupError);
         page.Port = 5353;
         page.PortAny = portAny;
         page.InterfaceName = CaptureIf;

@@ -87,6 +87,9 @@ public sealed partial class MulticastViewModel : ObservableObject, IDisposable
 
     [ObservableProperty] private string _statusText = "Ready";
 
+    /// <summary>Why the typed group cannot be joined; null when it is a multicast group (or blank).</summary>
+    [ObservableProperty] private string? _groupError;
+
     /// <summary>The packet whose decode is shown.</summary>
     [ObservableProperty] private MulticastPacket? _selectedPacket;
 
@@ -96,7 +99,13 @@ public sealed partial class MulticastViewModel : ObservableObject, IDisposable
     /// <summary>The mDNS records answered on the link.</summary>
     public ObservableCollection<MdnsCacheEntry> MdnsEntries { get; } = new();
 
-    partial void OnGroupAddressChanged(string value) => GroupName = NameOf(value, Port);
+    partial void OnGroupAddressChanged(string value)
+    {
+        GroupName = NameOf(value, Port);
+        GroupError = CanStartOrRejoin() || string.IsNullOrWhiteSpace(value)
+            ? null
+            : $"{value.Trim()} is not an IPv4 multicast group — multicast is 224.0.0.0 to 239.255.255.255";
+    }
 
     partial void OnPortChanged(int value) => GroupName = NameOf(GroupAddress, value);
 
