@@ -87,6 +87,9 @@ public sealed partial class MulticastViewModel : ObservableObject, IDisposable
 
     [ObservableProperty] private string _statusText = "Ready";
 
+    /// <summary>Why the typed group cannot be joined; null when it is a multicast group (or blank).</summary>
+    [ObservableProperty] private string? _groupError;
+
     /// <summary>The packet whose decode is shown.</summary>
     [ObservableProperty] private MulticastPacket? _selectedPacket;
 
@@ -96,7 +99,13 @@ public sealed partial class MulticastViewModel : ObservableObject, IDisposable
     /// <summary>The mDNS records answered on the link.</summary>
     public ObservableCollection<MdnsCacheEntry> MdnsEntries { get; } = new();
 
-    partial void OnGroupAddressChanged(string value) => GroupName = NameOf(value, Port);
+    partial void OnGroupAddressChanged(string value)
+    {
+        GroupName = NameOf(value, Port);
+        GroupError = CanStartOrRejoin() || string.IsNullOrWhiteSpace(value)
+            ? null
+            : $"{value.Trim()} is not an IPv4 multicast group — multicast is 224.0.0.0 to 239.255.255.255";
+    }
 
     partial void OnPortChanged(int value) => GroupName = NameOf(GroupAddress, value);
 
@@ -141,6 +150,7 @@ public sealed partial class MulticastViewModel : ObservableObject, IDisposable
 
         var cts = new CancellationTokenSource();
         var nicCapture = PortAny || CaptureAllMulticast;
+        var hint = string.IsNullOrWhiteSpace(InterfaceName) ? null : InterfaceName.Trim();
         try
         {
             Task run;
@@ -149,7 +159,6 @@ public sealed partial class MulticastViewModel : ObservableObject, IDisposable
                 _filter = CaptureAllMulticast ? new RunFilter(null, null) : new RunFilter(group, PortAny ? null : Port);
                 var capture = new NpcapMulticastCapture(_logger);
                 capture.PacketCaptured += OnPacket;
-                var hint = string.IsNullOrWhiteSpace(InterfaceName) ? null : InterfaceName.Trim();
                 var includeBroadcast = IncludeBroadcast;
                 try
                 {
@@ -185,7 +194,7 @@ public sealed partial class MulticastViewModel : ObservableObject, IDisposable
                 MulticastMembership membership;
                 try
                 {
-                    membership = await receiver.JoinAsync(null, cts.Token);
+                    membership = await receiver.JoinAsync(null, cts.Token, hint);
                 }
                 catch (Exception ex)
                 {
@@ -198,7 +207,7 @@ public sealed partial class MulticastViewModel : ObservableObject, IDisposable
                 }
                 _receiver = receiver;
                 run = Task.Run(() => receiver.ReceiveAsync(membership, cts.Token));
-                StatusText = $"Joined {group}:{Port} on {membership.InterfaceAddress}";
+                StatusText = $"Joined {group}:{Port} on {hint ?? membership.InterfaceAddress.ToString()}";
             }
 
             _runCts = cts;
