@@ -139,7 +139,8 @@ public class AsnResolver : IAsnResolver
 
     /// <summary>
     /// Resolves the origin AS for an IP: the embedded prefix table first, then Cymru DNS fallback
-    /// unless external enrichment is disabled. Results, including misses, are cached per address.
+    /// unless external enrichment is disabled. Results are cached per address, except a Cymru
+    /// lookup that yields nothing.
     /// </summary>
     public async Task<AsnResult?> ResolveAsync(string ipAddress, CancellationToken ct = default)
     {
@@ -157,8 +158,8 @@ public class AsnResolver : IAsnResolver
             return null;
         }
 
-        // A cached null is a real hit: a miss, or an airgapped refusal, is not retried until the
-        // cache is cleared.
+        // A cached null is a real hit: an airgapped refusal is not retried until the cache is
+        // cleared.
         if (_cache.TryGetValue(ipAddress, out var cached))
         {
             _logger.LogTrace("ASN resolve: cache hit for {Ip} → {Result}", ipAddress, cached is not null ? $"AS{cached.Asn} ({cached.AsName})" : "null");
@@ -191,7 +192,8 @@ public class AsnResolver : IAsnResolver
 
         _logger.LogTrace("ASN resolve: querying Cymru DNS for {Ip}", ipAddress);
         var result = await LookupCymruAsync(ipAddress, ct);
-        _cache[ipAddress] = result;
+        if (result is not null)
+            _cache[ipAddress] = result;
         return result;
     }
 
