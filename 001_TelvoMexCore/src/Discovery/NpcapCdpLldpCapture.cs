@@ -235,10 +235,10 @@ public sealed class NpcapCdpLldpCapture : IDisposable
         case 0x0002: // Addresses
           if (value.Length >= 9)
           {
-            // Within the address TLV, bytes 0-3 are the address count and byte 4 is the protocol
-            // length, so the address-length field starts at 5 plus that length. With a one-byte
-            // protocol, addrOffset is 6 and the IPv4 octets sit at 8 to 11.
-            var addrOffset = 5 + value[4];
+            // Within the address TLV, bytes 0-3 are the address count, byte 4 is the protocol type
+            // and byte 5 is the protocol length, so the address-length field starts at 6 plus that
+            // length. With a one-byte protocol, addrOffset is 7 and the IPv4 octets sit at 9 to 12.
+            var addrOffset = 6 + value[5];
             if (addrOffset + 2 < value.Length)
             {
               var addrLen = (value[addrOffset] << 8) | value[addrOffset + 1];
