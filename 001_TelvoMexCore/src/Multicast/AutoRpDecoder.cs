@@ -26,9 +26,9 @@ public sealed class AutoRpDecoder : IProtocolDecoder
             return;
         }
         // Reads header bytes only; the RP entries themselves are not decoded.
-        byte ver = p.RawData[0];
-        byte type = p.RawData[1];
-        byte rpCount = p.RawData[2];
+        byte ver = (byte)(p.RawData[0] >> 4);
+        byte type = (byte)(p.RawData[0] & 0x0F);
+        byte rpCount = p.RawData[1];
         p.Summary = announce
             ? $"Auto-RP Candidate Announcement (v{ver}, {rpCount} RP(s))"
             : $"Auto-RP Mapping Agent Discovery (v{ver})";
