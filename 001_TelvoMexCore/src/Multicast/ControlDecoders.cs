@@ -310,9 +310,9 @@ public sealed class IgmpDecoder : IProtocolDecoder
         // RFC 3376 §4.2.3 — reserved at bytes 4-5, Number of Group Records at 6-7,
         // the records themselves from byte 8.
         int recordCount = (data[6] << 8) | data[7];
-        // The report header is 8 bytes, so records start at byte 8; the value is derived as 12 / 2
-        // rather than from a separate constant.
-        int offset = V3QueryMinimumLength / 2;   // byte 8
+        // The report header is 8 bytes, so records start at byte 8; the value is taken from
+        // MinimumMessageLength rather than from a separate constant.
+        int offset = MinimumMessageLength;   // byte 8
 
         var records = new StringBuilder();
         int rendered = 0;
