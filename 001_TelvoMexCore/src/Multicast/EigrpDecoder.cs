@@ -15,7 +15,7 @@ public sealed class EigrpDecoder : IProtocolDecoder
     public void Decode(MulticastPacket p)
     {
         p.Protocol = "EIGRP";
-        // A 20-byte minimum guarantees that the AS number bytes at offsets 8 and 9 exist.
+        // A 20-byte minimum guarantees that the AS number bytes at offsets 18 and 19 exist.
         if (p.RawData.Length < 20)
         {
             p.Summary = "EIGRP (truncated)";
@@ -24,7 +24,7 @@ public sealed class EigrpDecoder : IProtocolDecoder
         byte version = p.RawData[0];
         byte opcode = p.RawData[1];
         // The AS number is big-endian, e.g. bytes 0x00 0x64 give AS 100.
-        int asNum = (p.RawData[8] << 8) | p.RawData[9];
+        int asNum = (p.RawData[18] << 8) | p.RawData[19];
         string opName = opcode switch
         {
             1 => "Update",
