@@ -23,8 +23,8 @@ public sealed class HsrpDecoder : IProtocolDecoder
         byte ver = p.RawData[0];
         byte opcode = p.RawData[1];
         byte state = p.RawData[2];
-        byte group = p.RawData[5];
-        byte priority = p.RawData[7];
+        byte group = p.RawData[6];
+        byte priority = p.RawData[5];
 
         // State values are single bit flags (1, 2, 4, 8, 16), not a dense sequence, so gaps such
         // as 3 fall through to the default.
