@@ -94,6 +94,7 @@ public sealed class NetBiosNameDecoder : IProtocolDecoder
                 {
                     while (nameLen < p.RawData.Length && p.RawData[nameLen] != 0)
                         nameLen++;
+                    if (nameLen < p.RawData.Length) nameLen++;
                 }
                 // Type, class, TTL and RDLENGTH take 10 bytes after the name; RDLENGTH is at
                 // offsets +8 and +9.
