@@ -71,12 +71,23 @@ public sealed class WsDiscoveryDecoder : IProtocolDecoder
     private static string? ExtractXmlValue(string xml, string localName)
     {
         int start = -1;
-        string nsPattern = ":" + localName + ">";
+        string nsPattern = ":" + localName;
         string plainPattern = "<" + localName + ">";
 
-        // A prefixed tag such as "<d:Types>" matches ":Types>". Because the search uses that
-        // suffix, a closing tag like "</d:Types>" can match first.
-        start = xml.IndexOf(nsPattern, StringComparison.Ordinal);
+        // A prefixed tag such as "<d:Types>" or "<d:Types attr=...>" matches ":Types" followed by
+        // '>' or whitespace; closing tags such as "</d:Types>" are skipped.
+        for (int pos = xml.IndexOf(nsPattern, StringComparison.Ordinal); pos >= 0;
+             pos = xml.IndexOf(nsPattern, pos + 1, StringComparison.Ordinal))
+        {
+            int after = pos + nsPattern.Length;
+            int lt = xml.LastIndexOf('<', pos);
+            if (after < xml.Length && (xml[after] == '>' || char.IsWhiteSpace(xml[after]))
+                && lt >= 0 && xml[lt + 1] != '/' && !xml[(lt + 1)..pos].Any(char.IsWhiteSpace))
+            {
+                start = pos;
+                break;
+            }
+        }
         if (start >= 0)
             start = xml.IndexOf('>', start) + 1;
         else
