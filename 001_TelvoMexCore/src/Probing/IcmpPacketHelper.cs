@@ -129,9 +129,11 @@ internal static class IcmpPacketHelper
         var innerIpOffset = icmpOffset + 8; // type, code, checksum, unused/mtu
         if (innerIpOffset + IcmpPacket.IpHeaderSize > receivedBytes) return null;
 
-        // The quoted header's IHL is read in 32-bit words. A length outside
-        // IcmpPacket.IpHeaderSize..60 bytes returns null.
-        var embeddedIpHeaderLength = (buffer[innerIpOffset] & 0x0F) * 4;
+        // A quoted IPv6 header is a fixed 40 bytes; a quoted IPv4 header's IHL is read in
+        // 32-bit words. A length outside IcmpPacket.IpHeaderSize..60 bytes returns null.
+        var embeddedIpHeaderLength = ((buffer[innerIpOffset] >> 4) & 0x0F) == 6
+            ? 40
+            : (buffer[innerIpOffset] & 0x0F) * 4;
         if (embeddedIpHeaderLength is < IcmpPacket.IpHeaderSize or > 60) return null;
 
         // Embedded ICMP header starts after the embedded IP header.
