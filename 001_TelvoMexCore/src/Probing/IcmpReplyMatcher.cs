@@ -184,12 +184,13 @@ internal static class IcmpReplyMatcher
         if (!IsProbeDestination(buffer.Slice(quoteOffset + quoteAddrFieldOffset, quoteAddrFieldLen), probe.Destination))
             return IcmpReplyVerdict.BelongsToAnotherProbe;
 
-        // The quoted echo request carries our sequence number at bytes 6-7.
+        // The quoted echo request carries our identifier at bytes 4-5 and sequence number at bytes 6-7.
         int innerIcmpStart = quoteOffset + innerIcmpOffset;
         // Worked example: with a 20-byte outer IPv4 header, off is 20, the quote is at 28, the
         // inner ICMP header is at 48, and the sequence is read from bytes 54 and 55.
+        ushort innerId = ReadUInt16(buffer, innerIcmpStart + IcmpIdentifierOffset);
         ushort innerSeq = ReadUInt16(buffer, innerIcmpStart + IcmpSequenceOffset);
-        if (innerSeq != probe.Sequence)
+        if (innerId != probe.Identifier || innerSeq != probe.Sequence)
             return IcmpReplyVerdict.BelongsToAnotherProbe;
 
         return IcmpReplyVerdict.BelongsToThisProbe;
