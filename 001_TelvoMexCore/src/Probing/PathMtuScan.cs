@@ -29,15 +29,16 @@ public interface IPathMtuProbeSender
 /// <summary>
 /// <see cref="System.Net.NetworkInformation.Ping"/>-backed sender. <paramref name="packetSize"/> is
 /// the on-wire IP size; the ICMP payload is <c>packetSize − 28</c> (20-byte IPv4 header + 8-byte
-/// ICMP header).
+/// ICMP header), or <c>packetSize − 48</c> for IPv6 (40-byte header + 8-byte ICMPv6 header).
 /// </summary>
 public sealed class SystemPathMtuProbeSender : IPathMtuProbeSender
 {
     public async Task<PathMtuProbeReply> SendAsync(IPAddress target, int packetSize, int timeoutMs, CancellationToken ct)
     {
-        // Example: 1500 gives a 1472-byte payload. Sizes below 28 clamp to an empty payload. The
-        // 28 assumes an IPv4 header with no options.
-        var payload = new byte[Math.Max(0, packetSize - 28)];
+        // Example: 1500 gives a 1472-byte payload. Sizes below the header size clamp to an empty
+        // payload. The 28 assumes an IPv4 header with no options; IPv6 uses 48.
+        var headerSize = target.AddressFamily == System.Net.Sockets.AddressFamily.InterNetworkV6 ? 48 : 28;
+        var payload = new byte[Math.Max(0, packetSize - headerSize)];
         var options = new PingOptions { DontFragment = true };
         using var ping = new Ping();
         try
