@@ -40,7 +40,7 @@ public sealed record PathMtuResult(
     /// that answered. Null otherwise: a silent path yields no MTU at all, and a disputed one yields
     /// no firmer statement than the one it carries, so neither is dressed up as a finding.
     /// </summary>
-    public int? DiscoveredMtu => Verdict is PathMtuVerdict.Established or PathMtuVerdict.ReachedCeiling ? ProvenMtu : null;
+    public int? DiscoveredMtu => Verdict is PathMtuVerdict.Measured or PathMtuVerdict.ReachedCeiling ? ProvenMtu : null;
 
     /// <summary>
     /// The largest probe the search put on the wire, for the summary's "probes sent" figure and
