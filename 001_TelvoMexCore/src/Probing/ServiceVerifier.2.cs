@@ -57,7 +57,7 @@ public static class ServiceVerifier
         try
         {
             // Try TLS first for any port that commonly uses wrapped TLS
-            bool isTlsCandidate = port is 443 or 8443 or 993 or 995 or 465 or 587;
+            bool isTlsCandidate = port is 443 or 8443 or 993 or 995 or 465;
             // Kept apart from tlsInfo being null, because DetermineHealth rates a failed grab on a
             // TLS port as Warning rather than Unknown.
             bool tlsGrabFailed = false;
