@@ -248,7 +248,9 @@ public readonly partial record struct Prefix
             }
         }
 
-        if (!IPAddress.TryParse(trimmed, out IPAddress? address4) || address4.AddressFamily != AddressFamily.InterNetwork)
+        // The octets are handed over as plain decimals so that a leading zero is not read as octal.
+        string decimalText = string.Join('.', trimmed.Split('.').Select(static o => int.Parse(o)));
+        if (!IPAddress.TryParse(decimalText, out IPAddress? address4) || address4.AddressFamily != AddressFamily.InterNetwork)
         {
             return false;
         }
