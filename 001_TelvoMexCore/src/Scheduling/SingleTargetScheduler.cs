@@ -103,8 +103,9 @@ public class SingleTargetScheduler : IProbeScheduler, IAsyncDisposable
 
     public Task StartAsync(CancellationToken ct = default)
     {
-        // Only a Running scheduler is a no-op here.
+        // A Running scheduler is a no-op here; a Paused one resumes its existing loop.
         if (State == SchedulerState.Running) return Task.CompletedTask;
+        if (State == SchedulerState.Paused) return ResumeAsync();
 
         // Linked, so either the caller's token or StopAsync can end the loop.
         _cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
