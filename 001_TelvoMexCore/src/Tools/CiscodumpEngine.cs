@@ -2150,7 +2150,7 @@ public sealed class CiscodumpEngine
     // `Arrival Time: Jan  3, 2024 15:04:05.123456789 UTC` (SPEC 6.7). The day
     // is space-padded, so `\s+` is not redundant.
     private static readonly Regex ArrivalTime = new(
-        @"Arrival Time:\s+([A-Z][a-z]{2})\s+(\d{1,2}),\s+(\d{4})\s+(\d{2}):(\d{2}):(\d{2})(?:\.(\d+))?\s*(\S+)?",
+        @"Arrival Time:\s+([A-Z][a-z]{2})\s+(\d{1,2}),\s+(\d{4})\s+(\d{2}):(\d{2}):(\d{2})(?:\.(\d+))?[ \t]*(\S+)?",
         RegexOptions.Compiled);
 
     // One frame of `show monitor capture <name> buffer brief` (SPEC 6.7): the
