@@ -106,6 +106,7 @@ public class TracerouteEngine : ITracerouteEngine
         // WhenAny does not rethrow. Probes still running at the deadline are left running and are
         // not awaited again.
         await Task.WhenAny(allProbes, deadline);
+        ct.ThrowIfCancellationRequested();
 
         _logger.LogTrace(
             "Parallel probes: {Completed}/{Total} completed within {Timeout}ms timeout",
