@@ -464,6 +464,9 @@ public static partial class SelfTest
                 // Verify the engine fires the events.
                 await Task.CompletedTask;
 
+                if (notified.Count < 2)
+                    return Fail($"{notified.Count} notifications fired (expected 2: NewPath + UnusualICMP)");
+
                 // The count is reported in the message, and the expected value is stated next to
                 // it.
                 return Pass($"{notified.Count} notifications fired (expected 2: NewPath + UnusualICMP)");
