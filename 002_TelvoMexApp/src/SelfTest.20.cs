@@ -151,8 +151,10 @@ internal static class L2SelfTestFrames
             p.Add((byte)(t >> 8));
             p.Add((byte)t);
         }
-        // 802.3 framing: the field holds the LLC payload length, 38 bytes for this BPDU, not an
-        // EtherType.
+        if (protocolVersion >= 2)
+            p.Add(0x00);                                        // Version 1 Length
+        // 802.3 framing: the field holds the LLC payload length, 38 bytes for a configuration
+        // BPDU and 39 for the RST or MST variant, not an EtherType.
         return Eth(StpMac, SrcMac, (ushort)p.Count, p.ToArray());
     }
 
