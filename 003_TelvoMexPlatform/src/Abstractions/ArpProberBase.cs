@@ -98,7 +98,14 @@ public abstract class ArpProberBase : IArpProber
             }
 
             // Collapse: an in-flight read is joined by every waiter rather than a second OS read racing it.
-            return _inFlight ??= ReadTableAsync(ct);
+            var read = _inFlight ??= ReadTableAsync(ct);
+            // A read that finished before being stored is not left behind as in-flight.
+            if (read.IsCompleted)
+            {
+                _inFlight = null;
+            }
+
+            return read;
         }
     }
 
