@@ -7,7 +7,7 @@ namespace TelvoMex.Platform.Tools;
 /// The Windows uninstall registry as an <see cref="IInstalledProgramRegistry"/>.
 /// </summary>
 /// <remarks>
-/// One <c>GetSubKeyNames</c> snapshot and one open per subkey per search. Nothing here
+/// One <c>GetSubKeyNames</c> snapshot per uninstall key and one open per subkey per search. Nothing here
 /// subscribes to registry-change events. This is the only place that knows the
 /// uninstall-key path.
 /// </remarks>
@@ -15,7 +15,7 @@ namespace TelvoMex.Platform.Tools;
 internal sealed class WindowsInstalledProgramRegistry : IInstalledProgramRegistry
 {
     private const string UninstallKeyPath =
-        @"SOFTWARE\WOW6432Node\Microsoft\Windows\CurrentVersion\Uninstall";
+        @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall";
 
     /// <inheritdoc />
     public bool IsSupported => true;
@@ -27,32 +27,37 @@ internal sealed class WindowsInstalledProgramRegistry : IInstalledProgramRegistr
 
         try
         {
-            // Only the 32-bit view under WOW6432Node is searched, and only under LocalMachine.
-            using var uninstall = Registry.LocalMachine.OpenSubKey(UninstallKeyPath);
-            if (uninstall is null)
+            // The 64-bit and 32-bit views are searched, under LocalMachine and CurrentUser.
+            foreach (var hive in new[] { RegistryHive.LocalMachine, RegistryHive.CurrentUser })
+            foreach (var view in new[] { RegistryView.Registry64, RegistryView.Registry32 })
             {
-                return InstalledProgramSearchResult.None;
-            }
-
-            foreach (var subKeyName in uninstall.GetSubKeyNames())
-            {
-                // A subkey that cannot be opened gives null and is skipped by the null-conditional
-                // chain below.
-                using var subKey = uninstall.OpenSubKey(subKeyName);
-
-                var displayName = subKey?.GetValue("DisplayName")?.ToString();
-                // The match is a case-insensitive substring test, so one fragment can match
-                // several entries, and each of their locations is added.
-                if (displayName?.Contains(displayNameFragment, StringComparison.OrdinalIgnoreCase) != true)
+                using var baseKey = RegistryKey.OpenBaseKey(hive, view);
+                using var uninstall = baseKey.OpenSubKey(UninstallKeyPath);
+                if (uninstall is null)
                 {
                     continue;
                 }
 
-                var installLocation = subKey?.GetValue("InstallLocation")?.ToString();
-                if (!string.IsNullOrEmpty(installLocation))
+                foreach (var subKeyName in uninstall.GetSubKeyNames())
                 {
-                    // Locations are added as they are found, with no check for duplicates.
-                    locations.Add(installLocation);
+                    // A subkey that cannot be opened gives null and is skipped by the null-conditional
+                    // chain below.
+                    using var subKey = uninstall.OpenSubKey(subKeyName);
+
+                    var displayName = subKey?.GetValue("DisplayName")?.ToString();
+                    // The match is a case-insensitive substring test, so one fragment can match
+                    // several entries, and each of their locations is added.
+                    if (displayName?.Contains(displayNameFragment, StringComparison.OrdinalIgnoreCase) != true)
+                    {
+                        continue;
+                    }
+
+                    var installLocation = subKey?.GetValue("InstallLocation")?.ToString();
+                    if (!string.IsNullOrEmpty(installLocation))
+                    {
+                        // Locations are added as they are found, with no check for duplicates.
+                        locations.Add(installLocation);
+                    }
                 }
             }
 
