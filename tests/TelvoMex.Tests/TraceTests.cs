@@ -1,3 +1,4 @@
+using System.Net;
 using System.Net.Sockets;
 using Microsoft.Extensions.Logging.Abstractions;
 using TelvoMex.Core.Alerts;
@@ -6,6 +7,7 @@ using TelvoMex.Core.Health;
 using TelvoMex.Core.PathAnalysis;
 using TelvoMex.Core.Probing;
 using TelvoMex.Core.Reporting;
+using TelvoMex.Core.Traceroute;
 using TelvoMex.Platform.Net;
 
 namespace TelvoMex.Tests;
@@ -72,6 +74,47 @@ public sealed class TraceTests
         await Assert.ThrowsAsync<ProbeExecutorUnavailableException>(() => factory.CreateAsync(ProbeMode.TcpSyn, "127.0.0.1"));
         Assert.False(factory.DescribeAvailability(ProbeMode.TcpSyn).Available);
         Assert.Equal(DscpWireSupport.ProbeModeUnavailable, factory.DescribeDscpSupport(ProbeMode.TcpSyn, 46));
+    }
+
+    /// <summary>A probe that is never answered and ends only when its token is cancelled.</summary>
+    private sealed class UnansweredExecutor : IProbeExecutor
+    {
+        public ProbeMode Mode => ProbeMode.Icmp;
+        public bool RequiresElevation => false;
+        public bool HonorsDscp => false;
+
+        public async Task<ProbeResult> SendProbeAsync(string targetIp, int ttl, ProbeSessionConfig config, CancellationToken ct = default)
+        {
+            await Task.Delay(Timeout.Infinite, ct);
+            return new ProbeResult();
+        }
+    }
+
+    [Fact]
+    public async Task StoppingAParallelTraceCancelsItInsteadOfReturningEmptyHops()
+    {
+        var config = new ProbeSessionConfig { Target = "10.83.5.1", ResolvedIp = "10.83.5.1", MaxHops = 3, Timeout = TimeSpan.FromSeconds(5) };
+        using var stop = new CancellationTokenSource(TimeSpan.FromMilliseconds(100));
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() =>
+            new TracerouteEngine(NullLogger<TracerouteEngine>.Instance).RunParallelAsync(config, new UnansweredExecutor(), stop.Token));
+    }
+
+    [Fact]
+    public void TimeExceededIsCreditedOnlyToTheProbeWhoseIdentifierItQuotes()
+    {
+        // Router 10.83.1.1 answers an echo request to 10.83.3.2 (identifier 0x1111, sequence 7)
+        // with Time Exceeded, which quotes that request's IPv4 header and first 8 bytes.
+        byte[] outer = [0x45, 0, 0, 56, 0, 0, 0, 0, 64, 1, 0, 0, 10, 83, 1, 1, 10, 83, 1, 2];
+        byte[] quotedIp = [0x45, 0, 0, 28, 0, 0, 0, 0, 1, 1, 0, 0, 10, 83, 1, 2, 10, 83, 3, 2];
+        byte[] datagram = [.. outer, 11, 0, 0, 0, 0, 0, 0, 0, .. quotedIp, 8, 0, 0, 0, 0x11, 0x11, 0, 7];
+        var router = IPAddress.Parse("10.83.1.1");
+        var target = IPAddress.Parse("10.83.3.2");
+
+        Assert.Equal(IcmpReplyVerdict.BelongsToThisProbe, IcmpReplyMatcher.Classify(datagram, datagram.Length, router,
+            new ProbeIdentity { Destination = target, Identifier = 0x1111, Sequence = 7 }));
+        Assert.Equal(IcmpReplyVerdict.BelongsToAnotherProbe, IcmpReplyMatcher.Classify(datagram, datagram.Length, router,
+            new ProbeIdentity { Destination = target, Identifier = 0x2222, Sequence = 7 }));
     }
 
     [Fact]
