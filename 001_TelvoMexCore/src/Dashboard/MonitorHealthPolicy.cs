@@ -3,7 +3,7 @@ using TelvoMex.Core.Health;
 namespace TelvoMex.Core.Dashboard;
 
 /// <summary>
-/// The batch #178 monitor-mode health fold over the newest sample window.
+/// The monitor-mode health fold over the newest sample window.
 /// </summary>
 public static class MonitorHealthPolicy
 {
@@ -65,7 +65,7 @@ public static class MonitorHealthPolicy
         // replies to be non-zero.
         var wJitter = reachableRtts.Count > 1 ? reachableRtts.Average(r => Math.Abs(r - wAvgRtt)) : 0.0;
 
-        // Steady-state weights per the #178 table.
+        // Steady-state weights.
         const double wLatencyCap = 200.0;
         const double wLossCap = 10.0;
         const double wJitterCap = 50.0;

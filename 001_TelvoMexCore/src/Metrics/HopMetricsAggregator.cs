@@ -22,7 +22,7 @@ public class HopMetricsAggregator
     private long _totalReceived;
     private readonly ILogger? _logger;
 
-    // #313: distinct responders observed at THIS TTL slot, in first-seen order.
+    // Distinct responders observed at THIS TTL slot, in first-seen order.
     // Tracked independently of IpAddress (which keeps the first responder) so
     // snapshots/dashboard can tell a stable hop apart from a TTL slot where
     // load balancing alternated between two routers.
@@ -33,7 +33,7 @@ public class HopMetricsAggregator
     /// </summary>
     private readonly HashSet<string> _responderSet = new(StringComparer.OrdinalIgnoreCase);
 
-    // #312: which slot-level evidence (ICMP error delivery vs. an explicit
+    // Which slot-level evidence (ICMP error delivery vs. an explicit
     // non-error reply) has this hop shown? Monotonic per-slot latches — see
     // TraceObservability and LossDifferentiator.
     private bool _observedIcmpErrorDelivery;
@@ -43,7 +43,7 @@ public class HopMetricsAggregator
     public string? IpAddress { get; set; }
 
     /// <summary>
-    /// Distinct responder IPs seen at this TTL slot, in first-seen order (#249/#313),
+    /// Distinct responder IPs seen at this TTL slot, in first-seen order,
     /// so node-level stats can disclose when their aggregate blends more than one router.
     /// </summary>
     public IReadOnlyList<string> ContributingResponders
@@ -73,7 +73,7 @@ public class HopMetricsAggregator
         _logger = logger;
     }
 
-    /// <summary>Per-hop two-axis loss attribution across one analysis cycle's hops (#312).</summary>
+    /// <summary>Per-hop two-axis loss attribution across one analysis cycle's hops.</summary>
     public static IReadOnlyList<HopMetricsSnapshot> ComputeCycleSnapshots(
         IReadOnlyList<HopMetricsAggregator> hopsInTtlOrder, TimeSpan windowSize, DateTimeOffset? atTime = null)
     {
@@ -100,12 +100,12 @@ public class HopMetricsAggregator
             snapshots[i] = snapshot;
 
             // Use the same totals the dashboard reports (WindowSent/WindowReceived)
-            // so the loss attribution stays consistent with snapshot.WindowLossPercent (#305).
+            // so the loss attribution stays consistent with snapshot.WindowLossPercent.
             observations[i] = HopTransitObservation.FromWindow(
                 snapshot.WindowSent, snapshot.WindowReceived, snapshot.WindowLossPercent);
         }
 
-        // Aggregate per-hop ICMP evidence into a trace-level verdict (#312), since a
+        // Aggregate per-hop ICMP evidence into a trace-level verdict, since a
         // single hop's evidence can't prove an ICMP-generation filter — other hops may
         // have shown ICMP error delivery.
         var anyIcmpErrorDelivery = false;
@@ -148,7 +148,7 @@ public class HopMetricsAggregator
     {
         lock (_lock)
         {
-            // #216: Direct probe mode sends a recon/setup packet with no TTL
+            // Direct probe mode sends a recon/setup packet with no TTL
             // metadata — its RTT must never feed hop statistics, otherwise every
             // hop's avg/jitter/delta RTT balloons by the full RTT to the
             // destination while ICMP-derived metrics stay unchanged.
@@ -166,7 +166,7 @@ public class HopMetricsAggregator
                 _totalReceived++;
             }
 
-            // #312: note which kind of ICMP/probe-response evidence showed up for
+            // Note which kind of ICMP/probe-response evidence showed up for
             // this hop's TTL slot, and which kind for explicit non-error replies.
             // Once shown, a latch never resets for the life of the aggregator.
             if (TraceObservability.IsIcmpErrorDelivery(result))
@@ -189,7 +189,7 @@ public class HopMetricsAggregator
                 IpAddress = result.ResponderIp;
             }
 
-            // #313: track the full set of distinct responders for this TTL slot,
+            // Track the full set of distinct responders for this TTL slot,
             // not just the first one — load balancing across parallel
             // equal-cost paths can alternate routers mid-trace without any
             // link actually failing.
@@ -300,7 +300,7 @@ public class HopMetricsAggregator
                 JitterMs = jitter,
                 StdDevMs = stdDev,
                 DeltaLatencyMs = deltaLatency,
-                // Filled in cycle-wide by ComputeCycleSnapshots (#312); stays null for
+                // Filled in cycle-wide by ComputeCycleSnapshots; stays null for
                 // single-hop/live-view snapshots where only raw window loss is meaningful.
                 NodeLossPercent = null,
                 LinkLossPercent = null,
@@ -451,7 +451,7 @@ public class HopMetricsAggregator
                 JitterMs = jitter,
                 StdDevMs = stdDev,
                 DeltaLatencyMs = deltaLatency,
-                // Filled in cycle-wide by ComputeCycleSnapshots (#312).
+                // Filled in cycle-wide by ComputeCycleSnapshots.
                 NodeLossPercent = null,
                 LinkLossPercent = null,
                 WindowLossPercent = windowLoss,

@@ -5,7 +5,7 @@ using TelvoMex.Core.Probing;
 namespace TelvoMex.Core.Metrics;
 
 /// <summary>
-/// User-facing metrics retention window (#264). This policy translates a
+/// User-facing metrics retention window. This policy translates a
 /// requested hours-of-history into a per-hop ring buffer capacity, computed at
 /// the actual probe interval, and caps the result so per-hop memory cannot
 /// exceed a fixed budget.

@@ -11,7 +11,7 @@ namespace TelvoMex.Core.Settings;
 /// <c>%APPDATA%\TelvoMex\settings.json</c> (Windows) /
 /// <c>~/.config/TelvoMex/settings.json</c> (Unix), or — when a
 /// <c>portable.marker</c> file sits beside the executable — a
-/// <c>settings.json</c> beside the executable itself (#476). Two calling
+/// <c>settings.json</c> beside the executable itself. Two calling
 /// processes for the same file: the app (writes on Changed) and the CLI
 /// (reads-modifies-persists on <c>--set key=value</c>, restart-to-apply).
 /// A corrupt or unreadable file is moved aside to a .backup-{timestamp}
@@ -22,7 +22,7 @@ public sealed class JsonSettingsStore : ISettingsStore
     /// <summary>The file this store reads and writes: <c>settings.json</c>
     /// beside the executable when a <c>portable.marker</c> sits there,
     /// otherwise <c>TelvoMex\settings.json</c> in the per-user roaming
-    /// profile (#476).</summary>
+    /// profile.</summary>
     internal static string ResolveSettingsPath()
     {
         try
@@ -107,7 +107,7 @@ public sealed class JsonSettingsStore : ISettingsStore
     }
 
     /// <summary>
-    /// What the one schema migration pass on load did (#428), held until
+    /// What the one schema migration pass on load did, held until
     /// <see cref="ApplyPendingMigration"/> writes it back — the pass stamps
     /// <c>SchemaVersion</c>, but only something that rewrites the document
     /// makes that observable.
@@ -116,7 +116,7 @@ public sealed class JsonSettingsStore : ISettingsStore
 
     /// <summary>
     /// Persists the migration pass applied on the last <see cref="Load"/>
-    /// (#428) by merging the stamped <c>schemaVersion</c> — and the retuned
+    /// by merging the stamped <c>schemaVersion</c> — and the retuned
     /// dashboard capacity, if it applied — onto the file. Surgical, not a
     /// whole-file write: a full <c>Save(store.Current)</c> here would carry the
     /// launching instance's in-memory copy of every section over whatever a
@@ -179,7 +179,7 @@ public sealed class JsonSettingsStore : ISettingsStore
     }
 
     /// <summary>Re-read from disk. Corrupt/unreadable files are moved to a
-    /// .backup-{timestamp} sibling and replaced with defaults (#123).</summary>
+    /// .backup-{timestamp} sibling and replaced with defaults.</summary>
     internal TelvoMexSettings Load()
     {
         try
@@ -221,7 +221,7 @@ public sealed class JsonSettingsStore : ISettingsStore
             parsed = MigrateLegacyTelemetryBlock(parsed, json);
 
             // One schema pass for every consumer: a retired default capacity is
-            // raised and the schema stamped, each exactly once (#428).
+            // raised and the schema stamped, each exactly once.
             SettingsMigrationOutcome migration = SettingsMigrations.Migrate(parsed, wasPresentOnDisk: true);
             // Changed is also true for a stamp-only pass, so a file that needed no value change
             // still gets its version written back.
@@ -276,7 +276,7 @@ public sealed class JsonSettingsStore : ISettingsStore
         }
     }
 
-    /// <summary>Load-time migration for the one schema change (#231): the
+    /// <summary>Load-time migration for the one schema change: the
     /// pre-v1.11.0 root "telemetry": { "checkForUpdatesEnabled", …} object
     /// now maps to the nested update-check block. Each legacy value of the
     /// expected kind overrides the nested one; values of any other kind are
@@ -327,8 +327,7 @@ public sealed class JsonSettingsStore : ISettingsStore
 
     /// <inheritdoc />
     /// <remarks>
-    /// Follows the atomic-replace contract of <see cref="WriteAtomically"/>
-    /// (#297).
+    /// Follows the atomic-replace contract of <see cref="WriteAtomically"/>.
     /// </remarks>
     public void Save(TelvoMexSettings settings)
     {
@@ -367,8 +366,8 @@ public sealed class JsonSettingsStore : ISettingsStore
 
     /// <summary>
     /// The JSON document holding every change this instance made since it
-    /// last read the file and everything another instance wrote since
-    /// (#355): values this instance left equal to its last loaded or saved
+    /// last read the file and everything another instance wrote since:
+    /// values this instance left equal to its last loaded or saved
     /// snapshot take the file's value. The file's persisted privacy choice
     /// is kept over this instance's. Falls back to the instance's document
     /// as-is when the file cannot be read or merged — merging must never be
@@ -451,7 +450,7 @@ public sealed class JsonSettingsStore : ISettingsStore
     }
 
     /// <summary>
-    /// Stores one Wi-Fi network name identifier choice (#510) with the
+    /// Stores one Wi-Fi network name identifier choice with the
     /// atomic-replace contract of <see cref="Save"/>, but surgically: only
     /// <c>privacy.wifiNetworkName</c> is overlaid onto the document, so a
     /// whole-file write cannot carry this process's stale snapshot of every
@@ -535,7 +534,7 @@ public sealed class JsonSettingsStore : ISettingsStore
 
     /// <summary>
     /// Brings the shared snapshot in line with the value a deferred reader
-    /// (#510) found on disk, so a later standalone save reads what the file
+    /// found on disk, so a later standalone save reads what the file
     /// already holds instead of re-asking. Touches nothing but
     /// <see cref="TelvoMexSettings.Privacy"/>, and only when the normalised
     /// snapshot value differs.
@@ -559,7 +558,7 @@ public sealed class JsonSettingsStore : ISettingsStore
     /// main settings file is always fully valid, and the unique names mean
     /// this process and any other instance never clobber each other's temp
     /// file. The rename retries the failures that clear within milliseconds
-    /// (#297) — another process holding the file mid-replace. Only when the
+    /// — another process holding the file mid-replace. Only when the
     /// rename keeps failing does the last exception propagate — to its
     /// caller, never into the cleanup path, so the message names the real
     /// cause.</summary>

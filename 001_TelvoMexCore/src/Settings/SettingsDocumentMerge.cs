@@ -9,7 +9,7 @@ namespace TelvoMex.Core.Settings;
 /// instance never changed: the instance serialises a baseline — what it
 /// loaded from the file or last saved — and its new proposal; any value the
 /// proposal still has equal to the baseline is "untouched" and the file's
-/// own value wins (#323).
+/// own value wins.
 /// </summary>
 /// <remarks>
 /// Objects are merged property by property; every other value (including

@@ -4,7 +4,7 @@ namespace TelvoMex.Core.Settings;
 
 /// <summary>
 /// Serialises the read-merge-write cycle that <see cref="JsonSettingsStore.Save"/>
-/// performs, across every process sharing the settings file (#355): the
+/// performs, across every process sharing the settings file: the
 /// running app and each CLI invocation. Without it two processes interleave —
 /// both read the same file, and the later write discards whatever the other
 /// wrote in between.

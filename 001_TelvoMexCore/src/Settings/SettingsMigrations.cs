@@ -5,7 +5,7 @@ using TelvoMex.Core.Dashboard;
 namespace TelvoMex.Core.Settings;
 
 /// <summary>
-/// The one settings-schema migration (#428). One pass runs on load for every
+/// The one settings-schema migration. One pass runs on load for every
 /// consumer of the settings file — the GUI and the CLI read the same file —
 /// and stamps <see cref="TelvoMexSettings.SchemaVersion"/>, so the next save
 /// records the settings as written against the current defaults.
@@ -130,7 +130,7 @@ internal static class SettingsMigrations
     }
 }
 
-/// <summary>What a schema migration pass did (#428). Numbers are carried, not
+/// <summary>What a schema migration pass did. Numbers are carried, not
 /// phrased, so each caller reports in its own medium.</summary>
 /// <param name="Settings">The settings to load in place of what the file held.</param>
 /// <param name="Changed">Whether anything differed from the file, including a

@@ -3,7 +3,7 @@ using Microsoft.Extensions.Logging;
 namespace TelvoMex.Core.Settings;
 
 /// <summary>
-/// Save helpers for <see cref="ISettingsStore"/> callers (#330): each reports
+/// Save helpers for <see cref="ISettingsStore"/> callers: each reports
 /// a failed save the same way, as a message naming the settings file.
 /// </summary>
 public static class SettingsStoreExtensions
@@ -12,7 +12,7 @@ public static class SettingsStoreExtensions
     /// Persists <paramref name="settings"/> via
     /// <see cref="ISettingsStore.Save"/>. A failure is logged with the
     /// settings-file path and returned as the full message (plus that path)
-    /// for the caller to show — never swallowed (#330).
+    /// for the caller to show — never swallowed.
     /// </summary>
     public static bool TrySave(
         this ISettingsStore store,
@@ -44,7 +44,7 @@ public static class SettingsStoreExtensions
     /// the next ones, and persists the result — the one place the display groups'
     /// read-modify-save sequence lives. An unchanged value saves nothing and
     /// reports success; a failed save reports the same way as
-    /// <see cref="TrySave"/> (#469).
+    /// <see cref="TrySave"/>.
     /// </summary>
     /// <remarks>
     /// <para>
@@ -54,7 +54,7 @@ public static class SettingsStoreExtensions
     /// <para>
     /// <paramref name="alongside"/> derives a sibling of
     /// <see cref="ISettingsStore.Current"/> that is persisted in the same single
-    /// <see cref="ISettingsStore.Save"/> as the display change (#501). It must
+    /// <see cref="ISettingsStore.Save"/> as the display change. It must
     /// keep <see cref="TelvoMexSettings.Display"/> equal to the snapshot's:
     /// display fields are composed through <paramref name="mutate"/> alone.
     /// When it is given, the save happens even if the display is unchanged.
