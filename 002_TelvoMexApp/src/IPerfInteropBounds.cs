@@ -3,7 +3,7 @@ using System.Text.Json;
 namespace TelvoMex.App;
 
 /// <summary>
-/// Shared derivations for the IPerf3 interop byte-count tests (#381).
+/// Shared derivations for the IPerf3 interop byte-count tests.
 /// </summary>
 /// <remarks>
 /// The only bound applied is derived from the negotiated test: <c>blksize × senderStreams</c>,

@@ -162,7 +162,7 @@ public static partial class SelfTest
                           ProbeExecutorSelection.IsRoutingFailure(se.SocketErrorCode))
                 {
                     // No IPv6 route means the probe is refused BEFORE the wire, so it says
-                    // nothing either way about whether IPV6_TCLASS survives IPv6 (#367).
+                    // nothing either way about whether IPV6_TCLASS survives IPv6.
                     return Skip("no IPv6 route from this host " +
                         $"({se.SocketErrorCode}) — the probe was refused before " +
                         "the wire, so this says nothing either way about DSCP on " +
@@ -188,7 +188,7 @@ public static partial class SelfTest
                         TelvoMex.Platform.Net.PlatformTcpRetransmitReader.ForCurrentPlatform);
 
                     using var serverCts = new CancellationTokenSource();
-                    // #356 class: claim-and-use the port so a held port cannot poison the run.
+                    // Claim-and-use the port so a held port cannot poison the run.
                     var (_, testPort) = StartIperfServerOnProvenPort(server, serverCts.Token);
                     // A fixed pause gives the server time to begin accepting before the client
                     // connects. Nothing here waits for an explicit ready signal.
@@ -253,7 +253,7 @@ public static partial class SelfTest
                         TelvoMex.Platform.Net.PlatformTcpRetransmitReader.ForCurrentPlatform);
 
                     using var serverCts = new CancellationTokenSource();
-                    // #356 class: claim-and-use the port so a held port cannot poison the run.
+                    // Claim-and-use the port so a held port cannot poison the run.
                     var (_, testPort) = StartIperfServerOnProvenPort(server, serverCts.Token);
                     // Same pause as in the TCP phase: the server must be accepting before the
                     // client starts.
@@ -286,7 +286,7 @@ public static partial class SelfTest
                     // UDP is paced: the expected volume is FIXED by the configured rate, no
                     // matter how fast the receiver actually is. Bound the transfer by the
                     // rate ceiling for the elapsed protocol window — a server that pushes at
-                    // loopback-host rate instead of the requested 100 Mbps is the #380 class.
+                    // loopback-host rate instead of the requested 100 Mbps is not pacing.
                     long maxBytes = IPerfBandwidthPolicy.MaxExpectedPacedBytes(100_000_000, 2, 2);
                     // The ceiling depends on the configured rate and duration, not on how fast the
                     // receiver is. Change the 100 Mbps figure or the 2 s duration in the config
@@ -533,8 +533,8 @@ public static partial class SelfTest
                     var defaultInterval = dashboardVm.ProbeIntervalSeconds;
                     var defaultTimeout = dashboardVm.ProbeTimeoutMs;
 
-                    // Exercise the external-add path, which issue #295 and the host
-                    // `--import` flag both depend on.
+                    // Exercise the external-add path, which the host
+                    // `--import` flag depends on.
                     dashboardVm.AddTargetFromExternal(SelfTestHost);
                     // The add publishes its row asynchronously, so the row count is read only
                     // after a short delay. On a slow machine the count could still be read before

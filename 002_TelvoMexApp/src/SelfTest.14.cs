@@ -98,7 +98,7 @@ public static partial class SelfTest
                 var lostPackets = clientSum.GetProperty("lost_packets").GetInt64();
                 var totalPackets = clientSum.GetProperty("packets").GetInt64();
 
-                // Hard sentinel for the pre-fix defect (#393): the envelope's normal stream used to carry a
+                // Hard sentinel for the pre-fix defect: the envelope's normal stream used to carry a
                 // hardcoded "packets":0. The receiver count must be present, sane, and internally consistent.
                 if (totalPackets == 0)
                     return Fail("UDP INTEROP (#393): real iperf3 reports 0 packets — our envelope is still sending the hardcoded packets:0 instead of the measured receiver count");
@@ -135,7 +135,7 @@ public static partial class SelfTest
     }
 
     /// <summary>
-    /// Reverse UDP (#380, #408) against a real iperf3 client: the pacing
+    /// Reverse UDP against a real iperf3 client: the pacing
     /// bound and the client's own loss count.
     /// </summary>
     private static async Task<PhaseOutcome> RunIperfReverseUdpInteropTestAsync(IServiceProvider provider)
@@ -223,7 +223,7 @@ public static partial class SelfTest
                         $"datagrams sent while it received {received} bytes — our results envelope carries no usable " +
                         "\"omitted_packets\", which a 3.21 client reads as every datagram omitted");
 
-                // The pacing bound is DERIVED (#380): the server must never transmit above the connection's
+                // The pacing bound is DERIVED: the server must never transmit above the connection's
                 // own negotiated rate over the run.
                 var maxExpected = IPerfBandwidthPolicy.MaxExpectedPacedBytes(asked, durationSeconds, 2);
                 // Receiving more than the bound means the server sent faster than the client
@@ -233,7 +233,7 @@ public static partial class SelfTest
                     return Fail($"UDP -R INTEROP (#380): client received {received} bytes, above the derived {maxExpected}-byte bound " +
                         $"for a {asked / 1_000_000L} Mbps cap — the server is not pacing at the negotiated bandwidth (the pre-fix hardcoded 100 Mbps lands ~9x over)");
 
-                // #408: the CLIENT counts `end.sum.lost_packets`.
+                // The CLIENT counts `end.sum.lost_packets`.
                 // Lost on a lossless loopback is the smoking gun.
                 var clientSumLoss = reverseUdpJson.RootElement.GetProperty("end").GetProperty("sum");
                 // Loss is judged only when both fields exist and packets is positive, which also

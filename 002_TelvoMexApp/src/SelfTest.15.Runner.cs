@@ -206,7 +206,7 @@ public static partial class SelfTest
         await Run("MulticastVM", () => MulticastViewModelLifecyclePhaseAsync(provider));
 
         // CDP/LLDP capture lifecycle: a capture can be started, reports IsCapturing, can be stopped,
-        // and — the regression guard — can be started again afterwards (#499).
+        // and — the regression guard — can be started again afterwards.
         await Run("CdpLldpVM", () => CdpLldpViewModelLifecyclePhaseAsync(provider));
 
         // Route table + ARP/NDP table + hosts file

@@ -79,7 +79,7 @@ public static partial class SelfTest
             // whether the autosave file is visible to a directory scan.
             var entries = library.GetEntries();
 
-            // #322: the saved document keeps the hop rows inside its TraceSessionData.
+            // The saved document keeps the hop rows inside its TraceSessionData.
             var loaded = serializer.Load(files[0]);
             var firstTrace = loaded?.TraceSessions?.FirstOrDefault();
             var loadedTarget = firstTrace?.Target ?? "?";

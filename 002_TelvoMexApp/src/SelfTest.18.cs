@@ -10,7 +10,7 @@ namespace TelvoMex.App;
 public static partial class SelfTest
 {
     /// <summary>
-    /// #381: drive a real <c>iperf3 --bidir</c> client against our own server. It checks that the client's
+    /// Drive a real <c>iperf3 --bidir</c> client against our own server. It checks that the client's
     /// forward byte counts match what our server counted as upload. It also checks that the reverse
     /// (server→client) sender the client reports matches our server's download count.
     /// </summary>

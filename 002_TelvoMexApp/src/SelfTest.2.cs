@@ -21,7 +21,7 @@ using Microsoft.Extensions.Logging;
 namespace TelvoMex.App;
 
 /// <summary>
-/// Self-test harness (#9). Exercises platform services, scheduler, and export
+/// Self-test harness. Exercises platform services, scheduler, and export
 /// logic end-to-end WITHOUT requiring the Avalonia UI to start.
 /// Invoked via <c>TelvoMex --self-test [/path/to/report.txt]</c>.
 /// Default artifact: <c>%TEMP%/telvomex-SelfTest-yyyyMMdd-HHmmss.txt</c>
@@ -164,7 +164,7 @@ public static partial class SelfTest
         results.Add(await RunTestAsync("iPerf Run Deadline (silent server)", new PhaseContext().Phase4_RunDeadline));
         results.Add(await RunTestAsync("iPerf DSCP socket marking (IPv4 + IPv6)", IPerfDscpSocketMarkingAsync));
 
-        // #396: an idle control client must time out and the listener must accept again.
+        // An idle control client must time out and the listener must accept again.
         var establishBudget = IPerfControlChannel.EstablishmentTimeout;
         var idleErrorSlack = TimeSpan.FromSeconds(10);
         var followUpBudget = TimeSpan.FromSeconds(15);
@@ -174,7 +174,7 @@ public static partial class SelfTest
             establishBudget + idleErrorSlack + followUpBudget + TimeSpan.FromSeconds(5),
             () => IPerfControlIdleRobustnessAsync(provider, establishBudget, idleErrorSlack, followUpBudget)));
 
-        // #398: a late TEST_END is drained and the results exchange still completes.
+        // A late TEST_END is drained and the results exchange still completes.
         var dataWindow = TimeSpan.FromSeconds(3);
         // The results-exchange deadline is taken from the control channel for one stream, so this
         // budget follows any change to that limit.
@@ -263,7 +263,7 @@ public static partial class SelfTest
         results.Add(await RunTestAsync("iPerf Reverse Interop — download from real iperf3", () => IPerfReverseInteropAsync(provider)));
 
         // Service verification TLS expiry — needs its own expired-cert listener for
-        // deterministic validation state without network dependencies (#209).
+        // deterministic validation state without network dependencies.
         results.Add(await RunTestAsync("ServiceVerifier — expired TLS cert", () => ServiceVerifierExpiredTlsAsync(provider)));
 
         // Alert threshold firing — jitter exceeds 50ms threshold (injected score,
@@ -276,7 +276,7 @@ public static partial class SelfTest
         // MainWindowViewModel — constructs with ICorrelator, verifies initial state
         results.Add(await RunTestAsync("ViewModel — MainWindowViewModel headless", () => MainWindowViewModelConstructionAsync(provider)));
 
-        // Throughput Mbps formatting: ≤999 Mbps shows same-decimal, ≥1 Gbps switches (#219)
+        // Throughput Mbps formatting: ≤999 Mbps shows same-decimal, ≥1 Gbps switches
         results.Add(await RunTestAsync("iPerf Loopback (UDP 200Mbps, 2s)", () => IPerfUdpRateScaleLoopbackAsync(provider, productDns)));
 
         // Path Flapping stress test aggregated across hand-picked reachable hosts is
@@ -337,7 +337,7 @@ public static partial class SelfTest
         results.Add(await RunTestAsync("Monitor: multi-target row state (5 targets × 30 cycles, no real probes)", new PhaseScope().DashboardMultiTargetCycles));
         results.Add(await RunTestAsync("Monitor: alert fires on LinkLoss > 50% (3 consecutive)", new PhaseScope().MonitorAlertLinkLoss));
         results.Add(await RunTestAsync("Monitor: CSV import/export roundtrip (20 targets)", new PhaseScope().DashboardCsvRoundTrip));
-        // Real iperf3 cross-process validation — relay-before-redemption handoff (#395/#396).
+        // Real iperf3 cross-process validation — relay-before-redemption handoff.
         var (resolvedInvocation, unavailableReason) = ResolveSelfInvocation();
         // When the process cannot re-invoke itself, one Skipped entry with zero duration stands
         // for the whole cross-process group instead of failing each test.

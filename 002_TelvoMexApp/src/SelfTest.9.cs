@@ -255,7 +255,7 @@ public static partial class SelfTest
         if (verdict.Outcome == RawIcmpTracerouteOutcome.Unusable)
         {
             // A measured refusal: the product uses the operating system's own
-            // ICMP path on this host (#889).
+            // ICMP path on this host.
             return Pass(
                 $"MEASURED REFUSAL — this machine does not deliver ICMP Time Exceeded to a " +
                 $"raw socket, so TelvoMex uses the operating system's own ICMP path here " +

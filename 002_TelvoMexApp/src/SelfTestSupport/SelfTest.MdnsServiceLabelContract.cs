@@ -12,7 +12,7 @@ public static partial class SelfTest
 {
     private static async Task<PhaseOutcome> MdnsServiceLabelContractAsync()
     {
-        // #278: MulticastDnsCacheService lives in the App, but the self-test is now a
+        // MulticastDnsCacheService lives in the App, but the self-test is now a
         // compiled TFM=net10.0 project of its own and must not reference App code.
         // The service's label logic moved down into TelvoMex.Core.Endpoint
         // (TraceServices) so the feature binary does not depend on the Avalonia

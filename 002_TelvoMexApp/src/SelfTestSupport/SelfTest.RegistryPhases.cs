@@ -115,7 +115,7 @@ public static partial class SelfTest
     }
 
     /// <summary>
-    /// CIDR input (#9): a /22–/32 IPv4 block is recognised and masked to its network; a bare address,
+    /// CIDR input: a /22–/32 IPv4 block is recognised and masked to its network; a bare address,
     /// a hostname, a bad prefix, IPv6 and a block wider than /22 are refused with a reason.
     /// </summary>
     private static Task<PhaseOutcome> CidrDetectionAsync()
@@ -295,7 +295,7 @@ public static partial class SelfTest
     }
 
     /// <summary>
-    /// #396: a control client that connects and says nothing must be dropped by our server within the
+    /// A control client that connects and says nothing must be dropped by our server within the
     /// establishment timeout (plus slack), and the listener must then serve a real client.
     /// </summary>
     private static async Task<PhaseOutcome> IPerfControlIdleRobustnessAsync(
@@ -367,7 +367,7 @@ public static partial class SelfTest
     }
 
     /// <summary>
-    /// #398: the end-of-test exchange. After a <paramref name="dataWindow"/> run the results exchange
+    /// The end-of-test exchange. After a <paramref name="dataWindow"/> run the results exchange
     /// (TEST_END, EXCHANGE_RESULTS, DISPLAY_RESULTS) must complete within the control channel's deadline,
     /// both ends must report the bytes, and the server must record the test as completed.
     /// </summary>
@@ -746,7 +746,7 @@ public static partial class SelfTest
     /// <summary>
     /// UDP loopback at 200 Mbps for 2 s: pacing must hold the rate above the 100 Mbps phase's scale
     /// and below the derived bound, and the throughput must format on the right side of the Mbps/Gbps
-    /// switch (#219).
+    /// switch.
     /// </summary>
     private static async Task<PhaseOutcome> IPerfUdpRateScaleLoopbackAsync(IServiceProvider services, IDnsResolver dns)
     {
