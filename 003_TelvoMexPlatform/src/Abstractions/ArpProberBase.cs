@@ -12,7 +12,7 @@ namespace TelvoMex.Platform.Abstractions;
 /// </summary>
 /// <remarks>
 /// <para>
-/// <b>The bounded-snapshot cache (#738, the D510 decision).</b> The dashboard resolves many neighbour
+/// <b>The bounded-snapshot cache (the D510 decision).</b> The dashboard resolves many neighbour
 /// cards close together. The bound is HONOURED STRUCTURALLY by this base: <b>one OS table read per
 /// burst</b>. A short-TTL ARP/neighbour snapshot is taken via the one shared table read
 /// (<see cref="IPlatformNetwork.GetArpTableAsync"/>), and every concurrent per-IP lookup is served from

@@ -17,7 +17,7 @@ public enum ExternalUrlRefusal
     /// <summary>A parseable URI whose scheme is not http/https.</summary>
     SchemeNotWeb,
 
-    /// <summary>An absolute http(s) URI naming a host the OS handler must never receive (D219, #987: the
+    /// <summary>An absolute http(s) URI naming a host the OS handler must never receive (D219: the
     /// app's own code host) — the fence <see cref="ExternalUrlPolicy.ForbiddenHostSuffixes"/> names.</summary>
     HostForbidden,
 
@@ -39,7 +39,7 @@ public readonly record struct ExternalUrlOutcome(bool HandedToOs, ExternalUrlRef
     public static ExternalUrlOutcome Handed(string host) => new(true, ExternalUrlRefusal.None, host);
 
     /// <summary>A request an OPERATOR decline suppressed — manual mode / offline (D132). Kept for the
-    /// historical callers (#1002); a POLICY refusal says <see cref="Refused"/> instead.</summary>
+    /// historical callers; a POLICY refusal says <see cref="Refused"/> instead.</summary>
     public static ExternalUrlOutcome NotHanded(string host) => new(false, ExternalUrlRefusal.None, host);
 
     /// <summary>A request refused for a named reason — the URL was never handed to the OS handler.</summary>

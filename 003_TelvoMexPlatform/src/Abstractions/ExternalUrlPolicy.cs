@@ -5,11 +5,11 @@ namespace TelvoMex.Platform.Abstractions;
 
 /// <summary>
 /// The pure policy for which URLs the OS handler may open (D219): absolute http(s) to a host that is not
-/// on the forbidden list (#987). No Avalonia, no OS handler: unit-testable.
+/// on the forbidden list. No Avalonia, no OS handler: unit-testable.
 /// </summary>
 public static class ExternalUrlPolicy
 {
-    /// <summary>Hosts the policy never hands to the OS handler (D219, #987): the app's own code host.</summary>
+    /// <summary>Hosts the policy never hands to the OS handler (D219): the app's own code host.</summary>
     public static readonly string[] ForbiddenHostSuffixes = ["github.com", "github.io", "githubusercontent.com"];
 
     /// <summary>
@@ -55,14 +55,13 @@ public static class ExternalUrlPolicy
     /// the production policy and the policy the tests pin can never be two different things.</summary>
     /// <returns><see langword="true"/> when <paramref name="url"/> is acceptable; otherwise
     /// <see langword="false"/>, and then <paramref name="accepted"/> is <see langword="null"/> — no
-    /// <c>[MaybeNullWhen]</c> hint, so the flag is NOT trusted as an accepted-parse guard at the call site
-    /// (#1081 review).</returns>
+    /// <c>[MaybeNullWhen]</c> hint, so the flag is NOT trusted as an accepted-parse guard at the call site.</returns>
     public static bool TryAccept(string url, out Uri? accepted) => Evaluate(url, out accepted) == ExternalUrlRefusal.None;
 
     /// <summary>Returns whether <paramref name="url"/> may be opened as an external link (D219).</summary>
     public static bool IsAcceptable(string url) => TryAccept(url, out _);
 
-    /// <summary>Returns whether the URL's host is one the policy never hands to the OS handler (D219, #987).</summary>
+    /// <summary>Returns whether the URL's host is one the policy never hands to the OS handler (D219).</summary>
     /// <remarks>
     /// <para>«Subdomain» is read like the «file under a directory» test (the repo's D279 standard): the
     /// host EITHER matches a forbidden suffix exactly OR ends with «.»&lt;suffix&gt;. A bare ends-with
