@@ -59,8 +59,8 @@ public sealed class NetnsCollection : ICollectionFixture<NetnsFixture>;
 
 /// <summary>
 /// The pages as the program builds them, against real hosts in network namespaces: a trace two
-/// routers away (issue 8), the dashboard's DNS, NTP and silent targets (issue 9), and the L2 and
-/// multicast pages capturing frames sent into a veth pair (issue 11).
+/// routers away, the dashboard's DNS, NTP and silent targets, and the L2 and
+/// multicast pages capturing frames sent into a veth pair.
 /// </summary>
 [Collection("netns")]
 public sealed class NamespaceTests : IDisposable
