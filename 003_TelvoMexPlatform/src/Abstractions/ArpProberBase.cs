@@ -7,12 +7,12 @@ using System.Threading.Tasks;
 namespace TelvoMex.Platform.Abstractions;
 
 /// <summary>
-/// The shared seam for every OS ARP prober (D508/D510): the concurrent-lookup collapse every OS prober
+/// The shared seam for every OS ARP prober: the concurrent-lookup collapse every OS prober
 /// needs, so each backend is one table read plus that OS's primitive.
 /// </summary>
 /// <remarks>
 /// <para>
-/// <b>The bounded-snapshot cache (the D510 decision).</b> The dashboard resolves many neighbour
+/// <b>The bounded-snapshot cache.</b> The dashboard resolves many neighbour
 /// cards close together. The bound is HONOURED STRUCTURALLY by this base: <b>one OS table read per
 /// burst</b>. A short-TTL ARP/neighbour snapshot is taken via the one shared table read
 /// (<see cref="IPlatformNetwork.GetArpTableAsync"/>), and every concurrent per-IP lookup is served from
@@ -27,7 +27,7 @@ namespace TelvoMex.Platform.Abstractions;
 public abstract class ArpProberBase : IArpProber
 {
     /// <summary>How long one ARP/neighbour snapshot serves concurrent per-IP lookups before they share a
-    /// fresh one (D377 — the TTL discipline applied to a host-wide table).</summary>
+    /// fresh one (the TTL discipline applied to a host-wide table).</summary>
     public static readonly TimeSpan TableSnapshotTtl = TimeSpan.FromSeconds(1);
 
     protected ArpProberBase(IPlatformNetwork network)
@@ -35,14 +35,14 @@ public abstract class ArpProberBase : IArpProber
         Network = network ?? throw new ArgumentNullException(nameof(network));
     }
 
-    /// <summary>The ONE OS-network surface — the prober's only dependency (D566): the table read that
+    /// <summary>The ONE OS-network surface — the prober's only dependency: the table read that
     /// backs the snapshot.</summary>
     protected IPlatformNetwork Network { get; }
 
     /// <inheritdoc/>
     public abstract Task<ArpProbeResult> ResolveAsync(string ipAddress, CancellationToken ct = default);
 
-    /// <summary>The cached forward resolution (D510): answered from the shared host-wide snapshot
+    /// <summary>The cached forward resolution: answered from the shared host-wide snapshot
     /// while it is younger than the TTL.</summary>
     public async Task<ArpProbeResult> LookupCachedAsync(string ipAddress, CancellationToken ct = default)
     {
@@ -69,7 +69,7 @@ public abstract class ArpProberBase : IArpProber
             : ArpProbeResult.NoResponse;
     }
 
-    // ----- the concurrent-lookup collapse, shared by every OS prober (D510) ------------------------
+    // ----- the concurrent-lookup collapse, shared by every OS prober -------------------------------
 
     private readonly object _gate = new();
     /// <summary>

@@ -9,7 +9,7 @@ namespace TelvoMex.Platform.Abstractions;
 /// Parses OS ARP/neighbour-table output into <see cref="ArpTableEntry"/> rows.
 /// </summary>
 /// <remarks>
-/// <para>The seam stays pure (D508) — unit-testable against captured output, no OS state.
+/// <para>The seam stays pure — unit-testable against captured output, no OS state.
 /// <c>ip neigh</c> (<c>192.168.1.1 dev wlan0 lladdr aa:bb:cc:dd:ee:ff REACHABLE</c>) captures the
 /// neighbour MAC and its state by keyword; BSD / net-tools
 /// (<c>? (192.168.1.1) at aa:bb:cc:dd:ee:ff [ether] on wlan0</c>) captures its MAC and flags
@@ -40,7 +40,7 @@ public static class ArpTableParser
             }
 
             // `ip neigh` (Linux iproute2) first, then the BSD / net-tools `arp -a` form. A line matching
-            // neither is a header/trailer/blank and produces NO row (D508).
+            // neither is a header/trailer/blank and produces NO row.
             if (TryParseIpNeighLine(line) is { } neigh)
             {
                 // ip neigh is tried first. A BSD line starts with "?", which fails that parser's
@@ -125,7 +125,7 @@ public static class ArpTableParser
         var interfaceName = tokens[devIndex + 1];
         var lladdrIndex = Array.FindIndex(tokens, static t => t.Equals("lladdr", StringComparison.Ordinal));
         // A present MAC is validated; a MALFORMED one falls through to the incomplete path (no MAC) — a
-        // corrupt neighbour must not be offered as verification evidence (D508).
+        // corrupt neighbour must not be offered as verification evidence.
         var mac = lladdrIndex >= 0 && lladdrIndex + 1 < tokens.Length ? NormalizeMac(tokens[lladdrIndex + 1]) : "";
 
         // The trailing neighbour STATE is the last fully-uppercase 2+ letter token after the dev clause.

@@ -1,6 +1,6 @@
 namespace TelvoMex.Platform.Abstractions;
 
-/// <summary>What an external-URL request did (D219, R30): the user-visible outcome must say when nothing
+/// <summary>What an external-URL request did: the user-visible outcome must say when nothing
 /// left the box — and say WHY.</summary>
 public enum ExternalUrlRefusal
 {
@@ -17,20 +17,20 @@ public enum ExternalUrlRefusal
     /// <summary>A parseable URI whose scheme is not http/https.</summary>
     SchemeNotWeb,
 
-    /// <summary>An absolute http(s) URI naming a host the OS handler must never receive (D219: the
+    /// <summary>An absolute http(s) URI naming a host the OS handler must never receive (the
     /// app's own code host) — the fence <see cref="ExternalUrlPolicy.ForbiddenHostSuffixes"/> names.</summary>
     HostForbidden,
 
-    /// <summary>Manual mode (D132) — the host chose not to open it.</summary>
+    /// <summary>Manual mode — the host chose not to open it.</summary>
     ManualModeDeclined,
 
-    /// <summary>The offline guard (D132) — the host has no network path, and its declines all read as one
+    /// <summary>The offline guard — the host has no network path, and its declines all read as one
     /// deliberate refusal.</summary>
     OfflineRefused,
 }
 
 /// <summary>
-/// The result of handing a URL to the OS handler (D219), with the reason it did not happen: a blank,
+/// The result of handing a URL to the OS handler, with the reason it did not happen: a blank,
 /// unparsable, or host-forbidden URI must NOT spawn a browser.
 /// </summary>
 public readonly record struct ExternalUrlOutcome(bool HandedToOs, ExternalUrlRefusal Refusal, string Host)
@@ -38,7 +38,7 @@ public readonly record struct ExternalUrlOutcome(bool HandedToOs, ExternalUrlRef
     /// <summary>A request the OS handler received — carries the URI's host for the operator's diagnostics.</summary>
     public static ExternalUrlOutcome Handed(string host) => new(true, ExternalUrlRefusal.None, host);
 
-    /// <summary>A request an OPERATOR decline suppressed — manual mode / offline (D132). Kept for the
+    /// <summary>A request an OPERATOR decline suppressed — manual mode / offline. Kept for the
     /// historical callers; a POLICY refusal says <see cref="Refused"/> instead.</summary>
     public static ExternalUrlOutcome NotHanded(string host) => new(false, ExternalUrlRefusal.None, host);
 

@@ -4,20 +4,20 @@ using System.Diagnostics.CodeAnalysis;
 namespace TelvoMex.Platform.Abstractions;
 
 /// <summary>
-/// The pure policy for which URLs the OS handler may open (D219): absolute http(s) to a host that is not
+/// The pure policy for which URLs the OS handler may open: absolute http(s) to a host that is not
 /// on the forbidden list. No Avalonia, no OS handler: unit-testable.
 /// </summary>
 public static class ExternalUrlPolicy
 {
-    /// <summary>Hosts the policy never hands to the OS handler (D219): the app's own code host.</summary>
+    /// <summary>Hosts the policy never hands to the OS handler: the app's own code host.</summary>
     public static readonly string[] ForbiddenHostSuffixes = ["github.com", "github.io", "githubusercontent.com"];
 
     /// <summary>
-    /// Classifies whether <paramref name="url"/> may be opened as an external link (D219), and — when the
+    /// Classifies whether <paramref name="url"/> may be opened as an external link, and — when the
     /// answer is yes — hands back the one parse the decision came from.
     /// </summary>
     /// <remarks>
-    /// <para><paramref name="accepted"/> is the OS floor's half of the copy contract (D564, G13): the copy
+    /// <para><paramref name="accepted"/> is the OS floor's half of the copy contract: the copy
     /// runs from a parse the POLICY produced, never one the caller re-derived with weaker rules.</para>
     /// </remarks>
     public static ExternalUrlRefusal Evaluate(string url, out Uri? accepted)
@@ -51,22 +51,22 @@ public static class ExternalUrlPolicy
         return ExternalUrlRefusal.None;
     }
 
-    /// <summary>The acceptance predicate (D219) as a TRUE/FALSE function — shared with the D310 fence test, so
+    /// <summary>The acceptance predicate as a TRUE/FALSE function — shared with the fence test, so
     /// the production policy and the policy the tests pin can never be two different things.</summary>
     /// <returns><see langword="true"/> when <paramref name="url"/> is acceptable; otherwise
     /// <see langword="false"/>, and then <paramref name="accepted"/> is <see langword="null"/> — no
     /// <c>[MaybeNullWhen]</c> hint, so the flag is NOT trusted as an accepted-parse guard at the call site.</returns>
     public static bool TryAccept(string url, out Uri? accepted) => Evaluate(url, out accepted) == ExternalUrlRefusal.None;
 
-    /// <summary>Returns whether <paramref name="url"/> may be opened as an external link (D219).</summary>
+    /// <summary>Returns whether <paramref name="url"/> may be opened as an external link.</summary>
     public static bool IsAcceptable(string url) => TryAccept(url, out _);
 
-    /// <summary>Returns whether the URL's host is one the policy never hands to the OS handler (D219).</summary>
+    /// <summary>Returns whether the URL's host is one the policy never hands to the OS handler.</summary>
     /// <remarks>
-    /// <para>«Subdomain» is read like the «file under a directory» test (the repo's D279 standard): the
+    /// <para>«Subdomain» is read like the «file under a directory» test (the repo's standard): the
     /// host EITHER matches a forbidden suffix exactly OR ends with «.»&lt;suffix&gt;. A bare ends-with
-    /// would refuse «notgithub.com» (the same root-containment error D279 fixed). An ABSOLUTE host
-    /// (RFC 3986 §3.2.2, D564) such as «github.com.» is the SAME host on the wire as «github.com», so the
+    /// would refuse «notgithub.com» (the same root-containment error). An ABSOLUTE host
+    /// (RFC 3986 §3.2.2) such as «github.com.» is the SAME host on the wire as «github.com», so the
     /// trailing dot is stripped before the comparison (<see cref="NormalizedHost"/>).</para>
     /// </remarks>
     public static bool IsForbiddenHost(Uri uri)
@@ -85,7 +85,7 @@ public static class ExternalUrlPolicy
         return false;
     }
 
-    /// <summary>The host in its reachable DNS spelling (D564, G13): «Uri.IdnHost» lower-cased, and an
+    /// <summary>The host in its reachable DNS spelling: «Uri.IdnHost» lower-cased, and an
     /// ABSOLUTE host (RFC 3986 §3.2.2) without its trailing dot.</summary>
     public static string NormalizedHost(Uri uri)
     {

@@ -26,7 +26,7 @@ public enum InstallerLaunchOutcome
 {
     /// <summary>The OS accepted the launch: the installer is running. The current process
     /// shows no success state and does nothing else — a restart or service stop kills the app that would
-    /// be reporting it (D264).</summary>
+    /// be reporting it.</summary>
     Launched,
     DigestMismatch,
     SignatureInvalid,
@@ -35,7 +35,7 @@ public enum InstallerLaunchOutcome
 
     /// <summary>The request never became a process: the package is missing, a verb is
     /// missing, or a command is unrunnable. <see cref="InstallerLaunchResult.Detail"/>
-    /// carries the cause for the support bundle (D257).</summary>
+    /// carries the cause for the support bundle.</summary>
     LaunchFailed,
     NotSupported
 }
