@@ -1,4 +1,4 @@
-// issue 15: the "mDNS Cache Service" body the self-test registry held inline, kept here as a named
+// The "mDNS Cache Service" body the self-test registry held inline, kept here as a named
 // method. Left out of the build (see TelvoMex.csproj): it asserts the contract of TraceServices,
 // HopObservationDecision, MdnsObservation, DecodedRecord, EndpointRuntimeState, TargetKey, RouteInterface,
 // OuiServiceLabelDerivation, ServiceVerifier.DeviceFromMdnsObservation and a 9-argument Hop, none of
