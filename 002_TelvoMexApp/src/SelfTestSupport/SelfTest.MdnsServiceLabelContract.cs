@@ -3,7 +3,7 @@
 // HopObservationDecision, MdnsObservation, DecodedRecord, EndpointRuntimeState, TargetKey, RouteInterface,
 // OuiServiceLabelDerivation, ServiceVerifier.DeviceFromMdnsObservation and a 9-argument Hop, none of
 // which exist anywhere in this repository (the comment below names TelvoMex.Core.Endpoint, which is
-// absent too). The registry runs MdnsCacheServicePhaseAsync (SelfTest.8.cs) in this slot.
+// absent too). The registry runs MdnsCacheServicePhaseAsync (SelfTest.SubsystemPhases.cs) in this slot.
 using System.Net;
 
 namespace TelvoMex.App;

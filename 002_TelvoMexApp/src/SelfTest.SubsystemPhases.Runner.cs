@@ -1,5 +1,5 @@
 // The second self-test harness (RunAsync(SelfInvocation)); nothing calls it. Its phase bodies
-// now live as named methods in SelfTest.8.cs, run by RunAllPhasesAsync. This file is left out of the build
+// now live as named methods in SelfTest.SubsystemPhases.cs, run by RunAllPhasesAsync. This file is left out of the build
 // (see TelvoMex.csproj): it needs SelfTestPhaseResult/SelfTestSummary/MachineSelfTestReport, which exist nowhere.
 using System.Net;
 using System.Text.RegularExpressions;

@@ -1,5 +1,5 @@
 // The third self-test harness (RunAsync(IServiceProvider)); nothing calls it. The checks the
-// registry needs are named methods in SelfTest.15.cs, run by RunAllPhasesAsync. This file is left out of
+// registry needs are named methods in SelfTest.SmokePhases.cs, run by RunAllPhasesAsync. This file is left out of
 // the build (see TelvoMex.csproj): its remaining checks (DNS, ICMP engine, DNS discovery, ASN/GeoIP) use
 // IIcmpEchoClient, DnsAutoDiscovery, EleventhLayerChecks, ValidationFloor, DnsBootstrapValidation,
 // DnsRecordType and resolver members that exist nowhere.
