@@ -6,7 +6,7 @@ namespace CompiledAvaloniaXaml;
 
 public partial class XamlPanelLoader
 {
-    private class PanelFactory
+    private partial class PanelFactory
     {
         public static object BuildButtonTheme(IServiceProvider serviceProvider)
         {

@@ -3,7 +3,7 @@ namespace CompiledAvaloniaXaml
     [global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Never)]
     public partial class XamlPanelLoader
     {
-        private class PanelFactory
+        private partial class PanelFactory
         {
             /// <summary>
             /// Returns a new panel on every call; serviceProvider is not used.
