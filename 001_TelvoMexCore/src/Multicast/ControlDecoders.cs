@@ -107,14 +107,14 @@ public sealed class IgmpDecoder : IProtocolDecoder
     {
         TypeMembershipQuery => "Membership Query",
         TypeV1MembershipReport => "v1 Membership Report",
-        0x13 => "DVMRP",
-        0x14 => "PIM version 1",
-        0x15 => "Cisco Trace",
-        0x16 => "v2 Membership Report",
-        0x17 => "Leave Group",
-        0x1E => "Multicast Traceroute Response",
-        0x1F => "Multicast Traceroute Request",
-        0x22 => "v3 Membership Report",
+        TypeDvmrp => "DVMRP",
+        TypePimVersion1 => "PIM version 1",
+        TypeCiscoTrace => "Cisco Trace",
+        TypeV2MembershipReport => "v2 Membership Report",
+        TypeLeaveGroup => "Leave Group",
+        TypeMtraceResponse => "Multicast Traceroute Response",
+        TypeMtraceRequest => "Multicast Traceroute Request",
+        TypeV3MembershipReport => "v3 Membership Report",
         TypeMulticastRouterAdvertisement => "Multicast Router Advertisement",
         TypeMulticastRouterSolicitation => "Multicast Router Solicitation",
         TypeMulticastRouterTermination => "Multicast Router Termination",
@@ -128,7 +128,7 @@ public sealed class IgmpDecoder : IProtocolDecoder
     /// be inventing a group.
     /// </summary>
     internal static bool CarriesGroupAddress(byte type)
-        => type is TypeMembershipQuery or TypeV1MembershipReport or 0x16 or 0x17;
+        => type is TypeMembershipQuery or TypeV1MembershipReport or TypeV2MembershipReport or TypeLeaveGroup;
 
     internal static string RecordTypeName(byte recordType) => recordType switch
     {
@@ -168,7 +168,7 @@ public sealed class IgmpDecoder : IProtocolDecoder
         {
             DecodeQuery(p, data, sb);
         }
-        else if (type == 0x22)
+        else if (type == TypeV3MembershipReport)
         {
             DecodeV3Report(p, data, sb);
         }
