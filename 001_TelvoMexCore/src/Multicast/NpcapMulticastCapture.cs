@@ -130,7 +130,7 @@ public sealed class NpcapMulticastCapture : PcapCaptureSession
                 payload = tcp.PayloadData ?? payload;
             }
 
-            var packet2 = new MulticastPacket
+            var multicastPacket = new MulticastPacket
             {
                 Timestamp = DateTimeOffset.UtcNow,
                 SourceAddress = ip.SourceAddress.ToString(),
@@ -144,7 +144,7 @@ public sealed class NpcapMulticastCapture : PcapCaptureSession
             };
 
             // Handler exceptions are caught below and logged only at trace level.
-            PacketCaptured?.Invoke(this, packet2);
+            PacketCaptured?.Invoke(this, multicastPacket);
         }
         catch (Exception ex)
         {
