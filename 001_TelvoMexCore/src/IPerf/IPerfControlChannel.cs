@@ -76,7 +76,7 @@ public static class IPerfControlChannel
     /// How long a connection may take to establish its test before the wait
     /// expires, so a silent connection cannot hold the server indefinitely.
     /// </summary>
-    public static readonly TimeSpan EstablishmentTimeout = TimeSpan.FromSeconds(30);
+    public static readonly TimeSpan EstablishmentTimeout = TimeSpan.FromSeconds(EstablishmentTimeoutSeconds);
 
     /// <summary>
     /// The deadline for the results exchange: the test's duration plus three
@@ -199,7 +199,7 @@ public static class IPerfControlChannel
     /// </summary>
     internal static string? DescribeIperfErrno(int iErrno) => iErrno switch
     {
-        12 => "bogus value for --omit",
+        IperfErrnoOmit => "bogus value for --omit",
         IperfErrnoMaxServerTestDurationExceeded => "client's requested duration exceeds the server's maximum permitted limit",
         IperfErrnoStreamListen => "unable to start stream listener",
         _ => null,
