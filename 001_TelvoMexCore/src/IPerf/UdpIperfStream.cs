@@ -619,7 +619,7 @@ internal static class UdpIperfStream
         IPerfOmitWindow? omit = null,
         Action<long>? onOmittedBytesSent = null)
     {
-        var omitEffect = omit ?? IPerfOmitWindow.None;
+        var omitWindow = omit ?? IPerfOmitWindow.None;
         ulong pcount = 0;
         var bytesSent = 0L;
         var stats = new UdpSendStats();
@@ -658,7 +658,7 @@ internal static class UdpIperfStream
             // Counts on the wire start at 1 while pcount starts at 0; pcount only advances after a
             // successful send, so a failed send never leaves a gap in the numbering.
             var datagram = BuildDatagram(blksize, pcount + 1, use64BitCounters);
-            var omitting = omitEffect.IsOmitting;
+            var omitting = omitWindow.IsOmitting;
             // Checked before sending, so the omit boundary records totals from before the first
             // datagram sent outside the omit window.
             boundaryIfDue(omitting);
@@ -688,7 +688,7 @@ internal static class UdpIperfStream
 
         // Marks the boundary at the end too, so a test that never sent after the omit window still
         // gets omitted totals.
-        boundaryIfDue(omitEffect.IsOmitting);
+        boundaryIfDue(omitWindow.IsOmitting);
 
         logger?.LogDebug("UDP sender done: {Packets} packets, {Bytes} bytes", pcount, bytesSent);
         stats.TotalBytes = bytesSent;
@@ -698,7 +698,7 @@ internal static class UdpIperfStream
         void boundaryIfDue(bool omitting)
         {
             // Runs at most once, and never when no omit window is configured.
-            if (omitBoundaryMarked || omitting || omitEffect.Seconds == 0) return;
+            if (omitBoundaryMarked || omitting || omitWindow.Seconds == 0) return;
             stats.OmittedBytes = bytesSent;
             stats.OmittedPackets = (long)pcount;
             omitBoundaryMarked = true;
@@ -768,7 +768,7 @@ internal static class UdpIperfStream
         IPerfOmitWindow? omit = null,
         Action<long>? onOmittedBytesReceived = null)
     {
-        var counters = omit ?? IPerfOmitWindow.None;
+        var omitWindow = omit ?? IPerfOmitWindow.None;
 
         var minDatagram = use64BitCounters ? HeaderSize64 : HeaderSize32;
         var slots = new Dictionary<IPEndPoint, DemuxSlot>();
@@ -781,10 +781,10 @@ internal static class UdpIperfStream
             if (maybeFrom is not { } from || !slots.TryGetValue(from, out var slot)
                 || data.Length < minDatagram) return;
 
-            var omitting = counters.IsOmitting;
+            var omitting = omitWindow.IsOmitting;
             // The boundary is marked by the first datagram after the omit window, before its bytes
             // are added, so OmittedBytes excludes it.
-            if (!omitting) slot.MarkOmitBoundaryIfDue(counters);
+            if (!omitting) slot.MarkOmitBoundaryIfDue(omitWindow);
 
             slot.Stats.TotalBytes += data.Length;
             if (omitting && onOmittedBytesReceived != null) onOmittedBytesReceived(data.Length);
@@ -822,13 +822,13 @@ internal static class UdpIperfStream
         var results = new List<UdpRecvStats>(remotes.Count);
         // Read once after receiving stops; if the omit window is still active, no stream gets a
         // boundary.
-        var inMeasurementWindow = !counters.IsOmitting;
+        var inMeasurementWindow = !omitWindow.IsOmitting;
         foreach (var remote in remotes)
         {
             var slot = slots[remote];
             // A stream that saw no traffic in the measurement window still
             // gets its omit boundary marked.
-            if (inMeasurementWindow) slot.MarkOmitBoundaryIfDue(counters);
+            if (inMeasurementWindow) slot.MarkOmitBoundaryIfDue(omitWindow);
             slot.Stats.AdoptAccounting(slot.Accounting);
             results.Add(slot.Stats);
         }
