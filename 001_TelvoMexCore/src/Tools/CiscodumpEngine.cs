@@ -213,10 +213,10 @@ public sealed class CiscodumpEngine
 
             // Refuse a buffer size the device does not accept, naming the accepted
             // range (SPEC 6.6).
-            int budget = config.BufferMb;
+            int bufferMb = config.BufferMb;
 
             // Both limits are inclusive, so 1 and 100 are accepted and 0 and 101 are refused.
-            if (budget < 1 || budget > 100)
+            if (bufferMb < 1 || bufferMb > 100)
             {
                 result.Error = $"Buffer size {config.BufferMb} MB is outside the 1–100 MB the device accepts.";
                 return Finish(run, sw);
@@ -472,14 +472,14 @@ public sealed class CiscodumpEngine
 
         // The first non-empty line is the command echo and is skipped; at most the next three
         // lines are joined with " / ".
-        string firstLine = string.Join(" / ", reply.Split('\n')
+        string replyLines = string.Join(" / ", reply.Split('\n')
             .Select(l => l.Trim())
             .Where(l => l.Length > 0)
             .Skip(1)
             .Take(3));
 
         return $"Could not tell whether a capture named {CaptureName} already exists on {host}: " +
-               $"the device answered \"{firstLine}\". No capture was configured.";
+               $"the device answered \"{replyLines}\". No capture was configured.";
     }
 
     // Does the device's running-config already carry `ip scp server enable`?
@@ -552,7 +552,7 @@ public sealed class CiscodumpEngine
         {
             // As in LeftoverRefusal, the echo line is skipped and up to three reply lines are
             // quoted.
-            string firstLine = string.Join(" / ", reply.Split('\n')
+            string replyLines = string.Join(" / ", reply.Split('\n')
                 .Select(l => l.Trim())
                 .Where(l => l.Length > 0)
                 .Skip(1)
@@ -560,9 +560,9 @@ public sealed class CiscodumpEngine
 
             result.Error =
                 $"The device did not confirm the capture started (expected \"{StartConfirmation}\", " +
-                $"it said \"{firstLine}\"). Nothing was captured.";
+                $"it said \"{replyLines}\"). Nothing was captured.";
 
-            _logger.LogWarning("Ciscodump: start not confirmed on {Host}: {Reply}", config.Host, firstLine);
+            _logger.LogWarning("Ciscodump: start not confirmed on {Host}: {Reply}", config.Host, replyLines);
             return false;
         }
 

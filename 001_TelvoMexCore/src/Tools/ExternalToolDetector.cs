@@ -72,14 +72,14 @@ public sealed class ExternalToolDetector : IExternalToolDetector
 
         // Stage one: the OS search path. A single File.Exists per candidate,
         // so it costs next to nothing and stays on every platform.
-        foreach (var directory in NmapSearchPolicy.CandidatePathsFor(
+        foreach (var candidate in NmapSearchPolicy.CandidatePathsFor(
                      platform, _environment.PathVariable))
         {
             // Each candidate is a full executable path. The first one that exists is recorded as
             // the tool's path.
-            if (_environment.FileExists(directory))
+            if (_environment.FileExists(candidate))
             {
-                RecordNmap(directory, "search");
+                RecordNmap(candidate, "search");
                 return;
             }
         }
