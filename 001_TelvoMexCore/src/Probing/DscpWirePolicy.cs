@@ -115,13 +115,13 @@ public static class DscpWirePolicy
     {
         // Stays false when the sequence is empty or every mode is merely unavailable, so a verdict
         // needs at least one mode that runs without marking.
-        var nothingValuable = false;
+        var anyModeWithoutMarkingPath = false;
         foreach (var (support, elevated, pending) in everyModeAndValue)
         {
             if (HasNoMarkingPath(support, elevated, pending))
             {
                 // No early return: a later mode may still be able to mark, which must win.
-                nothingValuable = true;
+                anyModeWithoutMarkingPath = true;
             }
             else if (!CannotRunAndNothingWouldMark(support, elevated, pending))
             {
@@ -130,7 +130,7 @@ public static class DscpWirePolicy
             }
         }
 
-        return nothingValuable;
+        return anyModeWithoutMarkingPath;
     }
 
     /// <summary>

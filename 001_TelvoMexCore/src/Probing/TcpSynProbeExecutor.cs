@@ -282,16 +282,16 @@ public class TcpSynProbeExecutor : ProbeExecutorBase
                     PayloadSize = config.PayloadSize
                 };
             }
-            catch (SocketException frameException) when (!settled && !ct.IsCancellationRequested)
+            catch (SocketException setupException) when (!settled && !ct.IsCancellationRequested)
             {
                 // Before the SYN could have left: the system refused the socket, the TTL, the
                 // DSCP or the bind.
                 _logger.LogWarning(
-                    frameException,
+                    setupException,
                     "TCP SYN probe refused before the SYN existed: target={Target}:{Port}, TTL={Ttl}, step={Step}, error={Code}: {Message}",
                     targetIp, port, ttl, setupStep,
-                    frameException.SocketErrorCode, frameException.Message);
-                if (RefusalBeforeTheWire(_socketFactory, setupStep, "TCP SYN", targetIp, frameException) is { } refused)
+                    setupException.SocketErrorCode, setupException.Message);
+                if (RefusalBeforeTheWire(_socketFactory, setupStep, "TCP SYN", targetIp, setupException) is { } refused)
                 {
                     throw refused;
                 }
