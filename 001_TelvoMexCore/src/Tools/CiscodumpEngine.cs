@@ -128,10 +128,9 @@ public sealed class CiscodumpEngine
                 "Ciscodump: connecting to {Host}:{Port} as {User}",
                 config.Host, config.Port, config.Username);
 
-            var resolved = await _dns
+            DnsHostEntry entry = await _dns
                 .ResolveAddressesAsync(config.Host, AddressFamily.Unspecified, ct)
                 .ConfigureAwait(false);
-            DnsHostEntry entry = resolved;
 
             if (!entry.HasAddresses)
             {
