@@ -165,8 +165,7 @@ public class DgramIcmpProbeExecutor : ProbeExecutorBase
                 {
                     // The same buffer and endpoint are reused each pass; a non-matching datagram
                     // is tallied before the next receive overwrites it.
-                    var receiveTask = socket.ReceiveFromAsync(receiveBuffer, SocketFlags.None, receiveEndPoint, receiveCts.Token);
-                    var result = await receiveTask;
+                    var result = await socket.ReceiveFromAsync(receiveBuffer, SocketFlags.None, receiveEndPoint, receiveCts.Token);
 
                     // RTT is taken right after receipt, before classification and parsing, so that
                     // work does not inflate it.

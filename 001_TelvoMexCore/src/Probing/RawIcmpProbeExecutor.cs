@@ -105,7 +105,7 @@ public class RawIcmpProbeExecutor(
 
             // Build an echo request at the target's own family.
             var data = IcmpPacketHelper.BuildEchoRequest(
-                targetAddress.AddressFamily, identifier, (ushort)sequence, config.PayloadSize);
+                targetAddress.AddressFamily, identifier, sequence, config.PayloadSize);
 
             // Taken after socket setup and packet building, so their cost is not counted in the
             // RTT.

@@ -267,8 +267,7 @@ public static class ServiceVerifier
 
             // Non-ASCII bytes are replaced during decoding, and trimming can leave an empty
             // string, which is still non-null and counts as Healthy.
-            var raw = Encoding.ASCII.GetString(buffer, 0, bytesRead);
-            return raw.Trim();
+            return Encoding.ASCII.GetString(buffer, 0, bytesRead).Trim();
         }
         catch (OperationCanceledException) when (!ct.IsCancellationRequested)
         {
