@@ -25,13 +25,13 @@ namespace TelvoMex.App;
 
 public static partial class SelfTest
 {
-    private sealed partial class ci
+    private sealed partial class InteractionPhases
     {
         /// <summary>
         /// Saves a session with one trace and a two-target Dashboard section to a compressed temp
         /// file, loads it back, and checks that the Dashboard section survived.
         /// </summary>
-        internal async Task<PhaseOutcome> amd()
+        internal async Task<PhaseOutcome> DashboardPresetRoundTrip()
         {
             // The method has no real await, and this line keeps it async so it fits the other
             // phases' signature.
@@ -114,7 +114,7 @@ public static partial class SelfTest
         /// Starts SNMP discovery against loopback, stops it, and requires IsRunning to be false
         /// both before Start and after Stop.
         /// </summary>
-        internal async Task<PhaseOutcome> ame()
+        internal async Task<PhaseOutcome> SnmpViewModelStartStop()
         {
             try
             {
@@ -178,7 +178,7 @@ public static partial class SelfTest
         /// Runs a real 2 s throughput test against a local server and checks that IsRunning clears
         /// by itself when the test completes.
         /// </summary>
-        internal async Task<PhaseOutcome> amf()
+        internal async Task<PhaseOutcome> IPerfViewModelStartStop()
         {
             try
             {
@@ -247,7 +247,7 @@ public static partial class SelfTest
         /// command flips its own property, and the new value reaches disk. Neither the user's real
         /// settings nor the shared provider's store is written.
         /// </summary>
-        internal async Task<PhaseOutcome> amg()
+        internal async Task<PhaseOutcome> ViewToggleCommands()
         {
             // This walk throws away what it does, so it must never touch the user's real
             // settings.json. The store injected here is the one the whole scope resolves to.
@@ -388,7 +388,7 @@ public static partial class SelfTest
             }
         }
 
-        internal async Task<PhaseOutcome> amh()
+        internal async Task<PhaseOutcome> ProbeInvalidTarget()
         {
             var factory = provider.GetRequiredService<ILoggerFactory>();
             var execFactory = provider.GetRequiredService<IProbeExecutorFactory>();
@@ -450,7 +450,7 @@ public static partial class SelfTest
         /// UrlParser pulls host and port out of several input forms, and that a simple CIDR shape
         /// is recognised.
         /// </summary>
-        internal async Task<PhaseOutcome> ami()
+        internal async Task<PhaseOutcome> EmptyAndMalformedTargets()
         {
             var factory = provider.GetRequiredService<ILoggerFactory>();
             var dashVm = new TraceTabViewModel(
@@ -525,7 +525,7 @@ public static partial class SelfTest
         /// Checks that IPerfViewModel keeps the raw values it is given. The port and duration rules
         /// here are applied by this method, not by the view model.
         /// </summary>
-        internal async Task<PhaseOutcome> amj()
+        internal async Task<PhaseOutcome> IPerfConfigEdgeCases()
         {
             var factory = provider.GetRequiredService<ILoggerFactory>();
             var vm = new IPerfViewModel(

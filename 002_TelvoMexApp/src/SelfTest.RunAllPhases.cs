@@ -303,19 +303,19 @@ public static partial class SelfTest
         results.Add(await RunTestAsync("Dashboard — RemoveAll clears targets", DashboardCollectionClear));
         results.Add(await RunTestAsync("TraceTab — Pause/Resume toggle", TraceTabPauseResume));
         results.Add(await RunTestAsync("HTML Fleet Report — multi-endpoint", FleetReportRender));
-        results.Add(await RunTestAsync("Session — Dashboard preset + targets round-trip", new ci().amd));
-        results.Add(await RunTestAsync("SnmpViewModel — Start/Stop discovery", new ci().ame));
-        results.Add(await RunTestAsync("IPerfViewModel — Start/Stop test", new ci().amf));
-        results.Add(await RunTestAsync("MainWindowVM — View toggle commands", new ci().amg));
+        results.Add(await RunTestAsync("Session — Dashboard preset + targets round-trip", new InteractionPhases().DashboardPresetRoundTrip));
+        results.Add(await RunTestAsync("SnmpViewModel — Start/Stop discovery", new InteractionPhases().SnmpViewModelStartStop));
+        results.Add(await RunTestAsync("IPerfViewModel — Start/Stop test", new InteractionPhases().IPerfViewModelStartStop));
+        results.Add(await RunTestAsync("MainWindowVM — View toggle commands", new InteractionPhases().ViewToggleCommands));
         results.Add(await RunTestAsync("Theme Persistence — settings.json round-trip + apply", THEME_PERSISTENCE));
-        results.Add(await RunTestAsync("Error Handling — probe invalid target", new ci().amh));
+        results.Add(await RunTestAsync("Error Handling — probe invalid target", new InteractionPhases().ProbeInvalidTarget));
         results.Add(await RunTestAsync("Error Handling — DNS non-existent domain", TestResolutionFailurePath));
         results.Add(await RunTestAsync("PCAP Export — pcapng format validation", TestPcapngWriterRoundTrip));
         results.Add(await RunTestAsync("PNG Export — real TopologyPngRenderer + regression guard", PNG_EXPORT));
 
         // Error handling & edge case tests — defensive behavior under invalid inputs
-        results.Add(await RunTestAsync("Input Validation — empty and malformed targets", new ci().ami));
-        results.Add(await RunTestAsync("Input Validation — iPerf config edge cases", new ci().amj));
+        results.Add(await RunTestAsync("Input Validation — empty and malformed targets", new InteractionPhases().EmptyAndMalformedTargets));
+        results.Add(await RunTestAsync("Input Validation — iPerf config edge cases", new InteractionPhases().IPerfConfigEdgeCases));
         results.Add(await RunTestAsync("Input Validation — SNMP v3 credential building", TestSnmpCredentialsAndGuardrail));
         results.Add(await RunTestAsync("Input Validation — SubnetTree edge cases", SUBNET_TREE));
         results.Add(await RunTestAsync("SubnetVisualizer — Calculate + Reset", () => SubnetVisualizerCalculateResetPhaseAsync(provider)));
