@@ -33,7 +33,7 @@ namespace TelvoMex.App;
 public static partial class SelfTest
 {
     /// <summary>The derived filter is the same string the detector would install.</summary>
-    private static async Task<PhaseOutcome> LIVE_FILTER_AND_HANDLE()
+    private static async Task<PhaseOutcome> LiveFilterAndHandle()
     {
         // The filter is assembled from the admission table's rows, the same way
         // the detector builds it.
@@ -92,7 +92,7 @@ public static partial class SelfTest
     /// CONNECTED path through its resolving OSPF route rather than stopping
     /// at the BGP row's adjacent next hop.
     /// </summary>
-    private static async Task<PhaseOutcome> DERIVED_TABLE_LOOKUP()
+    private static async Task<PhaseOutcome> DerivedTableLookup()
     {
         await Task.CompletedTask;
 
@@ -184,7 +184,7 @@ public static partial class SelfTest
     /// The subnet-tree's split arithmetic, on the real class. Only what the tests
     /// pin: a /32 is a single host, and splitting a network halves it.
     /// </summary>
-    private static async Task<PhaseOutcome> SUBNET_TREE()
+    private static async Task<PhaseOutcome> SubnetTreeEdgeCases()
     {
         var host = new SubnetTree("10.0.0.1/32");
         bool host32 = host.Root.TotalAddresses == 1;
@@ -232,7 +232,7 @@ public static partial class SelfTest
     /// The theme choice is persisted: Light and Dark each reach disk and read
     /// back through a fresh store.
     /// </summary>
-    private static async Task<PhaseOutcome> THEME_PERSISTENCE()
+    private static async Task<PhaseOutcome> ThemePersistence()
     {
         // A unique temporary directory per run keeps the operator's own settings file untouched
         // and keeps parallel runs from colliding.
@@ -284,7 +284,7 @@ public static partial class SelfTest
     /// The topology PNG export, written to disk and read back: it must be a PNG
     /// and must not be blank.
     /// </summary>
-    private static async Task<PhaseOutcome> PNG_EXPORT()
+    private static async Task<PhaseOutcome> PngExport()
     {
         string pngPath = SysPath.Combine(SysPath.GetTempPath(), $"telvomex_png_test_{Guid.NewGuid():N}.png");
         try

@@ -189,7 +189,7 @@ public static partial class SelfTest
         results.Add(await RunTestAsync("Protocol Decoders — synthetic mDNS/SSDP", () => RunDecodersTestAsync(provider)));
         results.Add(await RunTestAsync("CdpLldpListener — LLDP TLV parser", LldpTlvParserAsync));
         results.Add(await RunTestAsync("L2 Inspector — protocol-identity demux", () => RunL2DemuxTestAsync(provider)));
-        results.Add(await RunTestAsync("L2 Inspector — derived BPF filter compiles", LIVE_FILTER_AND_HANDLE));
+        results.Add(await RunTestAsync("L2 Inspector — derived BPF filter compiles", LiveFilterAndHandle));
         results.Add(await RunTestAsync("SingleTargetScheduler — 3 cycle run", () => RunSchedulerTestAsync(provider)));
         results.Add(await RunTestAsync("SNMP v3 Auth + ifTable Walk", () => RunSnmpEngineTestAsync(provider)));
         results.Add(await RunTestAsync("Session AutoSave + Library", () => PhaseSessionAutoSaveAsync(provider)));
@@ -240,7 +240,7 @@ public static partial class SelfTest
         results.Add(await RunTestAsync("ViewModel — MulticastViewModel headless", () => RunMulticastConstructionTestAsync(provider)));
         results.Add(await RunTestAsync("ViewModel — CdpLldpViewModel headless", () => RunCdpLldpConstructionTestAsync(provider)));
         results.Add(await RunTestAsync("ViewModel — SubnetVisualizerViewModel headless", () => RunSubnetVisualizerConstructionTestAsync(provider)));
-        results.Add(await RunTestAsync("Routing Analyzer — IOS table parses and walks to a verdict", DERIVED_TABLE_LOOKUP));
+        results.Add(await RunTestAsync("Routing Analyzer — IOS table parses and walks to a verdict", DerivedTableLookup));
         results.Add(await RunTestAsync("ViewModel — OuiLookupViewModel headless", () => RunOuiLookupConstructionTestAsync(provider)));
         results.Add(await RunTestAsync("ViewModel — SystemContextViewModel headless", () => RunSystemContextConstructionTestAsync(provider)));
         results.Add(await RunTestAsync("NpcapMulticastCapture — pcap mDNS (3s)", () => RunNpcapCaptureTestAsync(provider)));
@@ -307,17 +307,17 @@ public static partial class SelfTest
         results.Add(await RunTestAsync("SnmpViewModel — Start/Stop discovery", new InteractionPhases().SnmpViewModelStartStop));
         results.Add(await RunTestAsync("IPerfViewModel — Start/Stop test", new InteractionPhases().IPerfViewModelStartStop));
         results.Add(await RunTestAsync("MainWindowVM — View toggle commands", new InteractionPhases().ViewToggleCommands));
-        results.Add(await RunTestAsync("Theme Persistence — settings.json round-trip + apply", THEME_PERSISTENCE));
+        results.Add(await RunTestAsync("Theme Persistence — settings.json round-trip + apply", ThemePersistence));
         results.Add(await RunTestAsync("Error Handling — probe invalid target", new InteractionPhases().ProbeInvalidTarget));
         results.Add(await RunTestAsync("Error Handling — DNS non-existent domain", TestResolutionFailurePath));
         results.Add(await RunTestAsync("PCAP Export — pcapng format validation", TestPcapngWriterRoundTrip));
-        results.Add(await RunTestAsync("PNG Export — real TopologyPngRenderer + regression guard", PNG_EXPORT));
+        results.Add(await RunTestAsync("PNG Export — real TopologyPngRenderer + regression guard", PngExport));
 
         // Error handling & edge case tests — defensive behavior under invalid inputs
         results.Add(await RunTestAsync("Input Validation — empty and malformed targets", new InteractionPhases().EmptyAndMalformedTargets));
         results.Add(await RunTestAsync("Input Validation — iPerf config edge cases", new InteractionPhases().IPerfConfigEdgeCases));
         results.Add(await RunTestAsync("Input Validation — SNMP v3 credential building", TestSnmpCredentialsAndGuardrail));
-        results.Add(await RunTestAsync("Input Validation — SubnetTree edge cases", SUBNET_TREE));
+        results.Add(await RunTestAsync("Input Validation — SubnetTree edge cases", SubnetTreeEdgeCases));
         results.Add(await RunTestAsync("SubnetVisualizer — Calculate + Reset", () => SubnetVisualizerCalculateResetPhaseAsync(provider)));
         results.Add(await RunTestAsync("OuiLookup — Search + Filter + Clear", () => OuiSearchClearPhaseAsync(provider)));
         results.Add(await RunTestAsync("MulticastViewModel — Start/Stop lifecycle", () => MulticastViewModelLifecyclePhaseAsync(provider)));
