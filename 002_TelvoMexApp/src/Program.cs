@@ -453,7 +453,7 @@ public static partial class SelfTest
         internal async Task<PhaseOutcome> EmptyAndMalformedTargets()
         {
             var factory = provider.GetRequiredService<ILoggerFactory>();
-            var dashVm = new TraceTabViewModel(
+            var traceVm = new TraceTabViewModel(
                 provider.GetRequiredService<IDnsResolver>(),
                 provider.GetRequiredService<global::TelvoMex.Core.Asn.IAsnResolver>(),
                 provider.GetRequiredService<global::TelvoMex.Core.GeoIp.IGeoIpService>(),
@@ -469,14 +469,14 @@ public static partial class SelfTest
 
             // Each assignment is followed at once by a read of CanStart, so the result reflects
             // that input alone.
-            dashVm.TargetInput = "";
-            var emptyCanStart = dashVm.CanStart;
+            traceVm.TargetInput = "";
+            var emptyCanStart = traceVm.CanStart;
 
-            dashVm.TargetInput = "   ";
-            var whitespaceCanStart = dashVm.CanStart;
+            traceVm.TargetInput = "   ";
+            var whitespaceCanStart = traceVm.CanStart;
 
-            dashVm.TargetInput = "valid-host.example.com";
-            var validCanStart = dashVm.CanStart;
+            traceVm.TargetInput = "valid-host.example.com";
+            var validCanStart = traceVm.CanStart;
 
             var (host1, _, _) = UrlParser.Parse("https://example.com:8443/path?q=1");
             // The empty-input host is only shown in the pass message. No value is asserted for it.
@@ -486,8 +486,8 @@ public static partial class SelfTest
             // and port 443.
             var (host4, _, port4) = UrlParser.Parse("[2001:db8::1]:443");
 
-            var cidrLooksSameCase1 = Regex.IsMatch("10.0.0.0/24", @"^\d+\.\d+\.\d+\.\d+/\d+$");
-            var cidrLooksSameCase2 = Regex.IsMatch("not-cidr", @"^\d+\.\d+\.\d+\.\d+/\d+$");
+            var cidrMatches = Regex.IsMatch("10.0.0.0/24", @"^\d+\.\d+\.\d+\.\d+/\d+$");
+            var notCidrMatches = Regex.IsMatch("not-cidr", @"^\d+\.\d+\.\d+\.\d+/\d+$");
 
             await Task.CompletedTask;
 
@@ -503,10 +503,10 @@ public static partial class SelfTest
                     $"cannot be started");
             }
 
-            if (!cidrLooksSameCase1 || cidrLooksSameCase2)
+            if (!cidrMatches || notCidrMatches)
             {
-                return Fail($"CIDR detection is wrong: '10.0.0.0/24'={cidrLooksSameCase1} (expected true), " +
-                    $"'not-cidr'={cidrLooksSameCase2} (expected false)");
+                return Fail($"CIDR detection is wrong: '10.0.0.0/24'={cidrMatches} (expected true), " +
+                    $"'not-cidr'={notCidrMatches} (expected false)");
             }
 
             if (host1 != "example.com" || host3 != "192.168.1.1" || host4 != "2001:db8::1" || port4 != 443)
@@ -518,7 +518,7 @@ public static partial class SelfTest
             return Pass($"empty={emptyCanStart}(expected:false), whitespace={whitespaceCanStart}(expected:false), " +
                 $"valid={validCanStart}(expected:true), " +
                 $"urlParse={host1}|{host2}|{host3}|{host4}:{port4}, " +
-                $"cidr={cidrLooksSameCase1}/{cidrLooksSameCase2}");
+                $"cidr={cidrMatches}/{notCidrMatches}");
         }
 
         /// <summary>

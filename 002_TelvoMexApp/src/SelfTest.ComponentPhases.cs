@@ -111,15 +111,15 @@ public static partial class SelfTest
 
                 // BitConverter reads in the host's byte order, which matches the native int the OS
                 // wrote into the buffer.
-                int greet = BitConverter.ToInt32(received);
+                int readBack = BitConverter.ToInt32(received);
                 // TosFromDscp places the DSCP above the two ECN bits, so the read-back must equal
                 // that shifted value rather than 46 itself.
-                if (greet != tos)
+                if (readBack != tos)
                 {
-                    return Task.FromResult(Fail($"{label}: traffic-class read-back {greet}, expected {tos} (DSCP 46) via option {option}"));
+                    return Task.FromResult(Fail($"{label}: traffic-class read-back {readBack}, expected {tos} (DSCP 46) via option {option}"));
                 }
 
-                legs.Add($"{label}: option {option} accepted, read back {greet}");
+                legs.Add($"{label}: option {option} accepted, read back {readBack}");
             }
         }
 

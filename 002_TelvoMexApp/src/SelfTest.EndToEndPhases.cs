@@ -209,14 +209,14 @@ public static partial class SelfTest
 
                     // A document can load with no trace sessions. FirstOrDefault turns that into a
                     // failure instead of an exception.
-                    var firstTs = loaded.TraceSessions.FirstOrDefault();
-                    if (firstTs is null)
+                    var firstSession = loaded.TraceSessions.FirstOrDefault();
+                    if (firstSession is null)
                         return Fail("No trace sessions in loaded document");
 
-                    return Pass($"hops={result.HopCount}, paths={firstTs.Paths.Count}, " +
-                        $"probeHistory={firstTs.ProbeHistory.Count}, annotations={firstTs.Annotations.Count}, " +
-                        $"fileSize={fileSize} bytes, target={firstTs.Target}, " +
-                        $"firstHop={firstTs.ProbeHistory.FirstOrDefault()?.ResponderIp ?? "*"}");
+                    return Pass($"hops={result.HopCount}, paths={firstSession.Paths.Count}, " +
+                        $"probeHistory={firstSession.ProbeHistory.Count}, annotations={firstSession.Annotations.Count}, " +
+                        $"fileSize={fileSize} bytes, target={firstSession.Target}, " +
+                        $"firstHop={firstSession.ProbeHistory.FirstOrDefault()?.ResponderIp ?? "*"}");
                 }
                 finally
                 {

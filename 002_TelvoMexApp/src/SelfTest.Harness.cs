@@ -109,7 +109,7 @@ public static partial class SelfTest
 
         // Room for the two expected groups plus the SSDP entry; the list holds the evidence for a
         // pass despite its name.
-        var offenders = new List<string>(capacity: expected.Length + 1);
+        var confirmed = new List<string>(capacity: expected.Length + 1);
 
         foreach (var (group, protocol) in expected)
         {
@@ -127,7 +127,7 @@ public static partial class SelfTest
                 return Fail(group + " resolved to protocol '" + hit.Protocol + "', expected " + protocol);
             }
 
-            offenders.Add(group + "=" + hit.Protocol);
+            confirmed.Add(group + "=" + hit.Protocol);
         }
 
         // SSDP must come from the group row; 'SSDP/UPnP' is what the port table would answer.
@@ -139,9 +139,9 @@ public static partial class SelfTest
             return Fail($"239.255.255.250:1900 identified as '{viaGroup}', expected SSDP from the group row — 'SSDP/UPnP' is the port table answering where the row should");
         }
 
-        offenders.Add($"239.255.255.250:1900={viaGroup}");
+        confirmed.Add($"239.255.255.250:1900={viaGroup}");
 
-        return Pass(string.Join(", ", offenders));
+        return Pass(string.Join(", ", confirmed));
     }
 
     /// <summary>The short console tag printed for a phase verdict.</summary>
@@ -722,14 +722,14 @@ public static partial class SelfTest
     }
 
     /// <summary>
-    /// Starts the iperf self-test server as a child process on a freshly drawn port and returns
-    /// the server, its port and its output for the client phases.
+    /// Starts the iperf self-test server as a child process on a freshly drawn port and returns,
+    /// for the client phases, the server, its port and the reason when it did not start.
     /// </summary>
-    internal static async Task<(Process Server, int Port, string ServerOutput)> StartIperfServerProcessAsync(SelfInvocation self)
+    internal static async Task<(Process Server, int Port, string Reason)> StartIperfServerProcessAsync(SelfInvocation self)
     {
         var port = DrawProvenIperfPort();
 
-        var (server, serverOutput) = await SpawnIperfServerProcessAsync(self, port).ConfigureAwait(false);
-        return (server, port, serverOutput);
+        var (server, reason) = await SpawnIperfServerProcessAsync(self, port).ConfigureAwait(false);
+        return (server, port, reason);
     }
 }

@@ -95,7 +95,7 @@ public static partial class SelfTest
                 var end = report.RootElement.GetProperty("end");
                 var sentBytes = end.GetProperty("sum_sent").GetProperty("bytes").GetInt64();
                 var receivedBytes = end.GetProperty("sum_received").GetProperty("bytes").GetInt64();
-                if (!IPerfInteropBounds.TryReadPeerBlockShape(report.RootElement, out var blockLength, out var blockCount, out var shapeError))
+                if (!IPerfInteropBounds.TryReadPeerBlockShape(report.RootElement, out var blockSize, out var senderStreams, out var shapeError))
                 {
                     return Fail("BIDIR INTEROP (#381): " + shapeError);
                 }
@@ -119,7 +119,7 @@ public static partial class SelfTest
                 // The forward check compares the client's two own counters within an allowance
                 // derived from block length and count, because the sender may count a block that
                 // the cancellation cuts off.
-                var forwardMismatch = IPerfInteropBounds.DescribeForwardByteMismatch(sentBytes, receivedBytes, blockLength, blockCount);
+                var forwardMismatch = IPerfInteropBounds.DescribeForwardByteMismatch(sentBytes, receivedBytes, blockSize, senderStreams);
                 if (forwardMismatch != null)
                 {
                     return Fail(forwardMismatch);
@@ -183,7 +183,7 @@ public static partial class SelfTest
                 }
 
                 return Pass($"BIDIR INTEROP OK: iperf3 sent={sentBytes} bytes, received={receivedBytes} bytes "
-                    + $"(== our uploadBytes, {receivedBytes - sentBytes:+#;-#;0} vs its own send counter, within the {IPerfInteropBounds.PeerSentUndercountAllowance(blockLength, blockCount)}-byte "
+                    + $"(== our uploadBytes, {receivedBytes - sentBytes:+#;-#;0} vs its own send counter, within the {IPerfInteropBounds.PeerSentUndercountAllowance(blockSize, senderStreams)}-byte "
                     + $"cancellation allowance), reverse sender={reverseSentBytes} (== our downloadBytes); "
                     + $"our server: up={summary.UploadBytes}, down={summary.DownloadBytes}");
             }

@@ -321,9 +321,9 @@ public static partial class SelfTest
                 {
                     // SnmpEngine takes a MIB dictionary, a transport and a name resolver.
                     var loggerFactory = provider.GetRequiredService<ILoggerFactory>();
-                    var mibDir = provider.GetRequiredService<TelvoMex.Core.Snmp.MibDictionary>();
+                    var mibs = provider.GetRequiredService<TelvoMex.Core.Snmp.MibDictionary>();
                     var snmpEngine = new SnmpEngine(loggerFactory.CreateLogger<SnmpEngine>(),
-                        mibDir, provider.GetRequiredService<TelvoMex.Core.Snmp.ISnmpTransport>(),
+                        mibs, provider.GetRequiredService<TelvoMex.Core.Snmp.ISnmpTransport>(),
                         productDns);
                     var creds = new SnmpCredentials { Version = SnmpVersion.V2c, Community = "public" };
 
@@ -613,9 +613,9 @@ public static partial class SelfTest
                 try
                 {
                     var loggerFactory = provider.GetRequiredService<ILoggerFactory>();
-                    var mibDir = provider.GetRequiredService<TelvoMex.Core.Snmp.MibDictionary>();
+                    var mibs = provider.GetRequiredService<TelvoMex.Core.Snmp.MibDictionary>();
                     var snmpEngine = new SnmpEngine(loggerFactory.CreateLogger<SnmpEngine>(),
-                        mibDir, provider.GetRequiredService<TelvoMex.Core.Snmp.ISnmpTransport>(),
+                        mibs, provider.GetRequiredService<TelvoMex.Core.Snmp.ISnmpTransport>(),
                         productDns);
                     var snmpVm = new TelvoMex.UI.ViewModels.SnmpViewModel(
                         loggerFactory.CreateLogger<TelvoMex.UI.ViewModels.SnmpViewModel>(),

@@ -470,12 +470,12 @@ public static partial class SelfTest
             return Fail("the embedded OUI database did not load — every vendor lookup would answer nothing");
         // Unknown prefixes give null and are printed as "unknown"; 00:50:56 is a registered block,
         // so at least one answer is required.
-        var hyperV = db.Lookup("00:50:56:00:00:00");
-        var vmWare = db.Lookup("28:C5:C8:00:00:00");
-        if (hyperV is null && vmWare is null)
+        var vmware = db.Lookup("00:50:56:00:00:00");
+        var other = db.Lookup("28:C5:C8:00:00:00");
+        if (vmware is null && other is null)
             return Fail($"neither 00:50:56 nor 28:C5:C8 resolved to a vendor in {db.EntryCount} loaded entries");
         return Pass(
-            $"00:50:56='{hyperV?.VendorName ?? "unknown"}', 28:C5:C8='{vmWare?.VendorName ?? "unknown"}', {db.EntryCount} entries loaded");
+            $"00:50:56='{vmware?.VendorName ?? "unknown"}', 28:C5:C8='{other?.VendorName ?? "unknown"}', {db.EntryCount} entries loaded");
     }
 
     /// <summary>Phase "Dns.AsnResolver" (also run by the self-test registry).</summary>
