@@ -32,12 +32,12 @@ public sealed record TopologyNode(
         if (hops is null) return [];
         return hops
             .Select(h => new TopologyNode(
-                (int)h.Ttl,
+                h.Ttl,
                 h.IpAddress ?? "",
                 h.HostName ?? "",
-                Positive((double?)h.LastRttMs),
-                (double?)h.DeltaLatencyMs,
-                (double)h.WindowLossPercent,
+                Positive(h.LastRttMs),
+                h.DeltaLatencyMs,
+                h.WindowLossPercent,
                 ((IEnumerable<double?>?)h.SparklineValues)?.ToArray() ?? []))
             .OrderBy(n => n.Ttl)
             .ToArray();
