@@ -625,8 +625,7 @@ public static partial class SelfTest
 
             // Load is synchronous and is not wrapped in a catch here, so a throw escapes to
             // Run rather than becoming a Fail from this block.
-            var doc = serializer.Load(tempFile);
-            var returnedNull = doc is null;
+            var returnedNull = serializer.Load(tempFile) is null;
 
             if (!returnedNull)
             {
