@@ -461,7 +461,7 @@ public static partial class SelfTest
                         Streams = 1,
                     };
 
-                    using var clientCts = new System.Threading.CancellationTokenSource(120_000);
+                    using var clientCts = new System.Threading.CancellationTokenSource(IPerfClientHangGuard);
                     var summary = await client.RunAsync(cfg, clientCts.Token);
 
                     // Verify both counters are nonzero — a silent/crashed local direction yields 0 bytes on one side.
