@@ -146,15 +146,15 @@ public sealed class WindowsInstallerService : IInstallerService
             AuthenticodeVerdict signature =
                 WindowsAuthenticodeInspector.Inspect(pin.SafeFileHandle, installerPath);
 
-            InstallerGateDecision gateRefusal = InstallerGate.Decide(signature);
+            InstallerGateDecision gateDecision = InstallerGate.Decide(signature);
             // Any other gate decision lets the launch go ahead.
-            if (gateRefusal is InstallerGateDecision.SignatureInvalid or InstallerGateDecision.UntrustedSigner)
+            if (gateDecision is InstallerGateDecision.SignatureInvalid or InstallerGateDecision.UntrustedSigner)
             {
                 // Removing the file means a restarted client re-offers the update.
                 pin.Dispose();
                 DeleteQuietly(installerPath);
 
-                return gateRefusal switch
+                return gateDecision switch
                 {
                     InstallerGateDecision.SignatureInvalid => new InstallerLaunchResult(
                         InstallerLaunchOutcome.SignatureInvalid, signature.Detail),

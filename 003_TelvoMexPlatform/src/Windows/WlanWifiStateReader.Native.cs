@@ -139,7 +139,7 @@ internal sealed class NativeWlanApi : IWlanApi
         // Formatted as lower-case hex pairs joined by colons, e.g. 00:1a:2b:3c:4d:5e.
         var bssid = string.Join(":", bssidBytes.Select(b => b.ToString("x2")));
         var phyType = Marshal.ReadInt32(ptr + 568); // dot11PhyType
-        var band = phyType switch
+        var phyName = phyType switch
         {
             1 => "FHSS",
             2 => "DSSS",
@@ -198,7 +198,7 @@ internal sealed class NativeWlanApi : IWlanApi
         };
 
         // Any PHY type not listed, including the unknown ones, falls through to "2.4 GHz".
-        var bandDisplay = band switch
+        var bandDisplay = phyName switch
         {
             "802.11a" or "802.11ac" or "802.11ad" => "5 GHz",
             "802.11ax" or "802.11be" => "", // 6 GHz vs 5 GHz not derivable from PHY type alone
@@ -213,7 +213,7 @@ internal sealed class NativeWlanApi : IWlanApi
             bssid,
             0,
             rssi,
-            band,
+            phyName,
             bandDisplay,
             "",
             authentication,
