@@ -64,8 +64,8 @@ internal static class ManagedNetworkInterfaces
                 IsWireless: isWireless(nic),
                 InterfaceType: nic.NetworkInterfaceType.ToString(),
                 OperationalStatus: nic.OperationalStatus.ToString(),
-                Ipv4Mtu: nic.Supports(NetworkInterfaceComponent.IPv4) ? Try(() => (int?)properties?.GetIPv4Properties()?.Mtu) : null,
-                Ipv6Mtu: nic.Supports(NetworkInterfaceComponent.IPv6) ? Try(() => (int?)properties?.GetIPv6Properties()?.Mtu) : null));
+                Ipv4Mtu: nic.Supports(NetworkInterfaceComponent.IPv4) ? Try(() => properties?.GetIPv4Properties()?.Mtu) : null,
+                Ipv6Mtu: nic.Supports(NetworkInterfaceComponent.IPv6) ? Try(() => properties?.GetIPv6Properties()?.Mtu) : null));
         }
 
         return result;

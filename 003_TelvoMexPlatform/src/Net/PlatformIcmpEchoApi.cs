@@ -133,7 +133,7 @@ internal sealed class WindowsIcmpEchoApi : IIcmpEchoApi
             var replierStatus = (IPStatus)native.Status;
             var address = native.Address == 0 ? null : new IPAddress(BitConverter.GetBytes(native.Address));
             // A TTL of zero in the reply is reported as unknown, not as 0.
-            int? replierTtl = native.Options.Ttl == 0 ? null : (int)native.Options.Ttl;
+            int? replierTtl = native.Options.Ttl == 0 ? null : native.Options.Ttl;
 
             return new IcmpEchoReply(
                 replierStatus,
