@@ -88,14 +88,14 @@ internal sealed class WindowsTcpRetransmitReader : ITcpRetransmitReader
         }
 
         // An 88-byte version-0 TCP_INFO_v0 buffer.
-        var buffer = new byte[88];
+        var buffer = new byte[TcpInfoDecoding.WindowsSize];
         int received;
         try
         {
             // The shared version array is passed as input only; it must not be handed to anything
             // that writes into it.
             received = socket.IOControl(PlatformTcpRetransmitReader.WindowsSioTcpInfo, VersionZero, buffer);
-            if (received < 88)
+            if (received < TcpInfoDecoding.WindowsSize)
             {
                 return null;
             }
