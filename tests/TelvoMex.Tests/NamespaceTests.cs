@@ -199,14 +199,14 @@ public sealed class NamespaceTests : IDisposable
         // The capture's end is posted back to the context the page was built on.
         Assert.True(await WaitFor(() => !page.IsCapturing, TimeSpan.FromSeconds(5)));
 
-        var l = page.Neighbors.Single(n => n.Protocol == "LLDP");
-        Assert.Equal("00:11:22:33:44:55", l.DeviceId);
-        Assert.Equal("Gi1/0/24", l.RemotePort);
-        Assert.Equal("core-sw1", l.SystemName);
-        var c = page.Neighbors.Single(n => n.Protocol == "CDP");
-        Assert.Equal("edge-sw2", c.DeviceId);
-        Assert.Equal("GigabitEthernet0/3", c.RemotePort);
-        Assert.Equal("cisco WS-C2960", c.Platform);
+        var lldpNeighbor = page.Neighbors.Single(n => n.Protocol == "LLDP");
+        Assert.Equal("00:11:22:33:44:55", lldpNeighbor.DeviceId);
+        Assert.Equal("Gi1/0/24", lldpNeighbor.RemotePort);
+        Assert.Equal("core-sw1", lldpNeighbor.SystemName);
+        var cdpNeighbor = page.Neighbors.Single(n => n.Protocol == "CDP");
+        Assert.Equal("edge-sw2", cdpNeighbor.DeviceId);
+        Assert.Equal("GigabitEthernet0/3", cdpNeighbor.RemotePort);
+        Assert.Equal("cisco WS-C2960", cdpNeighbor.Platform);
 
         page.SelectedFilter = "ARP/RARP/GARP";
         Assert.All(page.VisibleFrames, f => Assert.Equal(L2FrameType.ARP, f.FrameType));
