@@ -46,14 +46,14 @@ public class PlatformServicesTests
     public async Task Elevation_matches_root_or_cap_net_raw()
     {
         IPlatformElevation elevation = _registered.GetRequiredService<IPlatformElevation>();
-        var capNetRaw = OperatingSystem.IsLinux() && MacOsElevationService.HasCapability(File.ReadAllText("/proc/self/status"), 13);
+        var capNetRaw = OperatingSystem.IsLinux() && MacOsElevationService.HasCapability(File.ReadAllText("/proc/self/status"), MacOsElevationService.CapNetRaw);
 
         Assert.Equal(Environment.IsPrivilegedProcess || capNetRaw, elevation.IsElevated);
         var check = await elevation.IsElevatedAsync();
         Assert.True(check.IsSuccess);
         Assert.Equal(elevation.IsElevated, check.Value);
-        Assert.True(MacOsElevationService.HasCapability("Name:\tx\nCapEff:\t0000000000002000\n", 13));
-        Assert.False(MacOsElevationService.HasCapability("Name:\tx\nCapEff:\t0000000000001000\n", 13));
+        Assert.True(MacOsElevationService.HasCapability("Name:\tx\nCapEff:\t0000000000002000\n", MacOsElevationService.CapNetRaw));
+        Assert.False(MacOsElevationService.HasCapability("Name:\tx\nCapEff:\t0000000000001000\n", MacOsElevationService.CapNetRaw));
     }
 
     [Fact]
