@@ -26,8 +26,8 @@ namespace TelvoMex.Core.Settings
 
         public bool ShowInactivePaths { get; init; } = true;
 
-        public double L2InspectorDecoderPaneWidth { get; init; } = 380;
+        public double L2InspectorDecoderPaneWidth { get; init; } = DecoderPanePolicy.DefaultL2InspectorDecoderPaneWidth;
 
-        public double MulticastDecoderPaneWidth { get; init; } = 350;
+        public double MulticastDecoderPaneWidth { get; init; } = DecoderPanePolicy.DefaultMulticastDecoderPaneWidth;
     }
 }

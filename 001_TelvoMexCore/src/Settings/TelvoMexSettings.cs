@@ -6,7 +6,7 @@ namespace TelvoMex.Core.Settings;
 public sealed record TelvoMexSettings
 {
     /// <summary>Version of this document's shape.</summary>
-    public int SchemaVersion { get; init; } = 2;
+    public int SchemaVersion { get; init; } = SettingsMigrations.CurrentSchemaVersion;
 
     /// <summary>
     /// Every section starts as new(), so a document built in code carries each section's starting
