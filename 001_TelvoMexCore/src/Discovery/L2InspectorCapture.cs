@@ -678,11 +678,11 @@ public sealed class L2InspectorCapture : PcapCaptureSession
         sb.AppendLine($"  BPDU Type:     {msgType} ({type})");
 
         bool isRoot = false;
-        int? rootM = null, bridgeM = null;
+        int? rootSysIdExt = null, bridgeSysIdExt = null;
 
         // The fields read below end with the Forward Delay at octets 33–34, so the body must
         // carry at least 35 octets; a TCN BPDU carries only the 4-octet header.
-        if (payload.Length >= BPDU_RESULT_MINIMUM_LENGTH && msgType != 0x80)
+        if (payload.Length >= MinimumFullBpduLength && msgType != 0x80)
         {
             byte flags = payload[4];
             bool tc = (flags & 0x01) != 0;
@@ -730,8 +730,8 @@ public sealed class L2InspectorCapture : PcapCaptureSession
             int selfPriValue = (selfPriMasked * 4096) + selfPriSysIdExt;
             string selfMac = FormatMac(payload, 19);
 
-            rootM = rootPriSysIdExt;
-            bridgeM = selfPriSysIdExt;
+            rootSysIdExt = rootPriSysIdExt;
+            bridgeSysIdExt = selfPriSysIdExt;
             // The sender counts as root only when both the root MAC and the full priority,
             // extension included, match its own bridge identifier. Under per-VLAN spanning tree
             // the same MAC can be root for one VLAN and not for another.
@@ -772,11 +772,11 @@ public sealed class L2InspectorCapture : PcapCaptureSession
             sb.AppendLine("  Topology Change Notification — no additional fields");
         }
 
-        return new BpduBodyReading(version, msgType, rootM, bridgeM, isRoot);
+        return new BpduBodyReading(version, msgType, rootSysIdExt, bridgeSysIdExt, isRoot);
     }
 
     /// <summary>Smallest body, from the protocol identifier on, whose fields are decoded in full.</summary>
-    private const int BPDU_RESULT_MINIMUM_LENGTH = 35;
+    private const int MinimumFullBpduLength = 35;
 
     private static string DescribeSystemIdExtension(byte protocolVersion)
     {
