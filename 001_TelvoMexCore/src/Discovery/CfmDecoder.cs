@@ -91,7 +91,7 @@ public static class CfmDecoder
 
         // The length check applies only to CCM. Other opcodes need just the 4-byte common header
         // because their bodies are never read.
-        if (opCode == OpCodeCcm && p.Length < 4 + CcmPduLength)
+        if (opCode == OpCodeCcm && p.Length < CommonHeaderLength + CcmPduLength)
             return ctx.NotDecoded($"a CCM PDU is {CcmPduLength} bytes after the {CommonHeaderLength}-byte common header (802.1ag §21.6); body is {p.Length}");
 
         var sb = new System.Text.StringBuilder();

@@ -449,11 +449,11 @@ public sealed class L2InspectorCapture : PcapCaptureSession
                     sb.AppendLine($"  Device ID:    {deviceId}");
                     break;
 
-                case 0x0002: // Address (any of a port's addresses)
+                case CdpAddressTlv.AddressesType: // Address (any of a port's addresses)
                     AppendCdpAddresses(payload, dataOffset, dataLen, sb, "Address:");
                     break;
 
-                case 0x0016: // CDPv2 management address — same TLV format as 0x0002.
+                case CdpAddressTlv.ManagementAddressesType: // CDPv2 management address — same TLV format as 0x0002.
                     AppendCdpAddresses(payload, dataOffset, dataLen, sb, "Mgmt Addr:");
                     break;
 
@@ -515,7 +515,7 @@ public sealed class L2InspectorCapture : PcapCaptureSession
                     }
                     break;
 
-                case 0x0012: // Trust Bitmap (1 byte: CoS trust flags)
+                case CdpAddressTlv.TrustBitmapType: // Trust Bitmap (1 byte: CoS trust flags)
                     if (dataLen >= 1)
                     {
                         byte trust = payload[dataOffset];
@@ -523,7 +523,7 @@ public sealed class L2InspectorCapture : PcapCaptureSession
                     }
                     break;
 
-                case 0x0013: // Untrusted CoS (1 byte)
+                case CdpAddressTlv.UntrustedPortCosType: // Untrusted CoS (1 byte)
                     if (dataLen >= 1)
                     {
                         byte ucos = payload[dataOffset];

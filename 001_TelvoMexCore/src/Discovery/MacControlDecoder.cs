@@ -73,8 +73,8 @@ public static class MacControlDecoder
         int opcode = (p[0] << 8) | p[1];
         return opcode switch
         {
-            OpcodePause when p.Length < 2 + 2 =>
-                ctx.NotDecoded($"a PAUSE carries a 2-byte pause_time after the opcode ({2 + 2} bytes); body is {p.Length}"),
+            OpcodePause when p.Length < PauseBodyLength =>
+                ctx.NotDecoded($"a PAUSE carries a 2-byte pause_time after the opcode ({PauseBodyLength} bytes); body is {p.Length}"),
             OpcodePause => DecodePause(ctx, p),
             OpcodePfc when p.Length < PfcBodyLength =>
                 ctx.NotDecoded($"a PFC frame carries a 2-byte enable vector and eight 2-byte times after the opcode ({PfcBodyLength} bytes); body is {p.Length}"),
