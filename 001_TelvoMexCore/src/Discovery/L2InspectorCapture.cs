@@ -527,7 +527,7 @@ public sealed class L2InspectorCapture : PcapCaptureSession
                     if (dataLen >= 1)
                     {
                         byte ucos = payload[dataOffset];
-                        sb.AppendLine($"  Untrusted CoS: {(int)ucos}");
+                        sb.AppendLine($"  Untrusted CoS: {ucos}");
                     }
                     break;
 
