@@ -39,7 +39,7 @@ public class TargetManager
     /// The rule of thumb: the addresses of a /22 plus headroom.
     /// </summary>
     public static int DefaultMaxTotalTargets =>
-        WithHeadroom(SubnetScanPolicy.BlockAddressCount(22));
+        WithHeadroom(SubnetScanPolicy.BlockAddressCount(SubnetScanPolicy.MinPrefixLength));
 
     /// <summary>The ceiling a hand-typed value may reach.</summary>
     public static int MaxConfigurableTotalTargets =>
@@ -50,7 +50,7 @@ public class TargetManager
     /// unit as a /16.
     /// </summary>
     public static int TypoGuardTotalTargets =>
-        SubnetScanPolicy.BlockAddressCount(16);
+        SubnetScanPolicy.BlockAddressCount(SubnetScanPolicy.TypoGuardPrefixLength);
 
     /// <summary>
     /// Multiplying before dividing keeps the fraction until the end, where integer division
@@ -143,8 +143,8 @@ public class TargetManager
             SubnetScanPolicy.Format(network, prefixLength),
             hostCount,
             skipDirectedBroadcasts ? SubnetScanPolicy.DirectedBroadcastCount(prefixLength) : 0,
-            50,
-            2000);
+            SubnetScanPolicy.MaxConcurrentProbes,
+            SubnetScanPolicy.ProbeTimeoutMs);
 
         // The bag keeps no order, so each responder carries its enumeration index to restore
         // subnet order at the end.
@@ -154,7 +154,7 @@ public class TargetManager
         // How many of the results just gathered are hosts the caller has NOT got - the only thing
         // that should stop a sweep.
         int usableFound = 0;
-        var semaphore = new SemaphoreSlim(50);
+        var semaphore = new SemaphoreSlim(SubnetScanPolicy.MaxConcurrentProbes);
 
         // ToList starts one task per address at once. The semaphore, not the enumeration, limits
         // pings to 50 in flight.
@@ -173,7 +173,7 @@ public class TargetManager
 
                     // The stop test runs before each ping, so probes already in flight still
                     // finish, and more than maxResponders new hosts can come back.
-                    var alive = await _pinger.IsAliveAsync(ip!, 2000, ct).ConfigureAwait(false);
+                    var alive = await _pinger.IsAliveAsync(ip!, SubnetScanPolicy.ProbeTimeoutMs, ct).ConfigureAwait(false);
                     if (alive)
                     {
                         var presentedValue = ip!.ToString();
