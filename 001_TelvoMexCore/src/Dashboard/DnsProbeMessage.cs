@@ -79,7 +79,7 @@ namespace TelvoMex.Core.Dashboard
 
             // Header fields are big-endian 16-bit words. Bytes 0x81 0x83 give flags 0x8183: QR is
             // set and the response code is 3.
-            int sentId = (reply[0] << 8) | reply[1];
+            int replyId = (reply[0] << 8) | reply[1];
             int flags = (reply[2] << 8) | reply[3];
             bool isReply = (flags & 0x8000) != 0;                   // QR bit: a reply, not a stray query
             bool authoritative = (flags & 0x0400) != 0;             // AA bit: the zone's own server answered
@@ -89,7 +89,7 @@ namespace TelvoMex.Core.Dashboard
 
             // The ID and QR are checked before the response code. A stray packet's error code is
             // never reported as this server's verdict.
-            if (sentId != transactionId || !isReply)
+            if (replyId != transactionId || !isReply)
                 return new DnsProbeReading(IsAnswer: false, Status: "Not a reply to this query",
                                            Answer: "");
 
