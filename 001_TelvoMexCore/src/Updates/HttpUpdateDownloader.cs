@@ -102,7 +102,7 @@ public sealed class HttpUpdateDownloader : IUpdateDownloader, System.IDisposable
             }
         }
 
-        var committed = false;
+        var deletePartialOnExit = false;
         // One timestamp anchors both time to headers and total duration in every log line,
         // including failures.
         var clock = Stopwatch.GetTimestamp();
@@ -161,7 +161,7 @@ public sealed class HttpUpdateDownloader : IUpdateDownloader, System.IDisposable
 
             // From here until the move succeeds, any exit deletes the partial file in the finally
             // block.
-            committed = true;
+            deletePartialOnExit = true;
 
             IncrementalHash hasher = null;
             try
@@ -204,7 +204,7 @@ public sealed class HttpUpdateDownloader : IUpdateDownloader, System.IDisposable
                 }
 
                 // Cleared only after the move, so the finished installer is never deleted.
-                committed = false;
+                deletePartialOnExit = false;
 
                 _logger.LogInformation(
                     "Update downloaded: {Path}, sha256 {Sha256}: {Transfer}",
@@ -250,7 +250,7 @@ public sealed class HttpUpdateDownloader : IUpdateDownloader, System.IDisposable
         }
         finally
         {
-            if (committed)
+            if (deletePartialOnExit)
             {
                 // Cleanup failures are swallowed so they never replace the outcome already being
                 // returned.
