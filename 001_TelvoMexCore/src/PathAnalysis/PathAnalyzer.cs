@@ -67,7 +67,7 @@ public partial class PathAnalyzer
             "PathAnalyzer: cycle result — {HopCount} hops ({Responding} responding), reached={Reached}, sequence=[{Sequence}]",
             hopSequence.Count, responding, result.ReachedDestination, fullSeq);
 
-        var intermediate = TrimDestinationPublic(hopSequence);
+        var intermediate = TrimDestination(hopSequence);
         _logger?.LogDebug(
             "PathAnalyzer: intermediate hops (dest stripped) — {Count}: [{Sequence}]",
             intermediate.Count, string.Join(" → ", intermediate.Select(h => h ?? "*")));
@@ -91,10 +91,10 @@ public partial class PathAnalyzer
                 _logger?.LogDebug(
                     "PathAnalyzer: path #{PathId} NO MATCH — stored={StoredCount} hops vs incoming={IncomingCount} hops",
                     path.PathId, path.HopSequence.Count, hopSequence.Count);
-                var minLen = Math.Max(path.HopSequence.Count, hopSequence.Count);
+                var maxLen = Math.Max(path.HopSequence.Count, hopSequence.Count);
                 // Positions past the end of either list are read as null (wildcard), so only the
                 // first TTL where both hops responded and differ is logged.
-                for (var i = 0; i < minLen; i++)
+                for (var i = 0; i < maxLen; i++)
                 {
                     var aHop = i < path.HopSequence.Count ? path.HopSequence[i] : null;
                     var bHop = i < hopSequence.Count ? hopSequence[i] : null;
@@ -268,7 +268,7 @@ public partial class PathAnalyzer
     public int TotalPathsDiscovered { get { lock (_sync) return _paths.Count; } }
 
     /// <summary>Returns the hops before the last responding hop (the destination); trailing nulls are dropped too.</summary>
-    private static IReadOnlyList<string?> TrimDestinationPublic(IReadOnlyList<string?> sequence)
+    private static IReadOnlyList<string?> TrimDestination(IReadOnlyList<string?> sequence)
     {
         // Drop trailing nulls and the destination hop itself. The destination hop IS the
         // destination, so it's always redundant info for path matching and map grouping.

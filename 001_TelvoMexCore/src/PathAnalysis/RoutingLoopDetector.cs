@@ -269,7 +269,7 @@ public static class RoutingLoopDetector
     }
 
     private static List<string> ExtractCycleIps(
-        IReadOnlyList<string?> s,
+        IReadOnlyList<string?> normalizedIps,
         int period,
         int start,
         int end)
@@ -281,14 +281,14 @@ public static class RoutingLoopDetector
             string? ip = null;
             var seen = 0;
 
-            for (var i = start + off; i <= end && i < s.Count; i += period)
+            for (var i = start + off; i <= end && i < normalizedIps.Count; i += period)
             {
-                if (s[i] is null)
+                if (normalizedIps[i] is null)
                 {
                     continue;
                 }
 
-                ip ??= s[i];
+                ip ??= normalizedIps[i];
                 seen++;
             }
 
