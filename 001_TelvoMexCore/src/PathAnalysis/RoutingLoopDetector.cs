@@ -326,9 +326,7 @@ public static class RoutingLoopDetector
                 "RoutingLoopDetector: routing loop cleared after {Clean} clean cycles — the path is progressing again",
                 context.ConsecutiveClean);
 
-            var cleared = LoopDetection.None with { ShouldClearEventLog = true };
-
-            return cleared;
+            return LoopDetection.None with { ShouldClearEventLog = true };
         }
 
         return LoopDetection.None;
