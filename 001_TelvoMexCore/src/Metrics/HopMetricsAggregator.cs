@@ -54,7 +54,7 @@ public class HopMetricsAggregator
     /// <summary>True when more than one distinct router has answered this probe TTL.</summary>
     public bool HasMixedResponders
     {
-        get { lock (_lock) return _responderOrder.Count >= 2; }
+        get { lock (_lock) return _responderOrder.Count >= MixedResponderNotice.MinimumRespondersToFlag; }
     }
 
     /// <summary>Slot-level observability evidence latches for trace-level silence-meaning analysis.</summary>
