@@ -83,7 +83,7 @@ public static class TraceObservability
     /// True for the two router error types: Destination Unreachable (3) and
     /// Time Exceeded (11).
     /// </summary>
-    static bool IsRouterErrorType(byte? icmpType) => icmpType is 3 or 11;
+    static bool IsRouterErrorType(byte? icmpType) => icmpType is IcmpPacket.TypeDestinationUnreachable or IcmpPacket.TypeTimeExceeded;
 
     /// <summary>
     /// Whether <paramref name="reply"/> is an ICMP error delivery: an ICMP reply
