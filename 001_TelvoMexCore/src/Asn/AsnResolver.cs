@@ -234,10 +234,8 @@ public class AsnResolver : IAsnResolver
             using var timeoutCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
             timeoutCts.CancelAfter(3000);
 
-            var receiveTask = udp.ReceiveAsync(timeoutCts.Token);
-            var response = await receiveTask;
-            var responseBytes = response.Buffer;
-            var txtRecord = ParseDnsTxtResponse(responseBytes);
+            var response = await udp.ReceiveAsync(timeoutCts.Token);
+            var txtRecord = ParseDnsTxtResponse(response.Buffer);
             if (string.IsNullOrWhiteSpace(txtRecord)) return null;
 
             var fields = txtRecord.Split('|');
@@ -261,8 +259,7 @@ public class AsnResolver : IAsnResolver
                     await udp.SendAsync(asQueryBytes, asQueryBytes.Length, CymruFallbackResolver);
                     // The follow-up shares the same 3-second token, so both queries together must
                     // finish within it.
-                    var asReceiveTask = udp.ReceiveAsync(timeoutCts.Token);
-                    var asResponse = await asReceiveTask;
+                    var asResponse = await udp.ReceiveAsync(timeoutCts.Token);
                     var asTxtRecord = ParseDnsTxtResponse(asResponse.Buffer);
                     if (!string.IsNullOrWhiteSpace(asTxtRecord))
                     {
