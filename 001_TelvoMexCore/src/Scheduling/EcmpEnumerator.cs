@@ -54,8 +54,7 @@ public class EcmpEnumerator
         // start.
         for (int cycle = 1; cycle < cycleCount; cycle++)
         {
-            int port = PortSelector.GetPrimedPort(cycle, sequenceStartTs);
-            ports.Add(port);
+            ports.Add(PortSelector.GetPrimedPort(cycle, sequenceStartTs));
         }
 
         _logger?.LogDebug(
