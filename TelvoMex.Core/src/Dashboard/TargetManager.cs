@@ -136,8 +136,6 @@ public class TargetManager
         ct.ThrowIfCancellationRequested();
 
         var hostCount = SubnetScanPolicy.ProbeTargetCount(prefixLength, skipDirectedBroadcasts);
-        // The 50 and 2000 logged here are the semaphore size and ping timeout below; all three
-        // must change together.
         _logger.LogInformation(
             "Subnet sweep {Cidr}: {Hosts} addresses ({Skipped} directed broadcasts skipped), {Concurrency} concurrent, {Timeout} ms each",
             SubnetScanPolicy.Format(network, prefixLength),
