@@ -14,7 +14,6 @@ namespace TelvoMex.Core.Probing
         // that passed and the smallest refused (Measured), every size up to the ceiling passing
         // (ReachedCeiling), and a size left unanswered after its retry (Inconclusive).
         Discovered = Measured,
-        Established = Measured,
         Bracketed = Measured,
         CeilingReached = ReachedCeiling,
         Unanswered = Inconclusive
